@@ -1,0 +1,4 @@
+namespace UMS.Common.Absence
+{
+    public enum AbsenceCodes { }
+}

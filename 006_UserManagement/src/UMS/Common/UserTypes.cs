@@ -1,0 +1,6 @@
+namespace UMS.Common
+{
+    public enum UserTypes { }
+
+    public enum LanguageTypes { }
+}
