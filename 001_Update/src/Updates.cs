@@ -42,7 +42,10 @@ namespace Update
         /// <returns>SQL string from read from file</returns>
         public static async Task<string> ReadSQLFile(string FileName)
         {
-            FileName += ".sql";
+            if (!FileName.EndsWith(".sql", StringComparison.OrdinalIgnoreCase))
+            {
+                FileName += ".sql";
+            }
 
             foreach (string ResourceFile in ResourceFiles)
             {

@@ -246,7 +246,7 @@ namespace SMSGatewayServer.Controllers
                                 {
                                     if (task?.Result?.Result != null)
                                     {
-                                        if (!String.IsNullOrEmpty(task?.Result?.Result?.FirstFoundUrlThatWorks))
+                                        if (String.IsNullOrEmpty(FirstFoundUrlThatWorks) && !String.IsNullOrEmpty(task?.Result?.Result?.FirstFoundUrlThatWorks))
                                         {
                                             FirstFoundUrlThatWorks = task?.Result?.Result?.FirstFoundUrlThatWorks;
                                         }

@@ -22,7 +22,7 @@ namespace SMSGatewayServer.Pages
         public int GatewayID { get; set; }
 
         protected string Title = "Add";
-        public Gateway Gateway = new Gateway();
+        public Models.Gateway Gateway = new Models.Gateway();
 
         protected override async Task OnParametersSetAsync()
         {

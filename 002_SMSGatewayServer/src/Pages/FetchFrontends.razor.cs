@@ -8,7 +8,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using SMSGatewayServer.Models;
 using SMSGatewayServer.Data;
-using UserMgmt;
+using UserManagement;
 
 namespace SMSGatewayServer.Pages
 {

@@ -13,13 +13,13 @@ namespace SMSGatewayServer.Pages
 {
     public class GatewayDataModel : ComponentBase
     {
-        protected List<Gateway> GatewaysList = new List<Gateway>();
+        protected List<Models.Gateway> GatewaysList = new List<Models.Gateway>();
         /// <summary>
         /// After loading this is the same list instance as GatewaysList, so the lists are only ever
         /// reassigned, never edited in place.
         /// </summary>
-        protected List<Gateway> searchGatewaysData = new List<Gateway>();
-        protected Gateway Gateway = new Gateway();
+        protected List<Models.Gateway> searchGatewaysData = new List<Models.Gateway>();
+        protected Models.Gateway Gateway = new Models.Gateway();
         protected string SearchString { get; set; } = string.Empty;
 
         [Inject]

@@ -11,7 +11,7 @@ using Microsoft.AspNetCore.Components;
 using SMSGatewayServer.Models;
 using System.Data.Common;
 using System.Diagnostics;
-using UserMgmt;
+using UserManagement;
 using Microsoft.Data.SqlClient;
 
 namespace SMSGatewayServer.Pages

@@ -8,9 +8,6 @@ using UMS.Common;
 using Microsoft.AspNetCore.Authorization;
 using System.Security.Policy;
 using System.Security.Claims;
-using static SMSFunctions.SMSFunctions;
-using static SMSGatewayServer.Controllers.SMSGatewayServerController;
-using static SMSFunctions.SMSFunctions;
 
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using System.Security.Cryptography;
@@ -20,7 +17,6 @@ using Microsoft.AspNetCore.Components.Forms;
 
 using System.Xml.Serialization;
 using SMSGatewayServer.Pages.Account;
-using static UMS.Data.Models;
 
 using Microsoft.AspNetCore.Authentication;
 using System.Security.Cryptography;
