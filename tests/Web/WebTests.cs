@@ -138,7 +138,7 @@ public class WebTests(WebFixture Web) : IClassFixture<WebFixture>
     }
 
     [Fact]
-    public async Task W7_DatabaseInformation_SaveChangesDaysAndWrite2SMSLogOnly()
+    public async Task W7_DatabaseInformation_SaveChangesDaysAndWrite2SMSLogOnly_WhichSendSMSThenOnlyLogs()
     {
         using BunitContext Context = Web.Bunit();
         var Page = Context.Render<EditDatabaseInformation>();
@@ -151,6 +151,13 @@ public class WebTests(WebFixture Web) : IClassFixture<WebFixture>
         Page = Context.Render<EditDatabaseInformation>();
         Assert.Equal("7", Page.Find("#Days2KeepLogEntries").GetAttribute("value"));
         Assert.Equal(Write2SMSLogOnly, Page.Find("#Write2SmslogOnly").HasAttribute("checked"));
+
+        await Page.Find("#Write2SmslogOnly").ChangeAsync(true);
+        await Page.Find("form").SubmitAsync(new EventArgs());
+        HttpResponseMessage Sent = await Web.Factory.CreateClient().PostAsync("api/SMS/SendSMS", new FormUrlEncodedContent(new Dictionary<string, string>
+            { ["Username"] = Init.WebServiceUserName, ["Password"] = Init.WebServicePassword, ["MobilePhone"] = "4512345678", ["Message"] = "Only logged" }));
+        Assert.Equal(HttpStatusCode.OK, Sent.StatusCode);
+        Assert.Equal(-1, await Init.SMSGatewayServer.GetSMSLogStatus(long.Parse(await Sent.Content.ReadAsStringAsync())));
     }
 
     [Fact]
