@@ -72,7 +72,7 @@ namespace Tests.Worker
             await using SqlConnection Connection = await NewDatabaseAsync("WorkerRun");
             await using WebApplication Gateway1 = StartGateway();
             await using WebApplication Gateway2 = StartGateway();
-            await ExecuteAsync(Connection, "Insert Into Gateways (URL, UserName, Password, ModemType) Values (@P0, @P2, @P3, 3), (@P1, @P2, @P3, 3)", Gateway1.Urls.First(), Gateway2.Urls.First(), "user1", "user_pass");
+            await ExecuteAsync(Connection, "Insert Into Gateways (URL, UserName, Password, ModemType) Values (@P0, @P2, @P3, 3), (@P1, @P2, @P3, 3)", Gateway1.Urls.First(), Gateway2.Urls.First().Replace("http://", ""), "user1", "user_pass");
             await ExecuteAsync(Connection, "Insert Into SMSLog (SendToPhone, Message, WhenSubmitted) Values ('11111111', 'Old', @P0)", DateTime.Now.AddDays(-200));
             for (int i = 3; i > 0; i--)
             {
@@ -83,7 +83,7 @@ namespace Tests.Worker
             string Log = await RunWorkerAsync(Connection.Database);
 
             Assert.Equal(["2 1 1 date 0", "3 2 1 date 0", "4 1 2 date 0", "5 1 99 date -2"], await QueryAsync(Connection, "Select ID, Gateway_ID, SMS_ID, WhenSent, Status From SMSLog Order By ID"));
-            Assert.Contains("(SendSubmittedSMS) URL = " + Gateway2.Urls.First(), Log);
+            Assert.Contains("(SendSubmittedSMS) URL = HTTP://" + Gateway2.Urls.First().Replace("http://", ""), Log);
             Assert.Contains("(UpdateStatus) Status = Sent", Log);
         }
 

@@ -23,6 +23,10 @@ namespace SMSFunctions
 
         private static async Task<string> CallGateway(string URL, string Command, string UserName, string Password, string Number, string Text = null)
         {
+            if (!URL.Contains("://"))
+            {
+                URL = "HTTP://" + URL;
+            }
             string RequestUrl = $"{URL.TrimEnd('/')}/cgi-bin/{Command}?username={Uri.EscapeDataString(UserName ?? "")}&password={Uri.EscapeDataString(Password ?? "")}&number={Uri.EscapeDataString(Number ?? "")}";
             if (Text != null)
             {
