@@ -32,6 +32,7 @@ namespace UserManagement
         public string GlobalProgramErrorMailBody = "";
 
         private const string IniFileName = "UserManagement.ini";
+        private string IniFilePath;
         private StreamWriter LogFile;
         private readonly object LogFileLock = new();
 
@@ -65,7 +66,8 @@ namespace UserManagement
         public void UserManagementINIFile()
         {
             Dictionary<string, string> Settings = new(StringComparer.OrdinalIgnoreCase);
-            foreach (string Line in File.ReadAllLines(LocalPath(PathToIniFile + IniFileName)).Where(x => x.Contains('=')))
+            IniFilePath = LocalPath(PathToIniFile + IniFileName);
+            foreach (string Line in File.ReadAllLines(IniFilePath).Where(x => x.Contains('=')))
             {
                 Settings[Line[..Line.IndexOf('=')].Trim()] = Line[(Line.IndexOf('=') + 1)..];
             }
@@ -76,9 +78,12 @@ namespace UserManagement
             SQLConnectionEncryption = bool.TryParse(Settings.GetValueOrDefault("Encrypt"), out bool Encrypt) && Encrypt;
         }
 
+        /// <summary>
+        /// Writes the INI file where UserManagementINIFile last read it, else in PathToIniFile.
+        /// </summary>
         public void WriteIniFile(string Server, string Database, string User, string Password, bool Encrypt)
         {
-            File.WriteAllLines(LocalPath(PathToIniFile + IniFileName), [$"Server={Server}", $"Database={Database}", $"User={User}", $"Password={Password}", $"Encrypt={Encrypt}"]);
+            File.WriteAllLines(IniFilePath ?? LocalPath(PathToIniFile + IniFileName), [$"Server={Server}", $"Database={Database}", $"User={User}", $"Password={Password}", $"Encrypt={Encrypt}"]);
         }
 
         /// <summary>
@@ -274,7 +279,7 @@ Exec sp_executesql @SQLStr
         public void SendMail(string MailFrom, string MailTo, string Subject, string Body, string MailServer, string UserName, string Password, int PortNumber, bool UseSSL, bool IsBodyHtml)
         {
             using MailMessage Mail = new(MailFrom, MailTo, Subject, Body) { IsBodyHtml = IsBodyHtml };
-            using SmtpClient Client = new(MailServer, PortNumber > 0 ? PortNumber : 25) { EnableSsl = UseSSL };
+            using SmtpClient Client = new(MailServer, PortNumber) { EnableSsl = UseSSL };
             if (!string.IsNullOrEmpty(UserName))
             {
                 Client.Credentials = new NetworkCredential(UserName, Password);

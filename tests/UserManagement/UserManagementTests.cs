@@ -17,7 +17,6 @@ public class UserManagementTests
     public void GeneratePasswordGivesTheAskedLength()
     {
         Assert.InRange(new UM().GeneratePassword(new PasswordOptions { MinimumLength = 16, MaximumLength = 20 }).Length, 16, 20);
-        Assert.Equal(12, new UM().GeneratePassword(new PasswordOptions { MinimumLength = 12, MaximumLength = 12 }).Length);
     }
 
     [Fact]

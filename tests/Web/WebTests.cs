@@ -49,6 +49,7 @@ public class WebTests(WebFixture Web) : IClassFixture<WebFixture>
             await using WebApplicationFactory<App> Unreachable = new();
             string Html = await Unreachable.CreateClient().GetStringAsync("/");
             Assert.False(Init.DBConnected);
+            Assert.NotEmpty(Init.ErrorMessage);
             Assert.Contains(HtmlEncoder.Default.Encode(Init.ErrorMessage), Html);
         }
         finally
@@ -172,6 +173,8 @@ public class WebTests(WebFixture Web) : IClassFixture<WebFixture>
         Assert.Contains("Login failed", Page.Find("#errormessage").TextContent);
 
         File.Delete(AppContext.BaseDirectory + "UserManagement.ini");
+        Init.DBConnected = false;
+        Context.Services.GetRequiredService<NavigationManager>().NavigateTo("IniFile");
         await Page.Find("input[type=password]").ChangeAsync(SqlServerStandIn.Password);
         await Page.Find("form").SubmitAsync(new EventArgs());
         Assert.Contains("Database=" + Web.Database, File.ReadAllText(AppContext.BaseDirectory + "UserManagement.ini"));

@@ -10,7 +10,7 @@ namespace SMSGatewayServer.Pages.Account
         public async Task<IActionResult> OnGetAsync(string returnUrl)
         {
             await HttpContext.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
-            return LocalRedirect(string.IsNullOrEmpty(returnUrl) ? "/" : returnUrl);
+            return LocalRedirect(returnUrl);
         }
     }
 }
