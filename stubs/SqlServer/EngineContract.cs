@@ -3,23 +3,21 @@
 namespace SqlServerStandIn
 {
     /// <summary>SQL Server types that the stand-in sends in COLMETADATA and takes as RPC parameters.</summary>
-    public enum SqlType { Int, BigInt, SmallInt, TinyInt, Bit, NVarChar, VarChar, DateTime, DateTimeOffset, Decimal, Float, UniqueIdentifier, VarBinary }
+    public enum SqlType { Int, BigInt, SmallInt, TinyInt, Bit, NVarChar, VarChar, DateTime, DateTimeOffset, Decimal }
 
-    /// <summary>One result column. MaxLength: characters for NVarChar/VarChar, bytes for VarBinary, -1 = max.</summary>
+    /// <summary>One result column. MaxLength: characters for NVarChar/VarChar, -1 = max.</summary>
     public sealed class ColumnInfo
     {
         public string Name = "";
         public SqlType Type;
         public int MaxLength = -1;
         public bool Nullable = true;
-        public byte Precision = 38;
-        public byte Scale;
         public bool IsIdentity;
     }
 
     /// <summary>
     /// Values in rows and parameters are null or: int, long, short, byte, bool, string, DateTime, DateTimeOffset,
-    /// decimal, double, Guid, byte[] (the CLR type that matches the column's SqlType).
+    /// decimal (the CLR type that matches the column's SqlType).
     /// </summary>
     public abstract class StatementResult { }
 

@@ -179,7 +179,14 @@ sealed class TdsConnection(TcpClient client, IQueryEngine engine, X509Certificat
                     session = engine.OpenSession(Database);
                     w.EnvChange(18, [], []);
                 }
-                await Task.Factory.StartNew(() => Handle(session, type, data, w), TaskCreationOptions.LongRunning); // the engine blocks
+                try { await Task.Factory.StartNew(() => Handle(session, type, data, w), TaskCreationOptions.LongRunning); } // the engine blocks
+                catch (Exception e)
+                {
+                    Console.Error.WriteLine(e);
+                    w = new TdsWriter(PacketSize);
+                    w.Error(new SqlServerError(50000, e.Message));
+                    w.DoneToken(TdsWriter.Done, 2, 0, 0);
+                }
                 await SendMessageAsync(w.ToArray(), send, w.Cuts);
             }
         }

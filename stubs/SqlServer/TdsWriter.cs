@@ -100,9 +100,9 @@ sealed class TdsWriter
             Error(batch.Error);
     }
 
-    static bool IsMax(ColumnInfo c) => c.Type == SqlType.VarBinary ? c.MaxLength is < 1 or > 8000 : c.MaxLength is < 1 or > 4000;
+    static bool IsMax(ColumnInfo c) => c.MaxLength is < 1 or > 4000;
 
-    static int DecimalLength(byte precision) => precision <= 9 ? 5 : precision <= 19 ? 9 : precision <= 28 ? 13 : 17;
+    static bool IsText(ColumnInfo c) => c.Type is not (SqlType.Int or SqlType.BigInt or SqlType.SmallInt or SqlType.TinyInt or SqlType.Bit or SqlType.DateTime);
 
     void ColMetadata(List<ColumnInfo> columns)
     {
@@ -117,13 +117,8 @@ sealed class TdsWriter
                 case SqlType.Int or SqlType.BigInt or SqlType.SmallInt or SqlType.TinyInt:
                     W.Write((byte)0x26); W.Write((byte)IntLength(c.Type)); break;
                 case SqlType.Bit: W.Write((byte)0x68); W.Write((byte)1); break;
-                case SqlType.Float: W.Write((byte)0x6D); W.Write((byte)8); break;
-                case SqlType.Decimal: W.Write((byte)0x6A); W.Write((byte)DecimalLength(c.Precision)); W.Write(c.Precision); W.Write(c.Scale); break;
-                case SqlType.UniqueIdentifier: W.Write((byte)0x24); W.Write((byte)16); break;
                 case SqlType.DateTime: W.Write((byte)0x6F); W.Write((byte)8); break;
-                case SqlType.DateTimeOffset: W.Write((byte)0x2B); W.Write((byte)7); break;
-                case SqlType.VarBinary: W.Write((byte)0xA5); W.Write((ushort)(IsMax(c) ? 0xFFFF : c.MaxLength)); break;
-                default: W.Write((byte)0xE7); W.Write((ushort)(IsMax(c) ? 0xFFFF : c.MaxLength * 2)); W.Write(Collation); break; // NVarChar, VarChar
+                default: W.Write((byte)0xE7); W.Write((ushort)(IsMax(c) ? 0xFFFF : c.MaxLength * 2)); W.Write(Collation); break; // other types as their text
             }
             BVarChar(c.Name);
         }
@@ -133,9 +128,9 @@ sealed class TdsWriter
 
     void Value(ColumnInfo c, object? v)
     {
-        if (c.Type is SqlType.NVarChar or SqlType.VarChar or SqlType.VarBinary)
+        if (IsText(c))
         {
-            var bytes = v == null ? null : v as byte[] ?? Encoding.Unicode.GetBytes(Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)!);
+            var bytes = v == null ? null : Encoding.Unicode.GetBytes(Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)!);
             if (!IsMax(c))
             {
                 W.Write((ushort)(bytes?.Length ?? 0xFFFF));
@@ -167,25 +162,11 @@ sealed class TdsWriter
                 W.Write((byte)IntLength(c.Type));
                 W.Write(BitConverter.GetBytes(Convert.ToInt64(v)), 0, IntLength(c.Type)); break;
             case SqlType.Bit: W.Write((byte)1); W.Write(Convert.ToBoolean(v)); break;
-            case SqlType.Float: W.Write((byte)8); W.Write(Convert.ToDouble(v)); break;
-            case SqlType.UniqueIdentifier: W.Write((byte)16); W.Write(((Guid)v).ToByteArray()); break;
-            case SqlType.Decimal:
-                var d = decimal.Round(Convert.ToDecimal(v), c.Scale) + new decimal(0, 0, 0, false, c.Scale); // exactly c.Scale digits
-                int length = DecimalLength(c.Precision);
-                W.Write((byte)length);
-                W.Write(d >= 0);
-                W.Write(decimal.GetBits(d).Take(3).SelectMany(BitConverter.GetBytes).Concat(new byte[4]).Take(length - 1).ToArray()); break;
             case SqlType.DateTime:
                 var t = Convert.ToDateTime(v);
                 W.Write((byte)8);
                 W.Write((t.Date - new DateTime(1900, 1, 1)).Days);
-                W.Write((uint)Math.Round(t.TimeOfDay.Ticks * 3 / 100000.0)); break;
-            case SqlType.DateTimeOffset:
-                var o = v as DateTimeOffset? ?? new DateTimeOffset(Convert.ToDateTime(v));
-                W.Write((byte)10);
-                W.Write(BitConverter.GetBytes(o.UtcDateTime.TimeOfDay.Ticks), 0, 5);
-                W.Write(BitConverter.GetBytes(o.UtcDateTime.Date.Ticks / TimeSpan.TicksPerDay), 0, 3);
-                W.Write((short)o.Offset.TotalMinutes); break;
+                W.Write((uint)Math.Min(25919999, Math.Round(t.TimeOfDay.Ticks * 3 / 100000.0))); break;
         }
     }
 }

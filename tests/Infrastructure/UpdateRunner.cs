@@ -16,7 +16,7 @@ public static class UpdateRunner
             Root = Root.Parent;
         }
         string Source = Path.Combine(Root.FullName, "001_Update", "bin", TestBin.Parent.Name, TestBin.Name);
-        foreach (string FileName in Directory.GetFiles(Source, "*", SearchOption.AllDirectories))
+        foreach (string FileName in Directory.GetFiles(Source, "*", SearchOption.AllDirectories).Where(x => !x.EndsWith(".log")))
         {
             string Target = Path.Combine(Bin, Path.GetRelativePath(Source, FileName));
             Directory.CreateDirectory(Path.GetDirectoryName(Target));

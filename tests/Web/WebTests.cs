@@ -166,6 +166,7 @@ public class WebTests(WebFixture Web) : IClassFixture<WebFixture>
     {
         using BunitContext Context = Web.Bunit();
         var Page = Context.Render<IniFileData>();
+        Page.WaitForState(() => Page.Markup.Contains(SqlServerStandIn.Server));
         await Page.Find("button.btn-light").ClickAsync(new());
         Assert.Equal("Success", Page.Find("#errormessage").TextContent);
         await Page.Find("input[type=password]").ChangeAsync("wrong");

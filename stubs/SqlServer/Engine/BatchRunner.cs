@@ -14,8 +14,6 @@ namespace SqlServerStandIn.Engine
         Db db => session.Db;
         Meta M => db.Meta;
 
-        sealed class Flow : Exception { public readonly bool Break, Return; public Flow(bool brk, bool ret) { Break = brk; Return = ret; } }
-
         public BatchRunner(Session session, Dictionary<string, Var> vars, List<StatementResult> results)
         {
             this.session = session;
@@ -42,11 +40,7 @@ namespace SqlServerStandIn.Engine
             var script = (TSqlScript)new TSql160Parser(true).Parse(new StringReader(sql), out var errors);
             if (errors.Count > 0) throw new SqlServerError(102, errors[0].Message) { LineNumber = errors[0].Line };
             if (script.Batches.Count > 1) throw new SqlServerError(102, "Incorrect syntax near 'GO'.") { LineNumber = script.Batches[1].StartLine };
-            try
-            {
-                foreach (var st in script.Batches.SelectMany(b => b.Statements)) Exec(st);
-            }
-            catch (Flow) { }
+            foreach (var st in script.Batches.SelectMany(b => b.Statements)) Exec(st);
         }
 
         #region Running SQL in SQLite
@@ -61,7 +55,6 @@ namespace SqlServerStandIn.Engine
                 var value = name.ToLowerInvariant() switch
                 {
                     "@__fetch" => session.FetchStatus,
-                    "@__rowcount" => session.RowCount,
                     "@__identity" => session.Identity,
                     _ => vars[name].Value,
                 };
@@ -107,14 +100,13 @@ namespace SqlServerStandIn.Engine
             {
                 var ty = cols[i].Ty ?? (rows.Select(r => r[i]).FirstOrDefault(v => v != null) switch
                 {
-                    string => new Ty(SqlType.NVarChar), double => new Ty(SqlType.Float), byte[] => new Ty(SqlType.VarBinary),
+                    string => new Ty(SqlType.NVarChar),
                     long l when l is > int.MaxValue or < int.MinValue => new Ty(SqlType.BigInt), _ => IntTy,
                 });
                 rs.Columns.Add(Types.Info(cols[i].Name, ty));
             }
             foreach (var row in rows) rs.Rows.Add(row.Select((v, i) => Types.ToClr(v, rs.Columns[i].Type)).ToArray());
             results.Add(rs);
-            session.RowCount = rows.Count;
         }
 
         #endregion
@@ -127,7 +119,7 @@ namespace SqlServerStandIn.Engine
             views.Clear();
             scope = null;
             try { Run(st); }
-            catch (Exception e) when (e is not Flow && st is CreateTableStatement or AlterTableStatement or CreateIndexStatement or DropIndexStatement or DropTableStatement)
+            catch (Exception) when (st is CreateTableStatement or AlterTableStatement or CreateIndexStatement or DropIndexStatement or DropTableStatement)
             {
                 db.Meta = db.Load();
                 throw;
@@ -161,10 +153,9 @@ namespace SqlServerStandIn.Engine
                     break;
                 case SetVariableStatement s:
                     {
-                        if (s.Expression == null) throw Unsupported(s);
+                        if (s.Expression == null || s.AssignmentKind != AssignmentKind.Equals) throw Unsupported(s);
                         var v = vars.GetValueOrDefault(s.Variable.Name) ?? throw new SqlServerError(137, $"Must declare the scalar variable \"{s.Variable.Name}\".");
-                        var value = Eval(s.Expression, v.Ty);
-                        v.Value = s.AssignmentKind == AssignmentKind.AddEquals ? Accumulate(v, value) : value;
+                        v.Value = Eval(s.Expression, v.Ty);
                         break;
                     }
                 case IfStatement i:
@@ -172,18 +163,11 @@ namespace SqlServerStandIn.Engine
                     else if (i.ElseStatement != null) Exec(i.ElseStatement);
                     break;
                 case WhileStatement w:
-                    while (Test(w.Predicate))
-                    {
-                        try { Exec(w.Statement); }
-                        catch (Flow f) when (!f.Return) { if (f.Break) break; }
-                    }
+                    while (Test(w.Predicate)) Exec(w.Statement);
                     break;
                 case BeginEndBlockStatement b:
                     foreach (var s in b.StatementList.Statements) Exec(s);
                     break;
-                case BreakStatement: throw new Flow(true, false);
-                case ContinueStatement: throw new Flow(false, false);
-                case ReturnStatement: throw new Flow(false, true);
                 case DeclareCursorStatement c: cursors[c.Name.Value] = (c.CursorDefinition.Select, null, 0); break;
                 case OpenCursorStatement o:
                     {
@@ -212,24 +196,16 @@ namespace SqlServerStandIn.Engine
                 case PredicateSetStatement p:
                     if (p.Options.HasFlag(SetOptions.NoCount)) session.NoCount = p.IsOn;
                     break;
-                case UseStatement u: session.Use(u.DatabaseName.Value); break;
                 case CreateTableStatement c: CreateTable(c); break;
                 case AlterTableAddTableElementStatement a: AlterAdd(a); break;
                 case AlterTableDropTableElementStatement a: AlterDrop(a); break;
                 case CreateIndexStatement c: CreateIndex(c); break;
                 case DropIndexStatement d: DropIndex(d); break;
                 case DropTableStatement d: DropTable(d); break;
-                case DropObjectsStatement d when d is DropProcedureStatement or DropViewStatement or DropFunctionStatement or DropTriggerStatement:
+                case DropProcedureStatement d:
                     if (!d.IsIfExists) throw new SqlServerError(3701, $"Cannot drop the object '{d.Objects[0].BaseIdentifier.Value}', because it does not exist or you do not have permission.");
                     break;
-                case DropStatisticsStatement:
-                case PrintStatement:
-                case TransactionStatement:
-                case AlterTableConstraintModificationStatement:
-                case SetOnOffStatement:
-                case SetTransactionIsolationLevelStatement:
-                case SetCommandStatement:
-                    break;
+                case DropStatisticsStatement: break;
                 default: throw Unsupported(st);
             }
         }
@@ -237,13 +213,11 @@ namespace SqlServerStandIn.Engine
         (SelectStatement Select, List<object?[]>? Rows, int Pos) Cursor(CursorId id) =>
             cursors.TryGetValue(id.Name.Value, out var c) ? c : throw new SqlServerError(16916, $"A cursor with the name '{id.Name.Value}' does not exist.");
 
-        static object? Accumulate(Var v, object? value) => v.Value == null || value == null ? null : v.Value is string s ? s + value : Types.Coerce(Convert.ToDouble(v.Value) + Convert.ToDouble(value), v.Ty.T);
-
         /// <summary>SELECT @a = x, @b = y FROM ...: the last row wins; @s = @s + x adds up over the rows.</summary>
         void AssignSelect(QuerySpecification qs)
         {
             var sets = qs.SelectElements.Select(e => e as SelectSetVariable ?? throw new SqlServerError(141, "A SELECT statement that assigns a value to a variable must not be combined with data-retrieval operations.")).ToList();
-            var acc = sets.Select(s => s.AssignmentKind == AssignmentKind.AddEquals || s.Expression is BinaryExpression { BinaryExpressionType: BinaryExpressionType.Add } b && Leftmost(b) is VariableReference v && Eq(v.Name, s.Variable.Name)).ToList();
+            var acc = sets.Select(s => s.Expression is BinaryExpression { BinaryExpressionType: BinaryExpressionType.Add } b && Leftmost(b) is VariableReference v && Eq(v.Name, s.Variable.Name)).ToList();
             var targets = sets.Select(s => vars.GetValueOrDefault(s.Variable.Name) ?? throw new SqlServerError(137, $"Must declare the scalar variable \"{s.Variable.Name}\".")).ToList();
             for (int i = 0; i < sets.Count; i++) if (acc[i]) accumulate.Add(sets[i].Variable.Name);
             string sql;
@@ -254,38 +228,19 @@ namespace SqlServerStandIn.Engine
                 for (int i = 0; i < sets.Count; i++)
                 {
                     var value = Types.Coerce(row[i], targets[i].Ty.T);
-                    targets[i].Value = acc[i] ? Accumulate(targets[i], value) : value;
+                    targets[i].Value = acc[i] ? (targets[i].Value == null || value == null ? null : (string)targets[i].Value! + value) : value;
                 }
-            session.RowCount = rows.Count;
         }
 
         static ScalarExpression Leftmost(ScalarExpression e) => e is BinaryExpression b ? Leftmost(b.FirstExpression) : e is ParenthesisExpression p ? Leftmost(p.Expression) : e;
 
-        /// <summary>EXEC sp_executesql @sql[, N'@a int, ...', @a = 1, ...] and EXEC (@sql): a nested batch of this session.</summary>
+        /// <summary>EXEC sp_executesql @sql: a nested batch of this session.</summary>
         void Execute(ExecuteSpecification spec)
         {
-            var nested = new Dictionary<string, Var>(StringComparer.OrdinalIgnoreCase);
-            string? sql;
-            if (spec.ExecutableEntity is ExecutableStringList list)
-                sql = string.Concat(list.Strings.Select(s => Eval(s, new Ty(SqlType.NVarChar)) as string));
-            else if (spec.ExecutableEntity is ExecutableProcedureReference p && p.ProcedureReference?.ProcedureReference?.Name is { } name)
-            {
-                if (!Eq(name.BaseIdentifier.Value, "sp_executesql")) throw new SqlServerError(2812, $"Could not find stored procedure '{name.BaseIdentifier.Value}'.");
-                sql = p.Parameters.Count == 0 ? null : Eval(p.Parameters[0].ParameterValue, new Ty(SqlType.NVarChar)) as string;
-                if (p.Parameters.Count > 1 && Eval(p.Parameters[1].ParameterValue, new Ty(SqlType.NVarChar)) is string defs && defs.Trim() != "")
-                {
-                    var decl = ((TSqlScript)new TSql160Parser(true).Parse(new StringReader("DECLARE " + defs), out var errs)).Batches.SelectMany(b => b.Statements).OfType<DeclareVariableStatement>().SelectMany(d => d.Declarations).ToList();
-                    if (errs.Count > 0) throw new SqlServerError(102, errs[0].Message);
-                    for (int i = 0; i < decl.Count; i++)
-                    {
-                        var ty = TyOf(decl[i].DataType);
-                        var arg = p.Parameters.Skip(2).FirstOrDefault(a => Eq(a.Variable?.Name, decl[i].VariableName.Value)) ?? (p.Parameters.Count > i + 2 && p.Parameters[i + 2].Variable == null ? p.Parameters[i + 2] : null);
-                        nested[decl[i].VariableName.Value] = new Var(ty, arg == null ? null : Eval(arg.ParameterValue, ty));
-                    }
-                }
-            }
-            else throw Unsupported(spec);
-            if (!string.IsNullOrWhiteSpace(sql)) new BatchRunner(session, nested, results).Run(sql);
+            if (spec.ExecutableEntity is not ExecutableProcedureReference { ProcedureReference.ProcedureReference.Name: { } name } p || p.Parameters.Count > 1) throw Unsupported(spec);
+            if (!Eq(name.BaseIdentifier.Value, "sp_executesql")) throw new SqlServerError(2812, $"Could not find stored procedure '{name.BaseIdentifier.Value}'.");
+            var sql = p.Parameters.Count == 0 ? null : Eval(p.Parameters[0].ParameterValue, new Ty(SqlType.NVarChar)) as string;
+            if (!string.IsNullOrWhiteSpace(sql)) new BatchRunner(session, new(StringComparer.OrdinalIgnoreCase), results).Run(sql);
         }
 
         #endregion
@@ -301,10 +256,8 @@ namespace SqlServerStandIn.Engine
             scope = new Scope { Items = { ItemOf(t, "inserted", true), ItemOf(t, "deleted", true) } };
             var parts = new List<string>();
             foreach (var el in o.SelectColumns)
-                if (el is SelectStarExpression)
-                    foreach (var c in t.Cols) { parts.Add(Q(c.Name)); cols.Add((c.Name, c.Ty)); }
-                else if (el is SelectScalarExpression s)
                 {
+                    var s = el as SelectScalarExpression ?? throw Unsupported(el);
                     var (sql, ty) = E(s.Expression);
                     parts.Add(sql);
                     cols.Add((s.ColumnName?.Value ?? (s.Expression is ColumnReferenceExpression c ? ColName(c) : ""), ty));
@@ -325,7 +278,6 @@ namespace SqlServerStandIn.Engine
             else count = NonQuery(sql);
             if (insert && count > 0 && t.Cols.Any(c => c.Ident))
                 using (var c = db.Conn.CreateCommand()) { c.CommandText = "SELECT last_insert_rowid()"; session.Identity = c.ExecuteScalar(); }
-            session.RowCount = count;
             if (!session.NoCount && cols.Count == 0) results.Add(new RowCountResult { Count = count });
         }
 
@@ -335,18 +287,14 @@ namespace SqlServerStandIn.Engine
             scope = new Scope();
             var names = s.Columns.Count > 0 ? s.Columns.Select(c => Last(c.MultiPartIdentifier)).ToList() : t.Cols.Where(c => !c.Ident).Select(c => c.Name).ToList();
             var cols = names.Select(n => t.Find(n) ?? throw new SqlServerError(207, $"Invalid column name '{n}'.")).ToList();
-            string source;
-            var v = s.InsertSource as ValuesInsertSource;
-            if (v != null)
-                source = v.IsDefaultValues ? " DEFAULT VALUES" : " VALUES " + string.Join(", ", v.RowValues.Select(r =>
+            var v = s.InsertSource as ValuesInsertSource ?? throw Unsupported(s.InsertSource);
+            var source = v.IsDefaultValues ? " DEFAULT VALUES" : " VALUES " + string.Join(", ", v.RowValues.Select(r =>
                 {
                     if (r.ColumnValues.Count != cols.Count) throw new SqlServerError(110, "There are fewer columns in the INSERT statement than values specified in the VALUES clause.");
                     return "(" + string.Join(", ", r.ColumnValues.Select((x, i) => { var (sql, ty) = E(x); return Conv(sql, ty, cols[i].Ty); })) + ")";
                 }));
-            else if (s.InsertSource is SelectInsertSource sel) source = " " + Query(sel.Select).Sql;
-            else throw Unsupported(s.InsertSource);
             var outCols = new List<(string, Ty?)>();
-            var target = Q(t.Name) + (v?.IsDefaultValues == true ? "" : " (" + string.Join(", ", cols.Select(c => Q(c.Name))) + ")");
+            var target = Q(t.Name) + (v.IsDefaultValues ? "" : " (" + string.Join(", ", cols.Select(c => Q(c.Name))) + ")");
             var ret = Output(s.OutputClause, t, outCols);
             Finish("INSERT INTO " + target + source + ret, t, outCols, true);
         }
@@ -360,10 +308,9 @@ namespace SqlServerStandIn.Engine
             var alias = " AS " + Q(scope.Items[0].Exposed);
             var sql = sets == null ? "DELETE FROM " + Q(t.Name) + alias : "UPDATE " + Q(t.Name) + alias + " SET " + string.Join(", ", sets.Select(c =>
             {
-                if (c is not AssignmentSetClause a || a.Column == null) throw Unsupported(c);
+                if (c is not AssignmentSetClause { AssignmentKind: AssignmentKind.Equals } a || a.Column == null) throw Unsupported(c);
                 var col = t.Find(Last(a.Column.MultiPartIdentifier)) ?? throw new SqlServerError(207, $"Invalid column name '{Last(a.Column.MultiPartIdentifier)}'.");
                 var (v, ty) = E(a.NewValue);
-                if (a.AssignmentKind == AssignmentKind.AddEquals) v = ty?.IsText == true ? $"({Q(col.Name)} || {v})" : $"({Q(col.Name)} + {v})";
                 return Q(col.Name) + " = " + Conv(v, ty, col.Ty);
             }));
             if (s.WhereClause?.SearchCondition != null) sql += " WHERE " + B(s.WhereClause.SearchCondition);

@@ -40,7 +40,7 @@ namespace SqlServerStandIn.Engine
             var n = cd.ColumnIdentifier.Value;
             if (t.Find(n) != null) throw new SqlServerError(2705, $"Column names in each table must be unique. Column name '{n}' in table '{t.Name}' is specified more than once.");
             var ty = TyOf(cd.DataType);
-            var c = new Col { Name = n, Type = TypeName(cd.DataType), Len = ty.IsText || ty.T == SqlType.VarBinary ? ty.Len : -1, Prec = ty.T == SqlType.Decimal ? ty.Prec : (byte)0, Scale = ty.Scale, Id = t.NextColId++ };
+            var c = new Col { Name = n, Type = TypeName(cd.DataType), Len = ty.IsText ? ty.Len : -1, Id = t.NextColId++ };
             t.Cols.Add(c);
             if (cd.IdentityOptions is { } io)
             {
@@ -105,12 +105,7 @@ namespace SqlServerStandIn.Engine
                         t.Fks.Add(new Fk { Name = name, Id = id, Cols = cols, RefTable = r.Name, RefCols = refCols, Cascade = f.DeleteAction == DeleteUpdateAction.Cascade });
                         break;
                     }
-                case DefaultConstraintDefinition d:
-                    {
-                        var cn = column ?? d.Column.Value;
-                        SetDefault(t, t.Find(cn) ?? throw new SqlServerError(1752, $"Column '{cn}' in table '{t.Name}' is invalid for creating a default constraint."), d.Expression, name);
-                        break;
-                    }
+                default: throw Unsupported(k);
             }
         }
 
@@ -169,12 +164,7 @@ namespace SqlServerStandIn.Engine
         {
             foreach (var clause in s.DropIndexClauses)
             {
-                var (ix, tn) = clause switch
-                {
-                    DropIndexClause c => (c.Index.Value, c.Object.BaseIdentifier.Value),
-                    BackwardsCompatibleDropIndexClause b => (b.Index.ChildIdentifier.Value, b.Index.BaseIdentifier.Value),
-                    _ => throw Unsupported(clause),
-                };
+                var (ix, tn) = clause is DropIndexClause c ? (c.Index.Value, c.Object.BaseIdentifier.Value) : throw Unsupported(clause);
                 var t = M.Find(tn);
                 if (t != null && Eq(t.Pk?.Name, ix)) throw new SqlServerError(3723, $"An explicit DROP INDEX is not allowed on index '{t.Name}.{ix}'. It is being used for PRIMARY KEY constraint enforcement.");
                 var k = t?.Indexes.Find(x => Eq(x.Name, ix));

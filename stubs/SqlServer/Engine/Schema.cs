@@ -5,7 +5,7 @@ using System.Globalization;
 namespace SqlServerStandIn.Engine
 {
     /// <summary>An expression's or column's SQL Server type.</summary>
-    public sealed record Ty(SqlType T, int Len = -1, byte Prec = 38, byte Scale = 0, bool Null = true, bool Ident = false)
+    public sealed record Ty(SqlType T, int Len = -1, bool Null = true, bool Ident = false)
     {
         public bool IsText => T is SqlType.NVarChar or SqlType.VarChar;
         public bool IsInteger => T is SqlType.Int or SqlType.BigInt or SqlType.SmallInt or SqlType.TinyInt;
@@ -15,11 +15,10 @@ namespace SqlServerStandIn.Engine
     {
         public string Name = "", Type = "int";
         public int Len = -1, Id, DefId;
-        public byte Prec, Scale;
         public bool Null = true, Ident;
-        public long Seed = 1, Incr = 1;
+        public long Seed = 1;
         public string? Default, DefName, DefSql;
-        public Ty Ty => Types.Of(Type, Len, Prec, Scale) with { Null = Null, Ident = Ident };
+        public Ty Ty => Types.Of(Type, Len) with { Null = Null, Ident = Ident };
     }
 
     /// <summary>A primary key or an index.</summary>
@@ -65,23 +64,13 @@ namespace SqlServerStandIn.Engine
         {
             ["int"] = (SqlType.Int, 56, 4), ["bigint"] = (SqlType.BigInt, 127, 8), ["smallint"] = (SqlType.SmallInt, 52, 2),
             ["tinyint"] = (SqlType.TinyInt, 48, 1), ["bit"] = (SqlType.Bit, 104, 1), ["nvarchar"] = (SqlType.NVarChar, 231, 0),
-            ["nchar"] = (SqlType.NVarChar, 239, 0), ["ntext"] = (SqlType.NVarChar, 99, 16), ["varchar"] = (SqlType.VarChar, 167, 0),
-            ["char"] = (SqlType.VarChar, 175, 0), ["text"] = (SqlType.VarChar, 35, 16), ["sysname"] = (SqlType.NVarChar, 231, 256),
-            ["datetime"] = (SqlType.DateTime, 61, 8), ["datetime2"] = (SqlType.DateTime, 42, 8), ["date"] = (SqlType.DateTime, 40, 3),
-            ["smalldatetime"] = (SqlType.DateTime, 58, 4), ["datetimeoffset"] = (SqlType.DateTimeOffset, 43, 10),
-            ["decimal"] = (SqlType.Decimal, 106, 17), ["numeric"] = (SqlType.Decimal, 108, 17), ["money"] = (SqlType.Decimal, 60, 8),
-            ["float"] = (SqlType.Float, 62, 8), ["real"] = (SqlType.Float, 59, 4), ["uniqueidentifier"] = (SqlType.UniqueIdentifier, 36, 16),
-            ["varbinary"] = (SqlType.VarBinary, 165, 0), ["binary"] = (SqlType.VarBinary, 173, 0),
+            ["varchar"] = (SqlType.VarChar, 167, 0), ["char"] = (SqlType.VarChar, 175, 0), ["sysname"] = (SqlType.NVarChar, 231, 256),
+            ["datetime"] = (SqlType.DateTime, 61, 8), ["datetimeoffset"] = (SqlType.DateTimeOffset, 43, 10),
         };
 
         public static bool IsKnown(string name) => Known.ContainsKey(name);
 
-        public static Ty Of(string name, int len = -1, byte prec = 0, byte scale = 0)
-        {
-            var k = Known[name];
-            if (name.Equals("sysname", StringComparison.OrdinalIgnoreCase)) len = 128;
-            return k.T == SqlType.Decimal ? new Ty(k.T, -1, prec == 0 ? (byte)18 : prec, scale) : new Ty(k.T, len);
-        }
+        public static Ty Of(string name, int len = -1) => new(Known[name].T, name.Equals("sysname", StringComparison.OrdinalIgnoreCase) ? 128 : len);
 
         public static int SysId(string name) => Known[name].SysId;
 
@@ -91,15 +80,12 @@ namespace SqlServerStandIn.Engine
         public static string Affinity(SqlType t) => t switch
         {
             SqlType.Int or SqlType.BigInt or SqlType.SmallInt or SqlType.TinyInt or SqlType.Bit => "INTEGER",
-            SqlType.Float => "REAL",
-            SqlType.Decimal => "NUMERIC",
-            SqlType.VarBinary => "BLOB",
             SqlType.NVarChar or SqlType.VarChar => "TEXT COLLATE NOCASE",
             _ => "TEXT",
         };
 
         /// <summary>Precedence of SQL Server's implicit conversions (higher wins).</summary>
-        public static int Rank(SqlType t) => Array.IndexOf(new[] { SqlType.VarBinary, SqlType.VarChar, SqlType.NVarChar, SqlType.UniqueIdentifier, SqlType.Bit, SqlType.TinyInt, SqlType.SmallInt, SqlType.Int, SqlType.BigInt, SqlType.Decimal, SqlType.Float, SqlType.DateTime, SqlType.DateTimeOffset }, t);
+        public static int Rank(SqlType t) => Array.IndexOf(new[] { SqlType.VarChar, SqlType.NVarChar, SqlType.Bit, SqlType.TinyInt, SqlType.SmallInt, SqlType.Int, SqlType.BigInt, SqlType.Decimal, SqlType.DateTime, SqlType.DateTimeOffset }, t);
 
         public const string DateFormat = "yyyy-MM-dd HH:mm:ss.fff", OffsetFormat = "yyyy-MM-dd HH:mm:ss.fffffff zzz";
 
@@ -129,11 +115,8 @@ namespace SqlServerStandIn.Engine
                         if (s == null) return Convert.ToDouble(v is bool b ? (b ? 1 : 0) : v) != 0;
                         return bool.TryParse(s.Trim(), out var bb) ? bb : double.Parse(s.Trim(), inv) != 0;
                     case SqlType.NVarChar: case SqlType.VarChar:
-                        return v switch { string x => x, DateTime d => d.ToString(DateFormat), bool b => b ? "1" : "0", double d => d.ToString(inv), IFormattable f => f.ToString(null, inv), byte[] a => Convert.ToHexString(a), _ => v.ToString() };
+                        return v switch { string x => x, DateTime d => d.ToString(DateFormat), bool b => b ? "1" : "0", IFormattable f => f.ToString(null, inv), _ => v.ToString() };
                     case SqlType.Decimal: return v is string ? decimal.Parse(s!.Trim(), NumberStyles.Float, inv) : Convert.ToDecimal(v is bool b2 ? (b2 ? 1 : 0) : v, inv);
-                    case SqlType.Float: return v is string ? double.Parse(s!.Trim(), inv) : Convert.ToDouble(v, inv);
-                    case SqlType.UniqueIdentifier: return v is Guid ? v : Guid.Parse(s!);
-                    case SqlType.VarBinary: return v as byte[] ?? System.Text.Encoding.Unicode.GetBytes(v.ToString()!);
                     case SqlType.DateTime: case SqlType.DateTimeOffset:
                         DateTimeOffset o = v switch
                         {
@@ -161,8 +144,6 @@ namespace SqlServerStandIn.Engine
             DateTime d => d.ToString(DateFormat, CultureInfo.InvariantCulture),
             DateTimeOffset d => d.ToString(OffsetFormat, CultureInfo.InvariantCulture),
             decimal m => m == Math.Truncate(m) && Math.Abs(m) < long.MaxValue ? (long)m : (double)m,
-            float f => (double)f,
-            Guid g => g.ToString().ToUpperInvariant(),
             _ => v,
         };
 
@@ -172,16 +153,13 @@ namespace SqlServerStandIn.Engine
         {
             null => "NULL",
             long or int => Convert.ToString(v, CultureInfo.InvariantCulture)!,
-            double d => d.ToString("R", CultureInfo.InvariantCulture),
-            byte[] a => "X'" + Convert.ToHexString(a) + "'",
             _ => "'" + v.ToString()!.Replace("'", "''") + "'",
         };
 
         public static ColumnInfo Info(string name, Ty? t) => new()
         {
             Name = name, Type = t?.T ?? SqlType.Int, Nullable = t?.Null ?? true, IsIdentity = t?.Ident ?? false,
-            MaxLength = t == null ? -1 : t.T is SqlType.NVarChar or SqlType.VarChar or SqlType.VarBinary ? (t.Len is > 0 and <= 4000 ? t.Len : t.Len < 0 ? 4000 : -1) : -1,
-            Precision = t?.Prec ?? 38, Scale = t?.Scale ?? 0,
+            MaxLength = t?.IsText == true ? (t.Len is > 0 and <= 4000 ? t.Len : t.Len < 0 ? 4000 : -1) : -1,
         };
     }
 
@@ -192,7 +170,7 @@ namespace SqlServerStandIn.Engine
         {
             ["sys.objects"] = "object_id int,name sysname,principal_id int,schema_id int,parent_object_id int,type char(2),type_desc nvarchar(60),create_date datetime,modify_date datetime,is_ms_shipped bit",
             ["sys.tables"] = "object_id int,name sysname,principal_id int,schema_id int,parent_object_id int,type char(2),type_desc nvarchar(60),create_date datetime,modify_date datetime,is_ms_shipped bit",
-            ["sys.columns"] = "object_id int,name sysname,column_id int,system_type_id tinyint,user_type_id int,max_length smallint,precision tinyint,scale tinyint,is_nullable bit,is_identity bit,is_computed bit,default_object_id int",
+            ["sys.columns"] = "object_id int,name sysname,column_id int,system_type_id tinyint,user_type_id int,max_length smallint,is_nullable bit,is_identity bit,is_computed bit,default_object_id int",
             ["sys.indexes"] = "object_id int,name sysname,index_id int,type tinyint,type_desc nvarchar(60),is_unique bit,is_primary_key bit,is_unique_constraint bit,is_disabled bit",
             ["sys.index_columns"] = "object_id int,index_id int,index_column_id int,column_id int,key_ordinal tinyint,is_descending_key bit,is_included_column bit",
             ["sys.default_constraints"] = "object_id int,name sysname,principal_id int,schema_id int,parent_object_id int,type char(2),type_desc nvarchar(60),is_ms_shipped bit,parent_column_id int,definition nvarchar(4000)",
@@ -200,16 +178,10 @@ namespace SqlServerStandIn.Engine
             ["sys.foreign_key_columns"] = "constraint_object_id int,constraint_column_id int,parent_object_id int,parent_column_id int,referenced_object_id int,referenced_column_id int",
             ["sys.stats"] = "object_id int,name sysname,stats_id int,auto_created bit,user_created bit,no_recompute bit,has_filter bit",
             ["sys.stats_columns"] = "object_id int,stats_id int,stats_column_id int,column_id int",
-            ["sys.schemas"] = "name sysname,schema_id int,principal_id int",
-            ["sys.procedures"] = "object_id int,name sysname,schema_id int,type char(2),is_ms_shipped bit",
-            ["sys.views"] = "object_id int,name sysname,schema_id int,type char(2),is_ms_shipped bit",
-            ["sys.triggers"] = "object_id int,name sysname,parent_id int,type char(2),is_ms_shipped bit",
             ["INFORMATION_SCHEMA.TABLES"] = "TABLE_CATALOG sysname,TABLE_SCHEMA sysname,TABLE_NAME sysname,TABLE_TYPE varchar(10)",
             ["INFORMATION_SCHEMA.COLUMNS"] = "TABLE_CATALOG sysname,TABLE_SCHEMA sysname,TABLE_NAME sysname,COLUMN_NAME sysname,ORDINAL_POSITION int,COLUMN_DEFAULT nvarchar(4000),IS_NULLABLE varchar(3),DATA_TYPE nvarchar(128),CHARACTER_MAXIMUM_LENGTH int",
             ["INFORMATION_SCHEMA.TABLE_CONSTRAINTS"] = "CONSTRAINT_CATALOG sysname,CONSTRAINT_SCHEMA sysname,CONSTRAINT_NAME sysname,TABLE_CATALOG sysname,TABLE_SCHEMA sysname,TABLE_NAME sysname,CONSTRAINT_TYPE varchar(11)",
             ["INFORMATION_SCHEMA.KEY_COLUMN_USAGE"] = "CONSTRAINT_CATALOG sysname,CONSTRAINT_SCHEMA sysname,CONSTRAINT_NAME sysname,TABLE_CATALOG sysname,TABLE_SCHEMA sysname,TABLE_NAME sysname,COLUMN_NAME sysname,ORDINAL_POSITION int",
-            ["INFORMATION_SCHEMA.VIEWS"] = "TABLE_CATALOG sysname,TABLE_SCHEMA sysname,TABLE_NAME sysname",
-            ["INFORMATION_SCHEMA.ROUTINES"] = "ROUTINE_CATALOG sysname,ROUTINE_SCHEMA sysname,ROUTINE_NAME sysname,ROUTINE_TYPE nvarchar(20)",
         };
 
         static readonly Dictionary<string, Table> Views = Specs.ToDictionary(s => s.Key, s => new Table
@@ -249,7 +221,7 @@ namespace SqlServerStandIn.Engine
                         foreach (var c in t.Cols.Where(c => c.DefName != null)) yield return new object?[] { c.DefId, c.DefName, null, 1, t.Id, "D", "DEFAULT_CONSTRAINT", t.Created, t.Created, false };
                         break;
                     case "sys.columns":
-                        foreach (var c in t.Cols) yield return new object?[] { t.Id, c.Name, c.Id, Types.SysId(c.Type), Types.SysId(c.Type), Types.Bytes(c), c.Prec, c.Scale, c.Null, c.Ident, false, c.DefName == null ? 0 : c.DefId };
+                        foreach (var c in t.Cols) yield return new object?[] { t.Id, c.Name, c.Id, Types.SysId(c.Type), Types.SysId(c.Type), Types.Bytes(c), c.Null, c.Ident, false, c.DefName == null ? 0 : c.DefId };
                         break;
                     case "sys.indexes":
                         if (t.Pk?.Clustered != true) yield return new object?[] { t.Id, null, 0, 0, "HEAP", false, false, false, false };
@@ -297,8 +269,6 @@ namespace SqlServerStandIn.Engine
                         break;
                 }
             }
-            if (u == "sys.schemas")
-                foreach (var (n, id) in new[] { ("dbo", 1), ("guest", 2), ("INFORMATION_SCHEMA", 3), ("sys", 4) }) yield return new object?[] { n, id, 1 };
         }
 
         public static Table View(string name) => Views[name];

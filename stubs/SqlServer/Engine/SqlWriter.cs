@@ -46,15 +46,6 @@ namespace SqlServerStandIn.Engine
         {
             switch (q)
             {
-                case QueryParenthesisExpression p:
-                    return Query(p.QueryExpression);
-                case BinaryQueryExpression b:
-                    {
-                        var (x, cx) = Query(b.FirstQueryExpression);
-                        var (y, _) = Query(b.SecondQueryExpression);
-                        var op = b.BinaryQueryExpressionType switch { BinaryQueryExpressionType.Union => b.All ? "UNION ALL" : "UNION", BinaryQueryExpressionType.Except => "EXCEPT", _ => "INTERSECT" };
-                        return ($"SELECT * FROM ({x}) {op} SELECT * FROM ({y})" + OrderAndLimit(b.OrderByClause, null, b.OffsetClause), cx);
-                    }
                 case QuerySpecification qs:
                     {
                         var saved = scope;
@@ -87,10 +78,7 @@ namespace SqlServerStandIn.Engine
                             }
                             var sb = "SELECT " + (qs.UniqueRowFilter == UniqueRowFilter.Distinct ? "DISTINCT " : "") + string.Join(", ", parts) + from;
                             if (qs.WhereClause?.SearchCondition != null) sb += " WHERE " + B(qs.WhereClause.SearchCondition);
-                            if (qs.GroupByClause != null)
-                                sb += " GROUP BY " + string.Join(", ", qs.GroupByClause.GroupingSpecifications.Select(g => g is ExpressionGroupingSpecification e ? E(e.Expression).Sql : throw Unsupported(g)));
-                            if (qs.HavingClause != null) sb += " HAVING " + B(qs.HavingClause.SearchCondition);
-                            return (sb + OrderAndLimit(qs.OrderByClause, qs.TopRowFilter, qs.OffsetClause), cols);
+                            return (sb + OrderAndLimit(qs.OrderByClause, qs.TopRowFilter), cols);
                         }
                         finally { scope = saved; }
                     }
@@ -99,13 +87,8 @@ namespace SqlServerStandIn.Engine
             }
         }
 
-        string OrderAndLimit(OrderByClause? o, TopRowFilter? top, OffsetClause? off)
-        {
-            var s = o == null ? "" : " ORDER BY " + string.Join(", ", o.OrderByElements.Select(e => E(e.Expression).Sql + (e.SortOrder == SortOrder.Descending ? " DESC" : "")));
-            if (top != null) s += " LIMIT " + E(top.Expression).Sql;
-            else if (off != null) s += " LIMIT " + (off.FetchExpression == null ? "-1" : E(off.FetchExpression).Sql) + " OFFSET " + E(off.OffsetExpression).Sql;
-            return s;
-        }
+        string OrderAndLimit(OrderByClause? o, TopRowFilter? top) =>
+            (o == null ? "" : " ORDER BY " + string.Join(", ", o.OrderByElements.Select(e => E(e.Expression).Sql + (e.SortOrder == SortOrder.Descending ? " DESC" : "")))) + (top == null ? "" : " LIMIT " + E(top.Expression).Sql);
 
         string From(TableReference r)
         {
@@ -124,19 +107,6 @@ namespace SqlServerStandIn.Engine
                         var b = From(j.SecondTableReference);
                         var kind = j.QualifiedJoinType switch { QualifiedJoinType.LeftOuter => "LEFT JOIN", QualifiedJoinType.RightOuter => "RIGHT JOIN", QualifiedJoinType.FullOuter => "FULL JOIN", _ => "JOIN" };
                         return $"{a} {kind} {b} ON {B(j.SearchCondition)}";
-                    }
-                case UnqualifiedJoin u when u.UnqualifiedJoinType == UnqualifiedJoinType.CrossJoin:
-                    return From(u.FirstTableReference) + " CROSS JOIN " + From(u.SecondTableReference);
-                case JoinParenthesisTableReference p:
-                    return "(" + From(p.Join) + ")";
-                case QueryDerivedTable d:
-                    {
-                        var inner = scope!;
-                        scope = inner.Outer;
-                        var (sql, cols) = Query(d.QueryExpression);
-                        scope = inner;
-                        scope.Items.Add(new Item { Exposed = d.Alias.Value, Cols = cols });
-                        return "(" + sql + ") AS " + Q(d.Alias.Value);
                     }
                 default:
                     throw Unsupported(r);
@@ -193,7 +163,7 @@ namespace SqlServerStandIn.Engine
             return $"__cv({sql}, {(int)to.T}, {style})";
         }
 
-        static readonly Ty IntTy = new(SqlType.Int), NameTy = new(SqlType.NVarChar, 128), DateTy = new(SqlType.DateTime), IdentTy = new(SqlType.Decimal, -1, 38, 0);
+        static readonly Ty IntTy = new(SqlType.Int), NameTy = new(SqlType.NVarChar, 128), DateTy = new(SqlType.DateTime), IdentTy = new(SqlType.Decimal);
 
         public static Ty TyOf(DataTypeReference d)
         {
@@ -201,7 +171,7 @@ namespace SqlServerStandIn.Engine
             if (!Types.IsKnown(name)) throw new SqlServerError(2715, $"Column, parameter, or variable #1: Cannot find data type {name}.");
             var ps = (d as ParameterizedDataTypeReference)?.Parameters;
             int P(int i, int dflt) => ps == null || ps.Count <= i ? dflt : ps[i] is MaxLiteral ? -1 : int.Parse(ps[i].Value);
-            return Types.Of(name, P(0, 30), (byte)P(0, 18), (byte)P(1, 0));
+            return Types.Of(name, P(0, 30));
         }
 
         static string TypeName(DataTypeReference d) => d is SqlDataTypeReference s ? s.SqlDataTypeOption.ToString().ToLowerInvariant() : d.Name.BaseIdentifier.Value.ToLowerInvariant();
@@ -212,63 +182,20 @@ namespace SqlServerStandIn.Engine
             {
                 case ColumnReferenceExpression c: return ColRef(c);
                 case IntegerLiteral i: return (i.Value, long.Parse(i.Value) > int.MaxValue ? new Ty(SqlType.BigInt) : IntTy);
-                case NumericLiteral n: return (n.Value, new Ty(SqlType.Decimal, -1, 18, (byte)(n.Value.Contains('.') ? n.Value.Length - n.Value.IndexOf('.') - 1 : 0)));
-                case RealLiteral r: return (r.Value, new Ty(SqlType.Float));
-                case MoneyLiteral m: return (m.Value.TrimStart('$'), new Ty(SqlType.Decimal, -1, 19, 4));
                 case StringLiteral s: return (Types.Literal(s.Value), new Ty(s.IsNational ? SqlType.NVarChar : SqlType.VarChar, Math.Max(s.Value.Length, 1)));
-                case BinaryLiteral b: return ("X'" + b.Value[2..] + "'", new Ty(SqlType.VarBinary));
                 case NullLiteral: return ("NULL", null);
                 case VariableReference v: return VarRef(v.Name);
-                case GlobalVariableExpression g:
-                    return g.Name.ToUpperInvariant() switch
-                    {
-                        "@@FETCH_STATUS" => Param("@__fetch", IntTy),
-                        "@@ROWCOUNT" => Param("@__rowcount", IntTy),
-                        "@@IDENTITY" => Param("@__identity", IdentTy),
-                        "@@ERROR" or "@@TRANCOUNT" => ("0", IntTy),
-                        "@@SPID" => ("51", new Ty(SqlType.SmallInt)),
-                        "@@VERSION" => ("'Microsoft SQL Server stand-in (SQLite)'", NameTy),
-                        _ => throw Unsupported(g),
-                    };
+                case GlobalVariableExpression g: return Eq(g.Name, "@@FETCH_STATUS") ? Param("@__fetch", IntTy) : throw Unsupported(g);
                 case ParenthesisExpression p: { var (s, t) = E(p.Expression); return ("(" + s + ")", t); }
-                case UnaryExpression u:
-                    {
-                        var (s, t) = E(u.Expression);
-                        return (u.UnaryExpressionType switch { UnaryExpressionType.Negative => "(-" + s + ")", UnaryExpressionType.BitwiseNot => "(~" + s + ")", _ => s }, t);
-                    }
+                case UnaryExpression u: { var (s, t) = E(u.Expression); return (u.UnaryExpressionType == UnaryExpressionType.Negative ? "(-" + s + ")" : s, t); }
                 case BinaryExpression b: return Binary(b);
                 case FunctionCall f: return Function(f);
                 case ConvertCall c: { var t = TyOf(c.DataType); var (s, from) = E(c.Parameter); return (Conv(s, from, t, c.Style == null ? "0" : E(c.Style).Sql), t); }
-                case CastCall c: { var t = TyOf(c.DataType); var (s, from) = E(c.Parameter); return (Conv(s, from, t), t); }
-                case TryConvertCall c: { var t = TyOf(c.DataType); var (s, from) = E(c.Parameter); return (Conv(s, from, t, c.Style == null ? "0" : E(c.Style).Sql), t); }
                 case ScalarSubquery sq:
                     {
                         var (s, cols) = Query(sq.QueryExpression);
                         return ($"(CASE WHEN (SELECT count(*) FROM ({s})) > 1 THEN __e512() ELSE ({s}) END)", cols[0].Ty);
                     }
-                case SearchedCaseExpression sc:
-                    {
-                        var whens = sc.WhenClauses.Select(w => (W: B(w.WhenExpression), T: E(w.ThenExpression))).ToList();
-                        var els = sc.ElseExpression == null ? "" : " ELSE " + E(sc.ElseExpression).Sql;
-                        return ("CASE" + string.Concat(whens.Select(w => $" WHEN {w.W} THEN {w.T.Sql}")) + els + " END", whens.Select(w => w.T.Ty).FirstOrDefault(t => t != null));
-                    }
-                case SimpleCaseExpression sc:
-                    {
-                        var whens = sc.WhenClauses.Select(w => (W: E(w.WhenExpression).Sql, T: E(w.ThenExpression))).ToList();
-                        var els = sc.ElseExpression == null ? "" : " ELSE " + E(sc.ElseExpression).Sql;
-                        return ("CASE " + E(sc.InputExpression).Sql + string.Concat(whens.Select(w => $" WHEN {w.W} THEN {w.T.Sql}")) + els + " END", whens.Select(w => w.T.Ty).FirstOrDefault(t => t != null));
-                    }
-                case CoalesceExpression c:
-                    {
-                        var xs = c.Expressions.Select(E).ToList();
-                        return ("coalesce(" + string.Join(", ", xs.Select(x => x.Sql)) + ")", xs.Select(x => x.Ty).FirstOrDefault(t => t != null));
-                    }
-                case NullIfExpression n: { var (a, t) = E(n.FirstExpression); return ($"nullif({a}, {E(n.SecondExpression).Sql})", t); }
-                case IIfCall i: { var (a, t) = E(i.ThenExpression); return ($"(CASE WHEN {B(i.Predicate)} THEN {a} ELSE {E(i.ElseExpression).Sql} END)", t); }
-                case LeftFunctionCall l: { var (a, t) = E(l.Parameters[0]); return ($"substr({a}, 1, {E(l.Parameters[1]).Sql})", t); }
-                case RightFunctionCall r: { var (a, t) = E(r.Parameters[0]); return ($"substr({a}, -({E(r.Parameters[1]).Sql}))", t); }
-                case ParameterlessCall p:
-                    return p.ParameterlessCallType == ParameterlessCallType.CurrentTimestamp ? ("strftime('%Y-%m-%d %H:%M:%f','now','localtime')", DateTy) : ("'dbo'", NameTy);
                 default: throw Unsupported(e);
             }
         }
@@ -284,8 +211,7 @@ namespace SqlServerStandIn.Engine
             if (op is BinaryExpressionType.Add or BinaryExpressionType.Subtract)
             {
                 var neg = op == BinaryExpressionType.Subtract ? "-" : "";
-                if (tx?.T is SqlType.DateTime && num(ty)) return ($"__dateadd('dd', {neg}({y}), {x})", tx);
-                if (ty?.T is SqlType.DateTime && num(tx) && neg == "") return ($"__dateadd('dd', {x}, {y})", ty);
+                if (tx?.T is SqlType.DateTime && num(ty)) return ($"__dateadd({neg}({y}), {x})", tx);
             }
             var t = tx == null ? ty : ty == null ? tx : Types.Rank(tx.T) >= Types.Rank(ty.T) ? tx : ty;
             if (t != null) { x = Conv(x, tx, t); y = Conv(y, ty, t); }
@@ -293,11 +219,6 @@ namespace SqlServerStandIn.Engine
             {
                 BinaryExpressionType.Add => ($"({x} + {y})", t),
                 BinaryExpressionType.Subtract => ($"({x} - {y})", t),
-                BinaryExpressionType.Multiply => ($"({x} * {y})", t),
-                BinaryExpressionType.Divide => ($"({x} / {y})", t),
-                BinaryExpressionType.Modulo => ($"({x} % {y})", t),
-                BinaryExpressionType.BitwiseAnd => ($"({x} & {y})", t),
-                BinaryExpressionType.BitwiseOr => ($"({x} | {y})", t),
                 _ => throw Unsupported(b),
             };
         }
@@ -308,40 +229,22 @@ namespace SqlServerStandIn.Engine
             var ps = f.Parameters;
             (string Sql, Ty? Ty) A(int i) => E(ps[i]);
             string S(int i) => E(ps[i]).Sql;
-            string Part() => ps[0] is ColumnReferenceExpression c ? Types.Literal(Last(c.MultiPartIdentifier)) : ps[0] is IdentifierLiteral il ? Types.Literal(il.Value) : S(0);
             string Args() => string.Join(", ", ps.Select(p => E(p).Sql));
             switch (name)
             {
-                case "GETDATE": case "SYSDATETIME": return ("strftime('%Y-%m-%d %H:%M:%f','now','localtime')", DateTy);
-                case "GETUTCDATE": case "SYSUTCDATETIME": return ("strftime('%Y-%m-%d %H:%M:%f','now')", DateTy);
-                case "DATEDIFF": return ($"__datediff({Part()}, {S(1)}, {S(2)})", IntTy);
-                case "DATEADD": return ($"__dateadd({Part()}, {S(1)}, {S(2)})", A(2).Ty ?? DateTy);
-                case "DATEPART": return ($"__datepart({Part()}, {S(1)})", IntTy);
-                case "YEAR": case "MONTH": case "DAY": return ($"__datepart('{name[..2].ToLowerInvariant()}', {S(0)})".Replace("'ye'", "'yy'").Replace("'mo'", "'mm'").Replace("'da'", "'dd'"), IntTy);
+                case "GETDATE": return ("strftime('%Y-%m-%d %H:%M:%f','now','localtime')", DateTy);
+                case "GETUTCDATE": return ("strftime('%Y-%m-%d %H:%M:%f','now')", DateTy);
+                case "DATEDIFF": return (ps[0] is ColumnReferenceExpression c ? Last(c.MultiPartIdentifier) : (ps[0] as IdentifierLiteral)?.Value)?.ToLowerInvariant() is "dd" or "day" ? ($"__datediff({S(1)}, {S(2)})", IntTy) : throw Unsupported(f);
                 case "SWITCHOFFSET": return ($"__switchoffset({S(0)}, {S(1)})", new Ty(SqlType.DateTimeOffset));
                 case "SCOPE_IDENTITY": return Param("@__identity", IdentTy);
                 case "ISNULL": { var (x, t) = A(0); var (y, ty) = A(1); return ($"ifnull({x}, {(t == null ? y : Conv(y, ty, t))})", t ?? ty); }
-                case "LOWER": case "UPPER": case "LTRIM": case "RTRIM": case "TRIM": case "REPLACE": case "ABS": case "ROUND":
-                    return ($"{name.ToLowerInvariant()}({Args()})", A(0).Ty);
-                case "SUBSTRING": return ($"substr({Args()})", A(0).Ty);
-                case "LEN": return ($"length(rtrim({S(0)}))", IntTy);
-                case "CHARINDEX": return ($"instr({S(1)}, {S(0)})", IntTy);
+                case "LOWER": return ($"lower({S(0)})", A(0).Ty);
                 case "QUOTENAME": return ($"('[' || replace({S(0)}, ']', ']]') || ']')", new Ty(SqlType.NVarChar, 258));
                 case "OBJECT_ID": return ($"__object_id({Args()})", IntTy);
                 case "OBJECT_NAME": return ($"__object_name({S(0)})", NameTy);
                 case "DB_NAME": return (Types.Literal(db.Name), NameTy);
-                case "SCHEMA_NAME": return (ps.Count == 0 ? "'dbo'" : $"(CASE {S(0)} WHEN 1 THEN 'dbo' WHEN 2 THEN 'guest' WHEN 3 THEN 'INFORMATION_SCHEMA' WHEN 4 THEN 'sys' END)", NameTy);
-                case "SCHEMA_ID": return ("1", IntTy);
-                case "NEWID": return ("__newid()", new Ty(SqlType.UniqueIdentifier));
-                case "CONCAT": return ("(" + string.Join(" || ", ps.Select(p => $"ifnull({E(p).Sql}, '')")) + ")", new Ty(SqlType.NVarChar));
-                case "COUNT": case "COUNT_BIG":
-                    return ($"count({(f.UniqueRowFilter == UniqueRowFilter.Distinct ? "DISTINCT " : "")}{S(0)})", name == "COUNT" ? IntTy : new Ty(SqlType.BigInt));
-                case "SUM": case "MIN": case "MAX": case "AVG":
-                    {
-                        var (x, t) = A(0);
-                        var s = $"{name.ToLowerInvariant()}({(f.UniqueRowFilter == UniqueRowFilter.Distinct ? "DISTINCT " : "")}{x})";
-                        return (name == "AVG" && t?.IsInteger == true ? $"CAST({s} AS INTEGER)" : s, t);
-                    }
+                case "SCHEMA_NAME": return ($"(CASE {S(0)} WHEN 1 THEN 'dbo' END)", NameTy);
+                case "COUNT": return ($"count({S(0)})", IntTy);
                 default: throw new SqlServerError(195, $"'{f.FunctionName.Value}' is not a recognized built-in function name.");
             }
         }
@@ -386,15 +289,7 @@ namespace SqlServerStandIn.Engine
                         var (x, tx) = E(i.Expression);
                         return $"({x} {not}IN ({string.Join(", ", i.Values.Select(v => { var (s, t) = E(v); return tx == null ? s : Conv(s, t, tx); }))}))";
                     }
-                case LikePredicate l:
-                    return $"({E(l.FirstExpression).Sql} {(l.NotDefined ? "NOT " : "")}LIKE {E(l.SecondExpression).Sql}{(l.EscapeExpression == null ? "" : " ESCAPE " + E(l.EscapeExpression).Sql)})";
                 case ExistsPredicate x: return $"EXISTS ({Query(x.Subquery.QueryExpression).Sql})";
-                case BooleanTernaryExpression t:
-                    {
-                        var (x, y) = Compare(t.FirstExpression, t.SecondExpression);
-                        var (_, z) = Compare(t.FirstExpression, t.ThirdExpression);
-                        return $"({x} {(t.TernaryExpressionType == BooleanTernaryExpressionType.NotBetween ? "NOT " : "")}BETWEEN {y} AND {z})";
-                    }
                 default: throw Unsupported(b);
             }
         }

@@ -20,9 +20,7 @@ namespace SqlServerStandIn
             Directory.CreateDirectory(folder);
         }
 
-        internal Db Get(string name) => dbs.GetOrAdd(name, n => new Lazy<Db>(() => new Db(n, Path.Combine(folder, string.Concat(n.Split(Path.GetInvalidFileNameChars())) + ".db")))).Value;
-
-        public IEngineSession OpenSession(string database) => new Session(this, Get(database));
+        public IEngineSession OpenSession(string database) => new Session(dbs.GetOrAdd(database, n => new Lazy<Db>(() => new Db(n, Path.Combine(folder, string.Concat(n.Split(Path.GetInvalidFileNameChars())) + ".db")))).Value);
     }
 }
 
@@ -111,46 +109,10 @@ namespace SqlServerStandIn.Engine
             Conn.CreateFunction("__e512", (object?[] a) => Guard(() => throw new SqlServerError(512, "Subquery returned more than 1 value. This is not permitted when the subquery follows =, !=, <, <= , >, >= or when the subquery is used as an expression.")), false);
             Conn.CreateFunction("__object_id", (object?[] a) => Guard(() => (object?)ObjectId(N(a[0])?.ToString(), a.Length > 1 ? N(a[1])?.ToString()?.Trim().ToUpperInvariant() : null)), false);
             Conn.CreateFunction("__object_name", (object?[] a) => Guard(() => N(a[0]) is { } v ? ObjectName(Convert.ToInt64(v)) : null), false);
-            Conn.CreateFunction("__newid", (object?[] a) => Guid.NewGuid().ToString().ToUpperInvariant(), false);
             Conn.CreateFunction("__switchoffset", (object?[] a) => Guard(() => N(a[0]) is null ? null : Types.ToDb(((DateTimeOffset)Types.ToClr(a[0], SqlType.DateTimeOffset)!).ToOffset(TimeSpan.Parse(P(a[1]).TrimStart('+'), CultureInfo.InvariantCulture) * (P(a[1]).StartsWith('-') ? -1 : 1)))), true);
-            Conn.CreateFunction("__dateadd", (object?[] a) => Guard(() =>
-            {
-                if (N(a[1]) is null || N(a[2]) is null) return null;
-                var d = (DateTime)Types.ToClr(a[2], SqlType.DateTime)!;
-                var n = Convert.ToDouble(a[1], CultureInfo.InvariantCulture);
-                return Types.ToDb(Part(P(a[0])) switch
-                {
-                    "yy" => d.AddYears((int)n), "mm" => d.AddMonths((int)n), "hh" => d.AddHours(n), "mi" => d.AddMinutes(n),
-                    "ss" => d.AddSeconds(n), "ms" => d.AddMilliseconds(n), "wk" => d.AddDays(7 * n), _ => d.AddDays(n),
-                });
-            }), true);
-            Conn.CreateFunction("__datediff", (object?[] a) => Guard(() =>
-            {
-                if (N(a[1]) is null || N(a[2]) is null) return null;
-                DateTime x = (DateTime)Types.ToClr(a[1], SqlType.DateTime)!, y = (DateTime)Types.ToClr(a[2], SqlType.DateTime)!;
-                long T(DateTime d, long unit) => d.Ticks / unit;
-                return Part(P(a[0])) switch
-                {
-                    "yy" => y.Year - x.Year, "mm" => (y.Year - x.Year) * 12L + y.Month - x.Month,
-                    "hh" => T(y, TimeSpan.TicksPerHour) - T(x, TimeSpan.TicksPerHour), "mi" => T(y, TimeSpan.TicksPerMinute) - T(x, TimeSpan.TicksPerMinute),
-                    "ss" => T(y, TimeSpan.TicksPerSecond) - T(x, TimeSpan.TicksPerSecond), "ms" => T(y, TimeSpan.TicksPerMillisecond) - T(x, TimeSpan.TicksPerMillisecond),
-                    _ => (long)(y.Date - x.Date).TotalDays,
-                };
-            }), true);
-            Conn.CreateFunction("__datepart", (object?[] a) => Guard(() =>
-            {
-                if (N(a[1]) is null) return null;
-                var d = (DateTime)Types.ToClr(a[1], SqlType.DateTime)!;
-                return (long)(Part(P(a[0])) switch { "yy" => d.Year, "mm" => d.Month, "hh" => d.Hour, "mi" => d.Minute, "ss" => d.Second, "ms" => d.Millisecond, "dy" => d.DayOfYear, "dw" => (int)d.DayOfWeek + 1, _ => d.Day });
-            }), true);
+            Conn.CreateFunction("__dateadd", (object? n, object? d) => Guard(() => N(n) is null || N(d) is null ? null : Types.ToDb(((DateTime)Types.ToClr(d, SqlType.DateTime)!).AddDays(Convert.ToDouble(n, CultureInfo.InvariantCulture)))), true);
+            Conn.CreateFunction("__datediff", (object? x, object? y) => Guard(() => N(x) is null || N(y) is null ? null : (object)(long)(((DateTime)Types.ToClr(y, SqlType.DateTime)!).Date - ((DateTime)Types.ToClr(x, SqlType.DateTime)!).Date).TotalDays), true);
         }
-
-        static string Part(string p) => p switch
-        {
-            "year" or "yy" or "yyyy" => "yy", "month" or "mm" or "m" => "mm", "hour" or "hh" => "hh", "minute" or "mi" or "n" => "mi",
-            "second" or "ss" or "s" => "ss", "millisecond" or "ms" => "ms", "week" or "wk" or "ww" => "wk", "dayofyear" or "dy" or "y" => "dy",
-            "weekday" or "dw" => "dw", _ => "dd",
-        };
 
         /// <summary>Fills the TEMP table of a catalog view when the schema changed since it was last filled.</summary>
         public void Refresh(string view)
@@ -173,17 +135,14 @@ namespace SqlServerStandIn.Engine
 
     sealed class Session : IEngineSession
     {
-        readonly SqliteEngine engine;
-        public Db Db;
+        public readonly Db Db;
         public bool NoCount;
         public object? Identity;
-        public long FetchStatus = -1, RowCount;
+        public long FetchStatus = -1;
 
-        public Session(SqliteEngine engine, Db db) { this.engine = engine; Db = db; }
+        public Session(Db db) { Db = db; }
 
         public string Database => Db.Name;
-
-        public void Use(string name) => Db = engine.Get(name);
 
         public BatchResult Execute(string sql, IReadOnlyList<Parameter> parameters)
         {
