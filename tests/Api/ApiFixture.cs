@@ -56,19 +56,8 @@ public class ApiFixture : IAsyncLifetime
         object[] Login = await Row("Select Top(1) AnonymousUserName, AnonymousPassword From WebServicesSettings Order By ID");
         (UserName, Password) = ((string)Login[0], (string)Login[1]);
 
-        DirectoryInfo TestBin = new(AppContext.BaseDirectory), Root = TestBin;
-        while (!Directory.Exists(Path.Combine(Root.FullName, "002_SMSGatewayServer")))
-        {
-            Root = Root.Parent;
-        }
-        string Source = Path.Combine(Root.FullName, "002_SMSGatewayServer", "bin", TestBin.Parent.Name, TestBin.Name);
         Bin = Path.Combine(Path.GetTempPath(), Database, "web") + Path.DirectorySeparatorChar;
-        foreach (string FileName in Directory.GetFiles(Source, "*", SearchOption.AllDirectories))
-        {
-            string Target = Path.Combine(Bin, Path.GetRelativePath(Source, FileName));
-            Directory.CreateDirectory(Path.GetDirectoryName(Target));
-            File.Copy(FileName, Target, true);
-        }
+        UpdateRunner.CopyProgram("002_SMSGatewayServer", Bin);
         new UserManagement.UserManagement { PathToIniFile = Bin }.WriteIniFile(SqlServerStandIn.Server, Database, SqlServerStandIn.User, SqlServerStandIn.Password, false);
         TcpListener Free = new(IPAddress.Loopback, 0);
         Free.Start();

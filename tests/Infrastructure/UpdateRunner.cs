@@ -5,23 +5,28 @@ namespace Tests;
 /// <summary>Runs the built Update program as its users do: from a bin folder with the INI file in the folder above.</summary>
 public static class UpdateRunner
 {
+    /// <summary>Copies a part's built program (its bin/configuration/net10.0 folder, without log files) into Target.</summary>
+    public static void CopyProgram(string Part, string Target)
+    {
+        DirectoryInfo TestBin = new(AppContext.BaseDirectory), Root = TestBin;
+        while (!Directory.Exists(Path.Combine(Root.FullName, Part)))
+        {
+            Root = Root.Parent;
+        }
+        string Source = Path.Combine(Root.FullName, Part, "bin", TestBin.Parent.Name, TestBin.Name);
+        foreach (string FileName in Directory.GetFiles(Source, "*", SearchOption.AllDirectories).Where(x => !x.EndsWith(".log")))
+        {
+            string TargetFile = Path.Combine(Target, Path.GetRelativePath(Source, FileName));
+            Directory.CreateDirectory(Path.GetDirectoryName(TargetFile));
+            File.Copy(FileName, TargetFile, true);
+        }
+    }
+
     public static async Task<(int ExitCode, string Log)> RunAsync(string database, string server = null)
     {
         string Folder = Path.Combine(Path.GetTempPath(), database) + Path.DirectorySeparatorChar;
         string Bin = Path.Combine(Folder, "bin") + Path.DirectorySeparatorChar;
-        DirectoryInfo TestBin = new(AppContext.BaseDirectory);
-        DirectoryInfo Root = TestBin;
-        while (!Directory.Exists(Path.Combine(Root.FullName, "001_Update")))
-        {
-            Root = Root.Parent;
-        }
-        string Source = Path.Combine(Root.FullName, "001_Update", "bin", TestBin.Parent.Name, TestBin.Name);
-        foreach (string FileName in Directory.GetFiles(Source, "*", SearchOption.AllDirectories).Where(x => !x.EndsWith(".log")))
-        {
-            string Target = Path.Combine(Bin, Path.GetRelativePath(Source, FileName));
-            Directory.CreateDirectory(Path.GetDirectoryName(Target));
-            File.Copy(FileName, Target, true);
-        }
+        CopyProgram("001_Update", Bin);
         UserManagement.UserManagement UserManagement = new() { PathToIniFile = Folder };
         UserManagement.WriteIniFile(server ?? SqlServerStandIn.Server, database, SqlServerStandIn.User, SqlServerStandIn.Password, false);
         using Process Process = Process.Start(new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet", "Update.dll")

@@ -45,14 +45,7 @@ namespace Tests.Worker
         private static async Task<string> RunWorkerAsync(string Database)
         {
             string Folder = Path.Combine(Path.GetTempPath(), Database + "-SMSServer") + Path.DirectorySeparatorChar;
-            DirectoryInfo TestBin = new(AppContext.BaseDirectory);
-            string Source = Path.Combine(TestBin.Parent.Parent.Parent.Parent.FullName, "004_SMSServer", "bin", TestBin.Parent.Name, TestBin.Name);
-            foreach (string FileName in Directory.GetFiles(Source, "*", SearchOption.AllDirectories))
-            {
-                string Target = Path.Combine(Folder, Path.GetRelativePath(Source, FileName));
-                Directory.CreateDirectory(Path.GetDirectoryName(Target));
-                File.Copy(FileName, Target, true);
-            }
+            UpdateRunner.CopyProgram("004_SMSServer", Folder);
             new UserManagement.UserManagement { PathToIniFile = Folder }.WriteIniFile(SqlServerStandIn.Server, Database, SqlServerStandIn.User, SqlServerStandIn.Password, false);
             using Process Process = Process.Start(new ProcessStartInfo(Folder + "SMSServer") { WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardError = true });
             _ = Process.StandardError.ReadToEndAsync();
