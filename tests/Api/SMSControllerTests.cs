@@ -70,10 +70,10 @@ public class SMSControllerTests(ApiFixture Api) : IClassFixture<ApiFixture>
     [Fact]
     public async Task A3_IncomingSMS_TooOldOrNotNumeric_IsOnlyLogged()
     {
-        await Api.Post("SMSServer/inLogicModem.asmx/IncomingSMS", "SMS", SmsGateway.Gateway.IncomingXml("4544444444", "A3 old", DateTime.Now.AddHours(-2)));
+        await Api.Post("SMSServer/FoxBox.asmx/IncomingSMS", "SMS", SmsGateway.Gateway.IncomingXml("4544444444", "A3 old", DateTime.Now.AddHours(-2)));
         await Api.Post("SMSServer/inLogicModem.asmx/IncomingSMS", "SMS", SmsGateway.Gateway.IncomingXml("Operator", "A3 name", DateTime.Now));
 
-        Assert.Equal("Incoming message is too old", (await Api.Row("Select Status From SMSReceiveLog Where PhoneNumber = '4544444444'"))[0]);
+        Assert.Equal(new object[] { "Incoming message is too old", "A3 old", 0 }, await Api.Row("Select Status, Message, ModemType From SMSReceiveLog Where PhoneNumber = '4544444444'"));
         Assert.Equal("Number not numeric", (await Api.Row("Select Status From SMSReceiveLog Where PhoneNumber = 'Operator'"))[0]);
         Assert.DoesNotContain((await Received(0, "/SMSServer/inLogicModem.asmx/IncomingSMS")).Concat(await Received(1, "/SMSServer/inLogicModem.asmx/IncomingSMS")), Xml => Xml.Contains("A3+old") || Xml.Contains("A3+name"));
     }

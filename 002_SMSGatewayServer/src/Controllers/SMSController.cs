@@ -62,7 +62,7 @@ namespace SMSGatewayServer.Controllers
             int DBID;
             try
             {
-                DBID = await Init.SMSGatewayServer.WriteSMS2Log(Init.Gateways[0].ModemType, MobilePhone, Message, UMS.Common.SMS.SMSType.Send);
+                DBID = await Init.SMSGatewayServer.WriteSMS2Log(Init.Gateways.FirstOrDefault()?.ModemType ?? UMS.Common.SMS.ModemTypes.InLogicModem, MobilePhone, Message, UMS.Common.SMS.SMSType.Send);
             }
             catch (Exception ex)
             {
@@ -190,14 +190,14 @@ namespace SMSGatewayServer.Controllers
                             {
                                 Init.ObjEventLog.WriteEntry("Error = Number not numeric" + Environment.NewLine + "Timestamp : " + NewSMS.received.ToString() + Environment.NewLine + "Message : " + Environment.NewLine + OrgMessageXML, System.Diagnostics.EventLogEntryType.Error);
 
-                                await Init.SMSGatewayServer.Write2SMSReceiveLog(UMS.Common.SMS.ModemTypes.InLogicModem, NewSMS.from, HttpUtility.UrlDecode(NewSMS.message), "Number not numeric", NewSMS.received.Value);
+                                await Init.SMSGatewayServer.Write2SMSReceiveLog(ModemType, NewSMS.from, HttpUtility.UrlDecode(NewSMS.message), "Number not numeric", NewSMS.received.Value);
 
                                 return Ok();
                             }
                             Init.ObjEventLog.WriteEntry("Sender number : " + NewSMS.from + Environment.NewLine + "Timestamp : " + NewSMS.received.ToString() + Environment.NewLine + "Message : " + NewSMS.message, System.Diagnostics.EventLogEntryType.Information);
 
                             //Now you would like to write the SMS to SQL so the UMS server can save on its own time. 
-                            await Init.SMSGatewayServer.Write2SMSReceiveLog(UMS.Common.SMS.ModemTypes.InLogicModem, NewSMS.from, HttpUtility.UrlDecode(NewSMS.message), "", NewSMS.received.Value);
+                            await Init.SMSGatewayServer.Write2SMSReceiveLog(ModemType, NewSMS.from, HttpUtility.UrlDecode(NewSMS.message), "", NewSMS.received.Value);
 
                             await What2Do(NewSMS.from, SMS, ModemType);
                         }
@@ -205,7 +205,7 @@ namespace SMSGatewayServer.Controllers
                         {
                             //Too old, just skip it.
                             Init.ObjEventLog.WriteEntry("Incoming message is too old" + Environment.NewLine + "Timestamp : " + NewSMS.received.ToString() + Environment.NewLine + "Message : " + Environment.NewLine + OrgMessageXML, System.Diagnostics.EventLogEntryType.Information);
-                            await Init.SMSGatewayServer.Write2SMSReceiveLog(UMS.Common.SMS.ModemTypes.InLogicModem, NewSMS.from, NewSMS.message, "Incoming message is too old", NewSMS.received.Value);
+                            await Init.SMSGatewayServer.Write2SMSReceiveLog(ModemType, NewSMS.from, HttpUtility.UrlDecode(NewSMS.message), "Incoming message is too old", NewSMS.received.Value);
                         }
                     }
                 }
