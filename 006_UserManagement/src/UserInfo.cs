@@ -240,11 +240,11 @@ DateTimeStamp = @GetDate,
                 if (UserInfoObject.WorkMail != null) { StringBuilder.AppendLine("WorkMail = @WorkMail,"); }
                 if (UserInfoObject.OtherInfo != null) { StringBuilder.AppendLine("OtherInfo = @OtherInfo,"); }
 
-                // Removes the trailing comma of the last assignment; after AppendLine with a
-                // two-character line end the comma sits three characters from the end.
+                // Removes the trailing comma of the last assignment; after AppendLine the comma
+                // sits just before the line end.
                 // DatabaseUpdateInfo guarantees at least one field line was appended, so the
                 // removed character is a field's comma.
-                StringBuilder.Remove(StringBuilder.Length - 3, 1);
+                StringBuilder.Remove(StringBuilder.Length - 1 - Environment.NewLine.Length, 1);
                 StringBuilder.AppendLine(@"
 Where UserName = @UserName
 
@@ -263,7 +263,7 @@ INSERT INTO ExportUserInfoToAdminSystems
                 // Same trim for the column list; it starts with DateTimeStamp and UserName, and
                 // the VALUES list below follows the same order and the same null checks, so
                 // columns and values line up.
-                StringBuilder.Remove(StringBuilder.Length - 3, 1);
+                StringBuilder.Remove(StringBuilder.Length - 1 - Environment.NewLine.Length, 1);
                 StringBuilder.AppendLine(")");
                 StringBuilder.AppendLine(@"VALUES");
                 StringBuilder.AppendLine("(@GetDate,");
@@ -277,7 +277,7 @@ INSERT INTO ExportUserInfoToAdminSystems
                 if (UserInfoObject.WorkMail != null) { StringBuilder.AppendLine("@WorkMail,"); }
                 if (UserInfoObject.OtherInfo != null) { StringBuilder.AppendLine("@OtherInfo,"); }
 
-                StringBuilder.Remove(StringBuilder.Length - 3, 1);
+                StringBuilder.Remove(StringBuilder.Length - 1 - Environment.NewLine.Length, 1);
                 StringBuilder.AppendLine(")");
             }
         }

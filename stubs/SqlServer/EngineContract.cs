@@ -3,7 +3,7 @@
 namespace SqlServerStandIn
 {
     /// <summary>SQL Server types that the stand-in sends in COLMETADATA and takes as RPC parameters.</summary>
-    public enum SqlType { Int, BigInt, SmallInt, TinyInt, Bit, NVarChar, VarChar, DateTime, DateTimeOffset, Decimal }
+    public enum SqlType { Int, BigInt, SmallInt, TinyInt, Bit, NVarChar, VarChar, DateTime, DateTimeOffset, Decimal, Date }
 
     /// <summary>One result column. MaxLength: characters for NVarChar/VarChar, -1 = max.</summary>
     public sealed class ColumnInfo
@@ -16,7 +16,7 @@ namespace SqlServerStandIn
     }
 
     /// <summary>
-    /// Values in rows and parameters are null or: int, long, short, byte, bool, string, DateTime, DateTimeOffset,
+    /// Values in rows and parameters are null or: int, long, short, byte, bool, string, DateTime (also for Date), DateTimeOffset,
     /// decimal (the CLR type that matches the column's SqlType).
     /// </summary>
     public abstract class StatementResult { }

@@ -102,7 +102,7 @@ sealed class TdsWriter
 
     static bool IsMax(ColumnInfo c) => c.MaxLength is < 1 or > 4000;
 
-    static bool IsText(ColumnInfo c) => c.Type is not (SqlType.Int or SqlType.BigInt or SqlType.SmallInt or SqlType.TinyInt or SqlType.Bit or SqlType.DateTime);
+    static bool IsText(ColumnInfo c) => c.Type is not (SqlType.Int or SqlType.BigInt or SqlType.SmallInt or SqlType.TinyInt or SqlType.Bit or SqlType.DateTime or SqlType.Date);
 
     void ColMetadata(List<ColumnInfo> columns)
     {
@@ -118,6 +118,7 @@ sealed class TdsWriter
                     W.Write((byte)0x26); W.Write((byte)IntLength(c.Type)); break;
                 case SqlType.Bit: W.Write((byte)0x68); W.Write((byte)1); break;
                 case SqlType.DateTime: W.Write((byte)0x6F); W.Write((byte)8); break;
+                case SqlType.Date: W.Write((byte)0x28); break;
                 default: W.Write((byte)0xE7); W.Write((ushort)(IsMax(c) ? 0xFFFF : c.MaxLength * 2)); W.Write(Collation); break; // other types as their text
             }
             BVarChar(c.Name);
@@ -167,6 +168,9 @@ sealed class TdsWriter
                 W.Write((byte)8);
                 W.Write((t.Date - new DateTime(1900, 1, 1)).Days);
                 W.Write((uint)Math.Min(25919999, Math.Round(t.TimeOfDay.Ticks * 3 / 100000.0))); break;
+            case SqlType.Date:
+                W.Write((byte)3);
+                W.Write(BitConverter.GetBytes(Convert.ToDateTime(v).Date.Subtract(DateTime.MinValue).Days), 0, 3); break;
         }
     }
 }

@@ -23,16 +23,7 @@ public class ApiFixture : IAsyncLifetime
     {
         using SqlConnection Connection = new($"Server=tcp:{SqlServerStandIn.Server};Database={Database};User ID={SqlServerStandIn.User};Password={SqlServerStandIn.Password};Encrypt=False");
         await Connection.OpenAsync();
-        SqlCommand SQLCmd = new(SQLStr, Connection);
-        for (int i = 0; i < Values.Length; i++)
-        {
-            SQLCmd.Parameters.AddWithValue("@p" + i, Values[i]);
-        }
-        using SqlDataReader Reader = await SQLCmd.ExecuteReaderAsync();
-        if (!await Reader.ReadAsync()) return null;
-        object[] Row = new object[Reader.FieldCount];
-        Reader.GetValues(Row);
-        return Row;
+        return await SqlServerStandIn.Row(Connection, SQLStr, Values);
     }
 
     public async Task<HttpResponseMessage> Post(string Path, params string[] KeyValues) =>

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net.Sockets;
 using System.Text.Json;
+using Microsoft.Data.SqlClient;
 
 namespace Tests;
 
@@ -31,6 +32,21 @@ public static class SqlServerStandIn
 
     /// <summary>A database name no test used before (the stand-in creates it on first use).</summary>
     public static string NewDatabase(string prefix) => $"{prefix}_{Guid.NewGuid():N}"[..(prefix.Length + 13)];
+
+    /// <summary>The first row of a query with @p0, @p1, ... as parameters (null when none).</summary>
+    public static async Task<object[]> Row(SqlConnection Connection, string SQLStr, params object[] Values)
+    {
+        SqlCommand SQLCmd = new(SQLStr, Connection);
+        for (int i = 0; i < Values.Length; i++)
+        {
+            SQLCmd.Parameters.AddWithValue("@p" + i, Values[i]);
+        }
+        using SqlDataReader Reader = await SQLCmd.ExecuteReaderAsync();
+        if (!await Reader.ReadAsync()) return null;
+        object[] Row = new object[Reader.FieldCount];
+        Reader.GetValues(Row);
+        return Row;
+    }
 
     static bool IsListening()
     {

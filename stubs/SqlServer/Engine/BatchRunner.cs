@@ -55,6 +55,7 @@ namespace SqlServerStandIn.Engine
                 var value = name.ToLowerInvariant() switch
                 {
                     "@__fetch" => session.FetchStatus,
+                    "@__rowcount" => session.RowCount,
                     "@__identity" => session.Identity,
                     _ => vars[name].Value,
                 };
@@ -137,7 +138,9 @@ namespace SqlServerStandIn.Engine
                     {
                         if (s.Into != null) throw Unsupported(s);
                         var (sql, cols) = Query(s.QueryExpression);
-                        AddResultSet(cols, Read(sql));
+                        var rows = Read(sql);
+                        session.RowCount = rows.Count;
+                        AddResultSet(cols, rows);
                         break;
                     }
                 case InsertStatement i: Insert(i.InsertSpecification); break;
@@ -276,6 +279,7 @@ namespace SqlServerStandIn.Engine
                 AddResultSet(cols, rows);
             }
             else count = NonQuery(sql);
+            session.RowCount = count;
             if (insert && count > 0 && t.Cols.Any(c => c.Ident))
                 using (var c = db.Conn.CreateCommand()) { c.CommandText = "SELECT last_insert_rowid()"; session.Identity = c.ExecuteScalar(); }
             if (!session.NoCount && cols.Count == 0) results.Add(new RowCountResult { Count = count });

@@ -65,7 +65,7 @@ namespace SqlServerStandIn.Engine
             ["int"] = (SqlType.Int, 56, 4), ["bigint"] = (SqlType.BigInt, 127, 8), ["smallint"] = (SqlType.SmallInt, 52, 2),
             ["tinyint"] = (SqlType.TinyInt, 48, 1), ["bit"] = (SqlType.Bit, 104, 1), ["nvarchar"] = (SqlType.NVarChar, 231, 0),
             ["varchar"] = (SqlType.VarChar, 167, 0), ["char"] = (SqlType.VarChar, 175, 0), ["sysname"] = (SqlType.NVarChar, 231, 256),
-            ["datetime"] = (SqlType.DateTime, 61, 8), ["datetimeoffset"] = (SqlType.DateTimeOffset, 43, 10),
+            ["datetime"] = (SqlType.DateTime, 61, 8), ["date"] = (SqlType.Date, 40, 3), ["datetimeoffset"] = (SqlType.DateTimeOffset, 43, 10),
         };
 
         public static bool IsKnown(string name) => Known.ContainsKey(name);
@@ -85,14 +85,14 @@ namespace SqlServerStandIn.Engine
         };
 
         /// <summary>Precedence of SQL Server's implicit conversions (higher wins).</summary>
-        public static int Rank(SqlType t) => Array.IndexOf(new[] { SqlType.VarChar, SqlType.NVarChar, SqlType.Bit, SqlType.TinyInt, SqlType.SmallInt, SqlType.Int, SqlType.BigInt, SqlType.Decimal, SqlType.DateTime, SqlType.DateTimeOffset }, t);
+        public static int Rank(SqlType t) => Array.IndexOf(new[] { SqlType.VarChar, SqlType.NVarChar, SqlType.Bit, SqlType.TinyInt, SqlType.SmallInt, SqlType.Int, SqlType.BigInt, SqlType.Decimal, SqlType.Date, SqlType.DateTime, SqlType.DateTimeOffset }, t);
 
         public const string DateFormat = "yyyy-MM-dd HH:mm:ss.fff", OffsetFormat = "yyyy-MM-dd HH:mm:ss.fffffff zzz";
 
         static readonly string[] Style105 = { "dd-MM-yyyy HH:mm:ss", "dd-MM-yyyy HH:mm", "dd-MM-yyyy", "dd/MM/yyyy HH:mm:ss", "dd/MM/yyyy", "dd.MM.yyyy HH:mm:ss", "dd.MM.yyyy" };
 
         static SqlServerError Fail(object v, SqlType t) => v is string s
-            ? t is SqlType.DateTime or SqlType.DateTimeOffset
+            ? t is SqlType.DateTime or SqlType.DateTimeOffset or SqlType.Date
                 ? new SqlServerError(241, "Conversion failed when converting date and/or time from character string.")
                 : new SqlServerError(245, $"Conversion failed when converting the nvarchar value '{s}' to data type {t.ToString().ToLowerInvariant()}.")
             : new SqlServerError(8114, $"Error converting data type to {t.ToString().ToLowerInvariant()}.");
@@ -117,7 +117,7 @@ namespace SqlServerStandIn.Engine
                     case SqlType.NVarChar: case SqlType.VarChar:
                         return v switch { string x => x, DateTime d => d.ToString(DateFormat), bool b => b ? "1" : "0", IFormattable f => f.ToString(null, inv), _ => v.ToString() };
                     case SqlType.Decimal: return v is string ? decimal.Parse(s!.Trim(), NumberStyles.Float, inv) : Convert.ToDecimal(v is bool b2 ? (b2 ? 1 : 0) : v, inv);
-                    case SqlType.DateTime: case SqlType.DateTimeOffset:
+                    case SqlType.DateTime: case SqlType.DateTimeOffset: case SqlType.Date:
                         DateTimeOffset o = v switch
                         {
                             DateTime d => new DateTimeOffset(d, TimeSpan.Zero),
@@ -126,7 +126,7 @@ namespace SqlServerStandIn.Engine
                             string x => DateTimeOffset.Parse(x.Trim(), inv, DateTimeStyles.AssumeUniversal),
                             _ => new DateTimeOffset(new DateTime(1900, 1, 1).AddDays(Convert.ToDouble(v, inv)), TimeSpan.Zero),
                         };
-                        return t == SqlType.DateTime ? (object)o.DateTime : o;
+                        return t == SqlType.DateTimeOffset ? o : t == SqlType.Date ? o.DateTime.Date : (object)o.DateTime;
                 }
             }
             catch (Exception e) when (e is FormatException or OverflowException or InvalidCastException) { throw Fail(v, t); }

@@ -108,6 +108,12 @@ namespace SqlServerStandIn.Engine
                         var kind = j.QualifiedJoinType switch { QualifiedJoinType.LeftOuter => "LEFT JOIN", QualifiedJoinType.RightOuter => "RIGHT JOIN", QualifiedJoinType.FullOuter => "FULL JOIN", _ => "JOIN" };
                         return $"{a} {kind} {b} ON {B(j.SearchCondition)}";
                     }
+                case QueryDerivedTable d:
+                    {
+                        var (sql, cols) = Query(d.QueryExpression);
+                        scope!.Items.Add(new Item { Exposed = d.Alias.Value, Cols = cols });
+                        return "(" + sql + ") AS " + Q(d.Alias.Value);
+                    }
                 default:
                     throw Unsupported(r);
             }
@@ -185,7 +191,7 @@ namespace SqlServerStandIn.Engine
                 case StringLiteral s: return (Types.Literal(s.Value), new Ty(s.IsNational ? SqlType.NVarChar : SqlType.VarChar, Math.Max(s.Value.Length, 1)));
                 case NullLiteral: return ("NULL", null);
                 case VariableReference v: return VarRef(v.Name);
-                case GlobalVariableExpression g: return Eq(g.Name, "@@FETCH_STATUS") ? Param("@__fetch", IntTy) : throw Unsupported(g);
+                case GlobalVariableExpression g: return Eq(g.Name, "@@FETCH_STATUS") ? Param("@__fetch", IntTy) : Eq(g.Name, "@@ROWCOUNT") ? Param("@__rowcount", IntTy) : throw Unsupported(g);
                 case ParenthesisExpression p: { var (s, t) = E(p.Expression); return ("(" + s + ")", t); }
                 case UnaryExpression u: { var (s, t) = E(u.Expression); return (u.UnaryExpressionType == UnaryExpressionType.Negative ? "(-" + s + ")" : s, t); }
                 case BinaryExpression b: return Binary(b);
@@ -245,6 +251,7 @@ namespace SqlServerStandIn.Engine
                 case "DB_NAME": return (Types.Literal(db.Name), NameTy);
                 case "SCHEMA_NAME": return ($"(CASE {S(0)} WHEN 1 THEN 'dbo' END)", NameTy);
                 case "COUNT": return ($"count({S(0)})", IntTy);
+                case "MIN" or "MAX": return ($"{name.ToLowerInvariant()}({S(0)})", A(0).Ty);
                 default: throw new SqlServerError(195, $"'{f.FunctionName.Value}' is not a recognized built-in function name.");
             }
         }
@@ -290,6 +297,12 @@ namespace SqlServerStandIn.Engine
                         return $"({x} {not}IN ({string.Join(", ", i.Values.Select(v => { var (s, t) = E(v); return tx == null ? s : Conv(s, t, tx); }))}))";
                     }
                 case ExistsPredicate x: return $"EXISTS ({Query(x.Subquery.QueryExpression).Sql})";
+                case BooleanTernaryExpression t:
+                    {
+                        var (x, low) = Compare(t.FirstExpression, t.SecondExpression);
+                        var (y, high) = Compare(t.FirstExpression, t.ThirdExpression);
+                        return $"({(t.TernaryExpressionType == BooleanTernaryExpressionType.NotBetween ? "NOT " : "")}({x} >= {low} AND {y} <= {high}))";
+                    }
                 default: throw Unsupported(b);
             }
         }

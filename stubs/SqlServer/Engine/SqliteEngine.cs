@@ -138,7 +138,7 @@ namespace SqlServerStandIn.Engine
         public readonly Db Db;
         public bool NoCount;
         public object? Identity;
-        public long FetchStatus = -1;
+        public long FetchStatus = -1, RowCount;
 
         public Session(Db db) { Db = db; }
 
