@@ -21,7 +21,7 @@ public class ApiFixture : IAsyncLifetime
 
     public async Task<object[]> Row(string SQLStr, params object[] Values)
     {
-        using SqlConnection Connection = new($"Server=tcp:{SqlServerStandIn.Server};Database={Database};User ID={SqlServerStandIn.User};Password={SqlServerStandIn.Password};Encrypt=False");
+        using SqlConnection Connection = new(SqlServerStandIn.ConnectionString(Database));
         await Connection.OpenAsync();
         return await SqlServerStandIn.Row(Connection, SQLStr, Values);
     }

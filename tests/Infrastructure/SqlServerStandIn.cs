@@ -33,6 +33,8 @@ public static class SqlServerStandIn
     /// <summary>A database name no test used before (the stand-in creates it on first use).</summary>
     public static string NewDatabase(string prefix) => $"{prefix}_{Guid.NewGuid():N}"[..(prefix.Length + 13)];
 
+    public static string ConnectionString(string Database) => $"Server=tcp:{Server};Database={Database};User ID={User};Password={Password};Encrypt=False";
+
     /// <summary>The first row of a query with @p0, @p1, ... as parameters (null when none).</summary>
     public static async Task<object[]> Row(SqlConnection Connection, string SQLStr, params object[] Values)
     {

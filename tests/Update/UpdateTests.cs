@@ -20,7 +20,7 @@ public class UpdateTests
 
     private static async Task<List<string[]>> Query(string Database, string SQLStr)
     {
-        using SqlConnection Connection = new($"Server=tcp:{SqlServerStandIn.Server};Database={Database};User ID={SqlServerStandIn.User};Password={SqlServerStandIn.Password};Encrypt=False");
+        using SqlConnection Connection = new(SqlServerStandIn.ConnectionString(Database));
         await Connection.OpenAsync();
         using SqlDataReader Reader = await new SqlCommand(SQLStr, Connection).ExecuteReaderAsync();
         List<string[]> Rows = [];

@@ -10,7 +10,7 @@ public class UserInfoTests
     public async Task LoadsTheStudentsRows_SaveInfoUpdatesAndThenUpserts()
     {
         SqlServerStandIn.EnsureStarted();
-        using SqlConnection Connection = new($"Server=tcp:{SqlServerStandIn.Server};Database={SqlServerStandIn.NewDatabase("UserInfo")};User ID={SqlServerStandIn.User};Password={SqlServerStandIn.Password};Encrypt=False");
+        using SqlConnection Connection = new(SqlServerStandIn.ConnectionString(SqlServerStandIn.NewDatabase("UserInfo")));
         await Connection.OpenAsync();
         await SqlServerStandIn.Row(Connection, @"
 Create Table Students (StudieNr NVarChar(50), WorkPhoneNumber NVarChar(50), MobilePhone NVarChar(50), PrivateMobilePhone NVarChar(50), PhoneNumber NVarChar(50),

@@ -29,7 +29,7 @@ public class WebFixture : IAsyncLifetime
         Database = SqlServerStandIn.NewDatabase("Web");
         (int ExitCode, string Log) = await UpdateRunner.RunAsync(Database);
         Assert.True(ExitCode == 0, Log);
-        using (SqlConnection Connection = new($"Server=tcp:{SqlServerStandIn.Server};Database={Database};User ID={SqlServerStandIn.User};Password={SqlServerStandIn.Password};Encrypt=False"))
+        using (SqlConnection Connection = new(SqlServerStandIn.ConnectionString(Database)))
         {
             await Connection.OpenAsync();
             await new SqlCommand("Insert Into Gateways (URL, ModemType) Values ('http://w1-gateway', 3); Insert Into FrontendsURL (URL) Values ('http://w1-frontend'); Update Table_DatabaseInformation Set Write2SMSLogOnly = 1", Connection).ExecuteNonQueryAsync();
