@@ -27,9 +27,12 @@ public class SMSControllerTests(ApiFixture Api) : IClassFixture<ApiFixture>
             Assert.IsType<DateTime>(Row[2]);
             Assert.Equal("OK 0", await Api.Client.GetStringAsync($"{Api.Gateways[(int)Row[0] - 1].Urls.First()}/cgi-bin/sms_status?username=user{Row[0]}&password=pass{Row[0]}&number={Row[1]}"));
         }
-        HttpResponseMessage WrongLogin = await Api.Post("api/SMS/SendSMS", "Username", Api.UserName, "Password", "wrong", "MobilePhone", "4512345678", "Message", "x");
-        Assert.Equal(HttpStatusCode.BadRequest, WrongLogin.StatusCode);
-        Assert.Equal("Username or password is not correct.", await WrongLogin.Content.ReadAsStringAsync());
+        foreach (string WrongPassword in new[] { "wrong", Api.Password.ToUpperInvariant() == Api.Password ? Api.Password.ToLowerInvariant() : Api.Password.ToUpperInvariant() })
+        {
+            HttpResponseMessage WrongLogin = await Api.Post("api/SMS/SendSMS", "Username", Api.UserName, "Password", WrongPassword, "MobilePhone", "4512345678", "Message", "x");
+            Assert.Equal(HttpStatusCode.BadRequest, WrongLogin.StatusCode);
+            Assert.Equal("Username or password is not correct.", await WrongLogin.Content.ReadAsStringAsync());
+        }
     }
 
     [Fact]

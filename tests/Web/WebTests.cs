@@ -59,16 +59,22 @@ public class WebTests(WebFixture Web) : IClassFixture<WebFixture>
         }
     }
 
+    private static async Task<string> LogIn(HttpClient Client, string Password) =>
+        await (await Client.PostAsync("/Account/login", new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = "admin", ["password"] = Password }))).Content.ReadAsStringAsync();
+
     [Fact]
     public async Task W2_LogIn_LogOut_AndAWrongPasswordShowsTheError()
     {
         HttpClient Client = Web.Factory.CreateClient();
-        Assert.DoesNotContain("w1-gateway", await Client.GetStringAsync("/fetchGateways"));
+        string Page = await Client.GetStringAsync("/fetchGateways");
+        Assert.DoesNotContain("w1-gateway", Page);
+        Assert.Contains("action=\"Account/login\" method=\"post\"", Page);
 
-        Assert.Contains("Logout", await Client.GetStringAsync("/Account/login?username=admin&password=admin"));
+        Assert.DoesNotContain("Logout", await Client.GetStringAsync("/Account/login?username=admin&password=admin"));
+        Assert.Contains("Logout", await LogIn(Client, "admin"));
         Assert.Contains("w1-gateway", await Client.GetStringAsync("/fetchGateways"));
         Assert.DoesNotContain("Logout", await Client.GetStringAsync("/Account/logout?returnUrl=/"));
-        Assert.Contains("Wrong username or password", await Client.GetStringAsync("/Account/login?username=admin&password=wrong"));
+        Assert.Contains("Wrong username or password", await LogIn(Client, "wrong"));
     }
 
     [Fact]

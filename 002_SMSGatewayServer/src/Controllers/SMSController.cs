@@ -22,7 +22,7 @@ namespace SMSGatewayServer.Controllers
         private static async Task<string> MakeHttpClientCall(HttpRequestMessage Request, int TimeOutSecond = 30)
         {
 
-            HttpClient httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(TimeOutSecond) };
+            using HttpClient httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(TimeOutSecond) };
             HttpResponseMessage response = null;
             try
             {
@@ -43,13 +43,17 @@ namespace SMSGatewayServer.Controllers
                     throw;
                 }
             }
+            finally
+            {
+                response?.Dispose();
+            }
         }
 
         [HttpPost]
         public async Task<ActionResult<string>> SendSMS([FromForm] string Username, [FromForm] string Password, [FromForm] string MobilePhone, [FromForm] string Message)
         {
             string LogFile = "SMS Gateway server" + Environment.NewLine + "Send to number : " + MobilePhone + Environment.NewLine + "Message : " + Message;
-            if (!Username.Equals(Init.WebServiceUserName, StringComparison.OrdinalIgnoreCase) || !Password.Equals(Init.WebServicePassword, StringComparison.OrdinalIgnoreCase))
+            if (!Username.Equals(Init.WebServiceUserName, StringComparison.OrdinalIgnoreCase) || !Password.Equals(Init.WebServicePassword, StringComparison.Ordinal))
             {
                 Init.ObjEventLog.WriteEntry("Username or password is not correct.", System.Diagnostics.EventLogEntryType.Warning);
                 return BadRequest("Username or password is not correct.");
@@ -111,7 +115,7 @@ namespace SMSGatewayServer.Controllers
         [HttpPost]
         public async Task<ActionResult<string>> GetSMSErrorCode([FromForm] string Username, [FromForm] string Password, [FromForm] string ID)
         {
-            if (!Username.Equals(Init.WebServiceUserName, StringComparison.OrdinalIgnoreCase) || !Password.Equals(Init.WebServicePassword, StringComparison.OrdinalIgnoreCase))
+            if (!Username.Equals(Init.WebServiceUserName, StringComparison.OrdinalIgnoreCase) || !Password.Equals(Init.WebServicePassword, StringComparison.Ordinal))
             {
                 Init.ObjEventLog.WriteEntry("Username or password is not correct.", System.Diagnostics.EventLogEntryType.Warning);
                 return BadRequest("Username or password is not correct.");

@@ -39,7 +39,7 @@ namespace SMSGatewayServer.Shared
                     content.AddAttribute(10, "class", "col-6 m-auto");
                     content.OpenElement(11, "form");
                     content.AddAttribute(12, "action", "Account/login");
-                    content.AddAttribute(13, "method", "get");
+                    content.AddAttribute(13, "method", "post");
                     content.AddAttribute(14, "class", "form");
                     AddInputCell(content, 15, "row", "text", "username", "Username", Username, value => Username = value);
                     content.AddMarkupContent(16, "\r\n");
@@ -53,7 +53,7 @@ namespace SMSGatewayServer.Shared
                 {
                     content.OpenElement(20, "form");
                     content.AddAttribute(21, "action", "Account/login");
-                    content.AddAttribute(22, "method", "get");
+                    content.AddAttribute(22, "method", "post");
                     content.AddAttribute(23, "class", "form-inline");
                     content.OpenElement(24, "div");
                     content.AddAttribute(25, "class", "row");

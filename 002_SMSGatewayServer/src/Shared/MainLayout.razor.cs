@@ -11,6 +11,7 @@ namespace SMSGatewayServer.Shared
         private const string CssScope = "b-4anuv8ccwe";
 
         ErrorBoundary errorBoundary;
+        ErrorBoundary loginErrorBoundary;
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
@@ -55,7 +56,7 @@ namespace SMSGatewayServer.Shared
             {
                 content.AddMarkupContent(28, "<p class=\"errorUI\" b-4anuv8ccwe>Wrong username or password. Please try again.</p>");
             }));
-            builder.AddComponentReferenceCapture(29, value => errorBoundary = (ErrorBoundary)value);
+            builder.AddComponentReferenceCapture(29, value => loginErrorBoundary = (ErrorBoundary)value);
             builder.CloseComponent();
             builder.CloseElement();
             builder.AddMarkupContent(30, "\r\n\r\n");
@@ -88,6 +89,7 @@ namespace SMSGatewayServer.Shared
         protected override void OnParametersSet()
         {
             errorBoundary?.Recover();
+            loginErrorBoundary?.Recover();
         }
     }
 }

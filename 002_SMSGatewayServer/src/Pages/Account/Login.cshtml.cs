@@ -1,6 +1,7 @@
 /*
  * Checks the user name and password sent by LoginControl against Table_DatabaseInformation and
  * signs in with a cookie. A wrong pair goes to the Error component with the reason.
+ * The form is posted (no credentials in the URL); the Blazor circuit renders it without an antiforgery token.
  */
 using System.Security.Claims;
 using Microsoft.AspNetCore.Authentication;
@@ -12,6 +13,7 @@ using SMSGatewayServer.Models;
 
 namespace SMSGatewayServer.Pages.Account
 {
+    [IgnoreAntiforgeryToken]
     public class LoginModel : PageModel
     {
         private readonly IDatabaseInformation objDatabaseInformation;
@@ -21,7 +23,7 @@ namespace SMSGatewayServer.Pages.Account
             objDatabaseInformation = _objDatabaseInformation;
         }
 
-        public async Task<IActionResult> OnGetAsync(string username, string password)
+        public async Task<IActionResult> OnPostAsync(string username, string password)
         {
             TableDatabaseInformation DatabaseInformation = objDatabaseInformation.GetDatabaseInformation();
             if (!string.Equals(username, DatabaseInformation.UserName, StringComparison.OrdinalIgnoreCase) || password != DatabaseInformation.Password)
