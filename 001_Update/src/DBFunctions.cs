@@ -155,7 +155,7 @@ Declare Fields_Cursor CURSOR LOCAL FAST_FORWARD For
 select Distinct I.[name]
 FROM sys.[tables] As T
 JOIN sys.[indexes] I On T.[object_id] = I.[object_id]
-JOIN sys.[index_columns] IC On I.[object_id] = IC.[object_id]
+JOIN sys.[index_columns] IC On I.[object_id] = IC.[object_id] And I.[index_id] = IC.[index_id]
 JOIN sys.[all_columns] AC On T.[object_id] = AC.[object_id] And IC.[column_id] = AC.[column_id]
 WHERE
 T.[is_ms_shipped] = 0
@@ -174,11 +174,11 @@ End
 CLOSE Fields_Cursor
 DEALLOCATE Fields_Cursor
 
-    
+Set @IndexName = Null
 Select @IndexName = I.[name]
 From sys.[tables] As T
 JOIN sys.[indexes] I On T.[object_id] = I.[object_id]
-JOIN sys.[index_columns] IC On I.[object_id] = IC.[object_id]
+JOIN sys.[index_columns] IC On I.[object_id] = IC.[object_id] And I.[index_id] = IC.[index_id]
 JOIN sys.[all_columns] AC On T.[object_id] = AC.[object_id] And IC.[column_id] = AC.[column_id]
 WHERE
 T.[is_ms_shipped] = 0
@@ -298,7 +298,7 @@ from sys.default_constraints
 where
 parent_object_id = object_id(@TableName)
 And Type = 'D'
-And parent_column_id = (
+And parent_column_id In (
 Select column_id 
 From sys.columns 
 where object_id = object_id(@TableName)
@@ -408,9 +408,9 @@ DEALLOCATE Fields_Cursor
             }
             if (Program.UserManagement.DoesColumnExistInTable(TableName, Column))
             {
+                await DeleteForeignKeyConstraintsFromTableColumn(TableName, Column);
                 await DeleteConstraintsFromTableColumn(TableName, Column);
                 await DeleteIndexesFromTableColumns(TableName, Column);
-                await DeleteForeignKeyConstraintsFromTableColumn(TableName, Column);
                 await Program.UserManagement.DeleteStatisticsFromTable(TableName, Column);
                 try
                 {

@@ -74,6 +74,8 @@ public class UpdateTests
         await Query(Database, """
             Create Table Table_DatabaseInformation (Number Int Identity(1, 1) Not Null Primary Key, DatabaseVersion NVarChar(250) Null, Mail_ID Int Null)
             Insert Into Table_DatabaseInformation (DatabaseVersion, Mail_ID) Values ('1.0.0', 1)
+            Create Index IX_Mail On Table_DatabaseInformation (Mail_ID)
+            Create Index IX_Version On Table_DatabaseInformation (DatabaseVersion)
             Create Table MailAccounts (ID Int Identity(1, 1) Not Null Primary Key, MailServer NVarChar(250) Null)
             Insert Into MailAccounts (MailServer) Values ('mail')
             Create Table Gateways (ID Int Identity(1, 1) Not Null Primary Key, URL NVarChar(100) Null, UserName NVarChar(100) Null, Password NVarChar(100) Null)
@@ -89,6 +91,7 @@ public class UpdateTests
         Assert.Contains("(1.1.2)", Log);
         Assert.Equal(Schema112.ReplaceLineEndings("\n"), await Schema(Database));
         Assert.Equal(new[] { "0", "0", "0", "0" }, (await Query(Database, "Select (Select ModemType From Gateways), (Select ModemType From SMSLog), (Select ModemType From SMSReceiveLog), (Select Count(*) From MailAccounts)")).Single());
+        Assert.Equal("IX_Version", (await Query(Database, "Select name From sys.indexes Where name In ('IX_Mail', 'IX_Version')")).Single()[0]);
     }
 
     [Fact]
