@@ -52,25 +52,25 @@ namespace SMSServer
                     }
                     catch (Exception ex)
                     {
-                        _logger.LogError("{message}", $"({SMSGatewayServer.UserManagement.GetActualAsyncMethodName()}) Error{Environment.NewLine}{string.Join(Environment.NewLine, ex)}");
-                        SMSGatewayServer.UserManagement.Write2LogFile($"({SMSGatewayServer.UserManagement.GetActualAsyncMethodName()}) Error", string.Join(Environment.NewLine, ex), false);
+                        _logger.LogError("{message}", $"({SMSGatewayServer?.UserManagement.GetActualAsyncMethodName()}) Error{Environment.NewLine}{string.Join(Environment.NewLine, ex)}");
+                        SMSGatewayServer?.UserManagement.Write2LogFile($"({SMSGatewayServer.UserManagement.GetActualAsyncMethodName()}) Error", string.Join(Environment.NewLine, ex), false);
                     }
                     finally
                     {
-                        if (!string.IsNullOrEmpty(SMSGatewayServer.UserManagement.GlobalProgramErrorMailBody))
+                        if (!string.IsNullOrEmpty(SMSGatewayServer?.UserManagement.GlobalProgramErrorMailBody))
                         {
                             await SMSGatewayServer.SendGlobalErrorMailSMSGatewayServer("SMS Gateway Server - Program Error", SMSGatewayServer.UserManagement.GlobalProgramErrorMailBody);
                         }
-                        SMSGatewayServer.SQLDBConnection.Close();
-                        SMSGatewayServer.UserManagement.SaveToSQLLog = false;
-                        SMSGatewayServer.UserManagement.CloseProgram();
+                        SMSGatewayServer?.SQLDBConnection?.Close();
+                        SMSGatewayServer?.UserManagement.SaveToSQLLog = false;
+                        SMSGatewayServer?.UserManagement.CloseProgram();
                     }
 
                     SMSGatewayServer = null;
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogError("{message}", $"({SMSGatewayServer.UserManagement.GetActualAsyncMethodName()}) Error{Environment.NewLine}{string.Join(Environment.NewLine, ex)}");
+                    _logger.LogError("{message}", $"({SMSGatewayServer?.UserManagement.GetActualAsyncMethodName()}) Error{Environment.NewLine}{string.Join(Environment.NewLine, ex)}");
                 }
                 if (IsInDevelopment || Environment.UserInteractive) break;   // Useful during development. When running locally we only run once and then break out of the infinite while loop.
 
