@@ -144,6 +144,12 @@ Order By UserName
             catch (Exception ex)
             {
                 UserManagement.Write2LogFile("Error - ", ex.Message, false);
+
+                // Drop the incomplete library, so the next FillLibrary fills it again
+                if (LibraryType == UserTypes.Employee)
+                    EmployeePictures.RemoveAll(x => x.ID == ID);
+                else if (LibraryType == UserTypes.Student)
+                    StudentPictures.RemoveAll(x => x.ID == ID);
             }
         }
 
@@ -213,6 +219,8 @@ Order By UserName
                         }
                     }
                 });
+
+            safeAccessTokenHandle.Dispose();
         }
 
 

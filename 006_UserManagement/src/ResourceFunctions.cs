@@ -57,6 +57,10 @@ namespace UserManagement
             // This time we'll grab the resource as a stream from the calling assembly
             using (Stream resourceStream = Assembly.GetCallingAssembly().GetManifestResourceStream(resourceName))
             {
+                if (resourceStream == null)
+                {
+                    throw new System.InvalidOperationException("Resource not found: " + resourceName);
+                }
                 // Then write the stream out to the buffer
                 using (MemoryStream memStream = new MemoryStream())
                 {

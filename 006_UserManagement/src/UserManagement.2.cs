@@ -201,14 +201,14 @@ And (Students.Aktivitet = '{Aktivitet.Replace("'", "''")}')
                         TempString = " ";
                     TableColumns = Convert.ToInt32(BirthDay.Substring("Columns=".Length, BirthDay.IndexOf(TempString) + 1 - "Columns=".Length - 1).Trim());
 
-                    BirthDay = BirthDay.Substring("Columns=".Length + TableColumns.ToString().Length - 3);
+                    BirthDay = BirthDay.Substring("Columns=".Length + TableColumns.ToString().Length);
 
                     if (TempString == " ")
                         TableParams = BirthDay.Substring(0, BirthDay.IndexOf(">"));
 
                     TableStr = BirthDay.Substring(BirthDay.IndexOf(">") + 1, BirthDay.IndexOf("</Labels>") + 1 - (BirthDay.IndexOf(">") + 1 + 1)); //Dette er den del af HTMLCode, som skal gentages i hver tabelcelle.
                     if (HTMLCode.IndexOf("<Labels Rows=") + 1 == 1)
-                        HTMLCode = HTMLCode.Substring(0, HTMLCode.IndexOf("<Labels Rows=") + 1) + HTMLCode.Substring(HTMLCode.LastIndexOf("</Labels>") + 1 + 8); //-1 + 1 + 8
+                        HTMLCode = "<TableInStr>" + HTMLCode.Substring(HTMLCode.LastIndexOf("</Labels>") + 1 + 8); //-1 + 1 + 8
                     else
                         HTMLCode = HTMLCode.Substring(0, HTMLCode.IndexOf("<Labels Rows=")) + "<TableInStr>" + HTMLCode.Substring(HTMLCode.LastIndexOf("</Labels>") + 1 + 8);
                     if (HTMLCode == "<")
@@ -230,7 +230,7 @@ And (Students.Aktivitet = '{Aktivitet.Replace("'", "''")}')
                     ListStr = BirthDay.Substring(BirthDay.IndexOf(">") + 1, BirthDay.IndexOf("</List>") + 1 - (BirthDay.IndexOf(">") + 1 + 1)); //Dette er den del af HTMLCode, som skal gentages.
                     ListStr = ListStr.Replace("</List>", "");
                     if (HTMLCode.IndexOf("<List Rows=") + 1 == 1)
-                        HTMLCode = HTMLCode.Substring(0, HTMLCode.IndexOf("<List Rows=") + 1) + HTMLCode.Substring(HTMLCode.LastIndexOf("</List>") + 1 + 6);
+                        HTMLCode = "<ListInStr>" + HTMLCode.Substring(HTMLCode.LastIndexOf("</List>") + 1 + 6);
                     else
                         HTMLCode = HTMLCode.Substring(0, HTMLCode.IndexOf("<List Rows=")) + "<ListInStr>" + HTMLCode.Substring(HTMLCode.LastIndexOf("</List>") + 1 + 6);
                     if (HTMLCode == "<")
@@ -557,6 +557,7 @@ Order By Students.StudieNr
                                         if (UserOldDomain != Row["FQDNAddUser"].ToString())
                                         {
                                             var DomainAccount = DomainAccounts.First(x => x.Domain == Row["FQDNAddUser"].ToString());
+                                            Entry?.Dispose();
                                             Entry = new DirectoryEntry("LDAP://" + DomainAccount.Domain, DomainAccount.Domain + "\\" + DomainAccount.Username, DomainAccount.Password);
                                             UserOldDomain = Row["FQDNAddUser"].ToString();
                                         }
@@ -591,7 +592,8 @@ Order By Students.StudieNr
                                                 tempUPN = User.Properties["userPrincipalName"][0].ToString().Replace("<", "&lt;").Replace(">", "&gt;");
                                                 UPN = tempUPN;
                                             }
-                                            HTMLCodeDummy = HTMLCodeDummy.Replace("<UPN>", !string.IsNullOrWhiteSpace(tempUPN) ? tempUPN : ReplaceWithEmptyString);
+                                            if (!string.IsNullOrWhiteSpace(tempUPN))
+                                                HTMLCodeDummy = HTMLCodeDummy.Replace("<UPN>", tempUPN);
                                         }
                                     }
                                     User = null;
@@ -677,7 +679,7 @@ Order By Students.StudieNr
                         Counter = InnerCounter;
                     }
 
-                    if (OldUsername != UserName)
+                    if (OldUsername != UserName && (TableInStr || ListInStr || HTMLCodeDummy != ""))
                     {
                         OldUsername = UserName;
                         if (TableInStr)
@@ -705,6 +707,7 @@ Order By Students.StudieNr
                             HTMLCodeAll.Append(HTMLCode.Replace("<ListInStr>", HTMLCodeDummy));
                         else
                             HTMLCodeAll.Append(HTMLCodeDummy);
+                        HTMLCodeDummy = "";
                     }
 
                     Counter++;
@@ -726,6 +729,7 @@ Order By Students.StudieNr
             {
                 if (LocalSQLDBConnection != null)
                     LocalSQLDBConnection.Dispose();
+                Entry?.Dispose();
             }
         }
     }

@@ -28,7 +28,7 @@ namespace UserManagement
                 case UserManagement.ConnectionType.Oracle_Standard:
                     {
                         ConnectionString = @$"
-Data Source=(DESCRIPTION=(ADDRESS_LIST=(
+Data Source=(DESCRIPTION=(ADDRESS_LIST=
 (ADDRESS = (PROTOCOL = TCP)(HOST = {Server})(PORT = {PortNumber})))
 (CONNECT_DATA=(SERVICE_NAME={SID})));
 User Id={UserName};Password={Password};Validate Connection=true;
@@ -153,7 +153,17 @@ Where
                     TaskList.Add(GeneratePasswordForUser(userRow));
                 }
 
-                await Task.WhenAll(TaskList);
+                try
+                {
+                    await Task.WhenAll(TaskList);
+                }
+                catch
+                {
+                    if (LocalSQLDBConnection == null)
+                        LocalSQLDBConnection2.Close();
+
+                    throw;
+                }
             }
 
             if (LocalSQLDBConnection == null)
@@ -177,7 +187,8 @@ Where
                 if (!string.IsNullOrWhiteSpace(Password))
                 {
                     var NewDNE = new KeyValuePair<string, string>((string)userRow["Username"], Password);
-                    Passwords.Add(NewDNE);
+                    lock (Passwords)
+                        Passwords.Add(NewDNE);
                 }
             }
         }
@@ -326,7 +337,9 @@ Update Students Set InitialPassword = @Password Where (StudieNr = @UserName)
             };
             cmd.Parameters.AddWithValue("@UserName", UserName);
             cmd.Parameters.AddWithValue("@Password", Password);
-            await cmd.ExecuteNonQueryAsync();
+            // The connection can be shared by several users generated in parallel, so one command at a time
+            lock (LocalSQLDBConnection2)
+                cmd.ExecuteNonQuery();
 
             if (LocalSQLDBConnection == null)
                 LocalSQLDBConnection2.Close();
@@ -456,6 +469,7 @@ SELECT Convert(int, SCOPE_IDENTITY()) As ID
                 };
                 PIDs_SelectList.Add(p);
             }
+            PIDsReader.Close();
 
             return PIDs_SelectList;
         }
@@ -546,6 +560,7 @@ SELECT Convert(int, SCOPE_IDENTITY()) As ID
             RunProc.WaitForExit();
             RunProc.CancelOutputRead();
             RunProc.CancelErrorRead();
+            RunProc.Dispose();
 
             if (!string.IsNullOrWhiteSpace(ProgramErrorString))
                 throw new Exception(ProgramErrorString);

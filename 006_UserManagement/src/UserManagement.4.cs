@@ -34,7 +34,7 @@ public partial class UserManagement
         MessageBody = MessageBody.Replace("<br />" + Environment.NewLine, "<br>");
         MessageBody = MessageBody.Replace("</br>" + Environment.NewLine, "<br>");
         MessageBody = MessageBody.Replace(Environment.NewLine, "<br>");
-        MessageSubject = MessageSubject.Replace(Environment.NewLine, "").Replace("\n", "").Replace("\r", "").Replace(Environment.NewLine, "");
+        MessageSubject = (MessageSubject ?? "").Replace(Environment.NewLine, "").Replace("\n", "").Replace("\r", "").Replace(Environment.NewLine, "");
 
         var Email = new MailMessage(FromUser, ToUser, MessageSubject, MessageBody);
         Email.IsBodyHtml = true;
@@ -52,7 +52,7 @@ public partial class UserManagement
             return;
         }
 
-        var SMTPClient = new SmtpClient();
+        using var SMTPClient = new SmtpClient();
         try
         {
             SMTPClient.Port = MailAccount.PortNumber;
@@ -119,6 +119,8 @@ public partial class UserManagement
                 {
                     OdataType = "#microsoft.graph.fileAttachment",
                     Name = item2.ContentId,
+                    ContentId = item2.ContentId,
+                    IsInline = true,
                 };
                 using (var memoryStream = new MemoryStream())
                 {
@@ -154,10 +156,13 @@ public partial class UserManagement
         var Domain = "";
 
         //Get windows information.
-        foreach (ManagementObject computerInfo in new ManagementObjectSearcher("root\\CIMV2", "SELECT Name, Domain FROM Win32_ComputerSystem").Get())
+        using var Searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT Name, Domain FROM Win32_ComputerSystem");
+        using var ComputerInfos = Searcher.Get();
+        foreach (ManagementObject computerInfo in ComputerInfos)
         {
             MachineName = computerInfo["Name"].ToString().ToLower();
             Domain = computerInfo["Domain"].ToString().ToLower();
+            computerInfo.Dispose();
         }
 
         var SQLCommand = new SqlCommand("Select RunOnServer from Services Where (Name = @ServiceName)", SQLDBConnection) { CommandTimeout = CommandTimeOut };

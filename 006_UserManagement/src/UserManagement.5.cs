@@ -399,6 +399,10 @@ Order By Students.StudieNr
             ForNavn = "";
             Phone = "";
             ActivityName = "";
+            ActivityDescription = "";
+            ActivityShortDescription = "";
+            ActivityStartDate = "";
+            ActivityEndDate = "";
             MobilePhone = "";
             Guardian1MobilePhone = "";
             Guardian2MobilePhone = "";
@@ -591,6 +595,7 @@ Order By Students.StudieNr
                     // In case the same domain is used more than once.
                     DomainAccount Domain = DomainAccounts.First (x => x.Domain.Equals(Row["FQDNAddUser"].ToString(), StringComparison.OrdinalIgnoreCase));
                     
+                    Entry?.Dispose();
                     Entry = new DirectoryEntry("LDAP://" + Domain.Domain, Domain.Domain + "\\" + Domain.Username, Domain.Password );
                     
                     UserOldDomain = Row ["FQDNAddUser"].ToString ();
@@ -665,7 +670,7 @@ Order By Students.StudieNr
                 }
             }
 
-            if (UPNInStr && User != null)
+            if (UPNInStr && User != null && User.Properties ["userPrincipalName"].Count > 0)
             {
                 UPN = (User.Properties ["userPrincipalName"][0]).ToString();
                 SMSCodeDummy = SMSCodeDummy.Replace("<UPN>", UPN);
@@ -779,6 +784,8 @@ Order By Students.StudieNr
 
             User = null;
         }
+
+        Entry?.Dispose();
 
         return SMSArr;
     }

@@ -64,7 +64,7 @@ namespace UserManagement
 
         public async Task RunCustomSQLCommands(UMSPrograms ProgramName, bool RunAfterAddonFile)
         {
-            SqlDataReader myReader = await new SqlCommand("\r\nSelect *\r\nFrom CustomSQLCommands\r\nWhere\r\n(ProgramName = '" + ProgramName + "')\r\nAnd (RunAfterAddonFile = '" + RunAfterAddonFile + "')\r\nOrder By Priority\r\n", SQLDBConnection) { CommandTimeout = CommandTimeOut }.ExecuteReaderAsync();
+            using SqlDataReader myReader = await new SqlCommand("\r\nSelect *\r\nFrom CustomSQLCommands\r\nWhere\r\n(ProgramName = '" + ProgramName + "')\r\nAnd (RunAfterAddonFile = '" + RunAfterAddonFile + "')\r\nOrder By Priority\r\n", SQLDBConnection) { CommandTimeout = CommandTimeOut }.ExecuteReaderAsync();
             while (myReader.Read())
             {
                 XmlDocument CustomProgramStuff = null;
@@ -284,7 +284,7 @@ namespace UserManagement
                     {
                         TempValue = myRow[Column.ColumnName].ToString();
                     }
-                    if ((TempValue != null) && (resultTable.Columns[Column.ColumnName].DataType == typeof(DateOnly)))
+                    if ((TempValue != null) && (resultTable.Columns[idx + AdditionalColumns].DataType == typeof(DateOnly)))
                     {
                         if (myRow[Column.ColumnName] is DateTime DT)
                         {
@@ -396,7 +396,7 @@ namespace UserManagement
                                     }
                                     break;
                                 case AdminSystems.Danlon:
-                                    if (ColumnName == "fornavne")
+                                    if (ColumnName == "fornavne" && TempValue != null)
                                     {
                                         TempValue = TempValue.Trim(' ');
                                         if (TempValue.Contains(' '))
@@ -404,7 +404,7 @@ namespace UserManagement
                                             TempValue = TempValue.Substring(0, TempValue.LastIndexOf(' ') + 1).Trim(' ');
                                         }
                                     }
-                                    else if (ColumnName == "efternavn")
+                                    else if (ColumnName == "efternavn" && TempValue != null)
                                     {
                                         TempValue = TempValue.Trim(' ');
                                         if (TempValue.Contains(' '))
