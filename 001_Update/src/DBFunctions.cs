@@ -11,14 +11,12 @@ namespace Update
         {
             if (ObjectName.EndsWith(".sql", StringComparison.OrdinalIgnoreCase))
             {
-                string objectNameBeforeReplace = ObjectName;
-                ObjectName = objectNameBeforeReplace.Substring(0, objectNameBeforeReplace.Length - 4);
+                ObjectName = ObjectName.Substring(0, ObjectName.Length - 4);
             }
-            if (ObjectName.Contains(".".ToString()))
+            if (ObjectName.Contains("."))
             {
-                string objectNameBeforeReplace2 = ObjectName;
                 int startIndex = ObjectName.LastIndexOf(".") + 1;
-                ObjectName = objectNameBeforeReplace2.Substring(startIndex, objectNameBeforeReplace2.Length - startIndex);
+                ObjectName = ObjectName.Substring(startIndex, ObjectName.Length - startIndex);
             }
 
             string ObjectType = ObjectName.Substring(0, 3);

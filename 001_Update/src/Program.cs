@@ -42,7 +42,7 @@ namespace Update
                 VersionNumber = DatabaseVersionRegisteredInTable;
                 Tools.IncreaseVersionNumber();
                 UserManagement.Write2LogFile("(" + VersionNumber + ")");
-                await Tools.RunUdate("Update2Version" + VersionNumber.Replace(".", "_"));
+                await Tools.RunUpdate("Update2Version" + VersionNumber.Replace(".", "_"));
                 DatabaseVersionRegisteredInTable = VersionNumber;
             }
         }

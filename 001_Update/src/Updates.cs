@@ -32,7 +32,6 @@ namespace Update
         public static void ShowMessage(string Message)
         {
             _ = MessageBox.Show(Message);
-            return;
         }
 
         /// <summary>
@@ -51,12 +50,9 @@ namespace Update
             {
                 if (ResourceFile.EndsWith(FileName, StringComparison.OrdinalIgnoreCase) == true)
                 {
-                    string SQLStr = "";
                     using Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(ResourceFile);
                     using StreamReader reader = new(stream, true);
-                    SQLStr = await reader.ReadToEndAsync();
-
-                    return SQLStr;
+                    return await reader.ReadToEndAsync();
                 }
             }
             return "";
@@ -78,14 +74,14 @@ namespace Update
             Environment.Exit(0);
         }
 
-        public static async Task FindTableName(string FindTableName)
+        public static async Task FindTableName(string TableName)
         {
             string ReturnStr = "";
             string[] FindTables = Array.FindAll(ResourceFiles, x => x.StartsWith("Update.Tables.TA_", StringComparison.OrdinalIgnoreCase));
             foreach (var Item in FindTables)
             {
                 String SQLStr = await ReadSQLFile(Item);
-                if (SQLStr.Contains(FindTableName, StringComparison.OrdinalIgnoreCase) == true)
+                if (SQLStr.Contains(TableName, StringComparison.OrdinalIgnoreCase) == true)
                 {
                     ReturnStr += Item.Replace("Update.Tables.", "", StringComparison.OrdinalIgnoreCase) + System.Environment.NewLine;
                 }
@@ -97,8 +93,8 @@ namespace Update
         public static async Task FindWordIn_StoredProcedure(string SPKeyWord)
         {
             string ReturnStr = "";
-            string[] FindStoredprocedureKeyWord = Array.FindAll(ResourceFiles, x => x.StartsWith("Update.StoredProcedures.SP", StringComparison.OrdinalIgnoreCase));
-            foreach (var Item in FindStoredprocedureKeyWord)
+            string[] StoredProcedures = Array.FindAll(ResourceFiles, x => x.StartsWith("Update.StoredProcedures.SP", StringComparison.OrdinalIgnoreCase));
+            foreach (var Item in StoredProcedures)
             {
                 String SQLStr = await ReadSQLFile(Item);
                 if (SQLStr.Contains(SPKeyWord, StringComparison.OrdinalIgnoreCase) == true)
@@ -117,9 +113,9 @@ namespace Update
             // Create Constraints
             TaskList.Clear();
             var Constraints = Array.FindAll(ResourceFiles, x => x.StartsWith("Update.Constraints.CO_", StringComparison.OrdinalIgnoreCase));
-            foreach (string Contraint in Constraints)
+            foreach (string Constraint in Constraints)
             {
-                TaskList.Add(DBFunctions.CreateDatabaseObject(Contraint));
+                TaskList.Add(DBFunctions.CreateDatabaseObject(Constraint));
             }
             await Task.WhenAll(TaskList);
 
@@ -132,7 +128,6 @@ namespace Update
             }
             await Task.WhenAll(TaskList);
 
-            List<string> TableCreations = new();
             TaskList.Clear();
 
             // Create Views
@@ -145,19 +140,19 @@ namespace Update
 
             // Create User Defined Functions
             TaskList.Clear();
-            var UserDefinedFunction = Array.FindAll(ResourceFiles, x => x.StartsWith("Update.User_defined_functions.UF_", StringComparison.OrdinalIgnoreCase));
-            foreach (string View in UserDefinedFunction)
+            var UserDefinedFunctions = Array.FindAll(ResourceFiles, x => x.StartsWith("Update.User_defined_functions.UF_", StringComparison.OrdinalIgnoreCase));
+            foreach (string UserDefinedFunction in UserDefinedFunctions)
             {
-                TaskList.Add(DBFunctions.CreateDatabaseObject(View));
+                TaskList.Add(DBFunctions.CreateDatabaseObject(UserDefinedFunction));
             }
             await Task.WhenAll(TaskList);
 
             // Create Storedprocedures
             TaskList.Clear();
-            var Storedprocedures = Array.FindAll(ResourceFiles, x => x.StartsWith("Update.StoredProcedures.SP", StringComparison.OrdinalIgnoreCase));
-            foreach (string TableCreation in Storedprocedures)
+            var StoredProcedures = Array.FindAll(ResourceFiles, x => x.StartsWith("Update.StoredProcedures.SP", StringComparison.OrdinalIgnoreCase));
+            foreach (string StoredProcedure in StoredProcedures)
             {
-                TaskList.Add(DBFunctions.CreateDatabaseObject(TableCreation));
+                TaskList.Add(DBFunctions.CreateDatabaseObject(StoredProcedure));
             }
             await Task.WhenAll(TaskList);
         }
@@ -182,7 +177,7 @@ namespace Update
         /// <summary>
         /// Runs the database update method with the given name, looked up in Updates and then in OldUpdates
         /// </summary>
-        public static async Task RunUdate(string methodname)
+        public static async Task RunUpdate(string methodname)
         {
             if (Class == null) //Run once
             {
@@ -242,12 +237,11 @@ namespace Update
         /// <summary>
         /// Get methods for a given class
         /// </summary>
-        /// <param name="Assembly">The class</param>
+        /// <param name="Class">The class</param>
         /// <returns>A list of the methods</returns>
-        public static List<MethodInfo>? GetMethods(Type Assembly = null)
+        public static List<MethodInfo>? GetMethods(Type Class = null)
         {
-            var Methods = Assembly.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).ToList();
-            return Methods;
+            return Class.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).ToList();
         }
 
         /// <summary>
@@ -258,7 +252,7 @@ namespace Update
         /// <param name="Arguments">Arguments for the method</param>
         public static async Task InvokeStringMethod(MethodInfo MethodInfo, Type Class, object[] Arguments = null)
         {
-            var attrib = (AsyncStateMachineAttribute)MethodInfo.GetCustomAttribute(typeof(AsyncStateMachineAttribute));
+            var attrib = MethodInfo.GetCustomAttribute<AsyncStateMachineAttribute>();
 
             if (MethodInfo.GetParameters().Length == 0)
             {
