@@ -45,7 +45,7 @@ public class UpdateTests
     }
 
     [Fact]
-    public async Task U1_EmptyDatabase_GetsEveryTableAndFirstRows_SecondRunChangesNothing()
+    public async Task EmptyDatabase_GetsEveryTableAndFirstRows_SecondRunChangesNothing()
     {
         SqlServerStandIn.EnsureStarted();
         string Database = SqlServerStandIn.NewDatabase("U1");
@@ -67,7 +67,7 @@ public class UpdateTests
     }
 
     [Fact]
-    public async Task U2_Version100Database_IsUpgradedTo112()
+    public async Task Version100Database_IsUpgradedTo112()
     {
         SqlServerStandIn.EnsureStarted();
         string Database = SqlServerStandIn.NewDatabase("U2");
@@ -95,7 +95,7 @@ public class UpdateTests
     }
 
     [Fact]
-    public async Task U3_NoServer_ReasonIsLoggedAndItExits()
+    public async Task NoServer_ReasonIsLoggedAndItExits()
     {
         TcpListener Listener = new(IPAddress.Loopback, 0);
         Listener.Start();
@@ -108,7 +108,7 @@ public class UpdateTests
     }
 
     [Fact]
-    public async Task U4_FindTableName_ReadsScriptsByTheirResourceNames()
+    public async Task FindTableName_ReadsScriptsByTheirResourceNames()
     {
         string Item = Array.Find(Update.Tools.ResourceFiles, x => x.EndsWith("TA_Gateways.sql"));
         Assert.Contains("Gateways", await Update.Tools.ReadSQLFile(Item));
