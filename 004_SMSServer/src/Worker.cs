@@ -48,7 +48,7 @@ namespace SMSServer
                         SMSGatewayServer = new SMSGatewayServerDLL.SMSGatewayServer();
                         await SMSGatewayServer.Init();
                         SMS = new SMSFunctionsNew(SMSGatewayServer.UserManagement.StudentsServer, SMSGatewayServer.UserManagement.StudentsServerDataBaseName, SMSGatewayServer.UserManagement.StudentsServerUser, SMSGatewayServer.UserManagement.StudentsServerPassword, SMSGatewayServer.UserManagement.SQLConnectionEncryption, true);
-                        await DoStuff(stoppingToken);
+                        await ProcessSMSLog(stoppingToken);
                     }
                     catch (Exception ex)
                     {
@@ -80,7 +80,7 @@ namespace SMSServer
             }
             _hostApplicationLifetime.StopApplication();
         }
-        public async Task DoStuff(CancellationToken stoppingToken)
+        public async Task ProcessSMSLog(CancellationToken stoppingToken)
         {
             try
             {
