@@ -193,20 +193,20 @@ And (Students.Aktivitet = '{Aktivitet.Replace("'", "''")}')
                 if (HTMLCode.Contains("<Labels Rows="))
                 {
                     TableInStr = true;
-                    BirthDay = HTMLCode.Substring(HTMLCode.IndexOf("<Labels Rows="));
-                    TableRows = Convert.ToInt32(BirthDay.Substring("<Labels Rows=".Length, BirthDay.IndexOf("Columns=") + 1 - "<Labels Rows=".Length - 1).Trim());
-                    BirthDay = HTMLCode.Substring(HTMLCode.IndexOf("Columns="));
+                    string TagText = HTMLCode.Substring(HTMLCode.IndexOf("<Labels Rows="));
+                    TableRows = Convert.ToInt32(TagText.Substring("<Labels Rows=".Length, TagText.IndexOf("Columns=") + 1 - "<Labels Rows=".Length - 1).Trim());
+                    TagText = HTMLCode.Substring(HTMLCode.IndexOf("Columns="));
                     TempString = ">";
-                    if (BirthDay.IndexOf(">") + 1 > BirthDay.IndexOf(" ") + 1)
+                    if (TagText.IndexOf(">") + 1 > TagText.IndexOf(" ") + 1)
                         TempString = " ";
-                    TableColumns = Convert.ToInt32(BirthDay.Substring("Columns=".Length, BirthDay.IndexOf(TempString) + 1 - "Columns=".Length - 1).Trim());
+                    TableColumns = Convert.ToInt32(TagText.Substring("Columns=".Length, TagText.IndexOf(TempString) + 1 - "Columns=".Length - 1).Trim());
 
-                    BirthDay = BirthDay.Substring("Columns=".Length + TableColumns.ToString().Length);
+                    TagText = TagText.Substring("Columns=".Length + TableColumns.ToString().Length);
 
                     if (TempString == " ")
-                        TableParams = BirthDay.Substring(0, BirthDay.IndexOf(">"));
+                        TableParams = TagText.Substring(0, TagText.IndexOf(">"));
 
-                    TableStr = BirthDay.Substring(BirthDay.IndexOf(">") + 1, BirthDay.IndexOf("</Labels>") + 1 - (BirthDay.IndexOf(">") + 1 + 1)); //Dette er den del af HTMLCode, som skal gentages i hver tabelcelle.
+                    TableStr = TagText.Substring(TagText.IndexOf(">") + 1, TagText.IndexOf("</Labels>") + 1 - (TagText.IndexOf(">") + 1 + 1)); //Dette er den del af HTMLCode, som skal gentages i hver tabelcelle.
                     if (HTMLCode.IndexOf("<Labels Rows=") + 1 == 1)
                         HTMLCode = "<TableInStr>" + HTMLCode.Substring(HTMLCode.LastIndexOf("</Labels>") + 1 + 8); //-1 + 1 + 8
                     else
@@ -221,13 +221,13 @@ And (Students.Aktivitet = '{Aktivitet.Replace("'", "''")}')
                 if (HTMLCode.Contains("<List Rows="))
                 {
                     ListInStr = true;
-                    BirthDay = HTMLCode.Substring(HTMLCode.IndexOf("<List Rows="));
-                    ListRowsStr = BirthDay.Substring("<List Rows=".Length, BirthDay.IndexOf(">") + 1 - "<List Rows=".Length - 1).Trim(' ');
+                    string TagText = HTMLCode.Substring(HTMLCode.IndexOf("<List Rows="));
+                    ListRowsStr = TagText.Substring("<List Rows=".Length, TagText.IndexOf(">") + 1 - "<List Rows=".Length - 1).Trim(' ');
                     if (ListRowsStr.Equals("x", StringComparison.OrdinalIgnoreCase))
                         ListRows = 100000000;
                     else
                         ListRows = Convert.ToInt32(ListRowsStr);
-                    ListStr = BirthDay.Substring(BirthDay.IndexOf(">") + 1, BirthDay.IndexOf("</List>") + 1 - (BirthDay.IndexOf(">") + 1 + 1)); //Dette er den del af HTMLCode, som skal gentages.
+                    ListStr = TagText.Substring(TagText.IndexOf(">") + 1, TagText.IndexOf("</List>") + 1 - (TagText.IndexOf(">") + 1 + 1)); //Dette er den del af HTMLCode, som skal gentages.
                     ListStr = ListStr.Replace("</List>", "");
                     if (HTMLCode.IndexOf("<List Rows=") + 1 == 1)
                         HTMLCode = "<ListInStr>" + HTMLCode.Substring(HTMLCode.LastIndexOf("</List>") + 1 + 6);
@@ -609,11 +609,11 @@ Order By Students.StudieNr
 
                                     if (UPNInStr && string.IsNullOrWhiteSpace(UPN))//Hvis den ikke valgte AD AD_Attribute.userPrincipalName, prøv at hent direkte fra databasen, hvis det er et problem med ADSI fra portalen.)
                                     {
-                                        var temp = await GetADAttributeFromDB(UserName, "userPrincipalName", "User");
-                                        if (temp == null)
+                                        var UPNAttribute = await GetADAttributeFromDB(UserName, "userPrincipalName", "User");
+                                        if (UPNAttribute == null)
                                             UPN = ReplaceWithEmptyString;
                                         else
-                                            UPN = temp.Value;
+                                            UPN = UPNAttribute.Value;
                                         HTMLCodeDummy = HTMLCodeDummy.Replace("<UPN>", UPN != ReplaceWithEmptyString ? UPN : ReplaceWithEmptyString);
                                     }
                                 }
@@ -625,10 +625,10 @@ Order By Students.StudieNr
                                     {
                                         if (DBFieldRow != null)
                                         {
-                                            var temp1 = DBFieldRow[DBField] != DBNull.Value ? DBFieldRow[DBField].ToString() : "";
-                                            if (temp1 != null)
+                                            var DBFieldValue = DBFieldRow[DBField] != DBNull.Value ? DBFieldRow[DBField].ToString() : "";
+                                            if (DBFieldValue != null)
                                             {
-                                                HTMLCodeDummy = HTMLCodeDummy.Replace("<" + DBField + ">", temp1);
+                                                HTMLCodeDummy = HTMLCodeDummy.Replace("<" + DBField + ">", DBFieldValue);
                                                 continue;
                                             }
                                         }
