@@ -186,9 +186,9 @@ Where
                 string Password = await CreatePassword(TemplateRow, TempDatasetUsers.Tables[0].Select($"(Username = '{userRow["Username"].ToString().Replace("'", "''")}')").CopyToDataTable(), ResetPassword, LocalSQLDBConnection2);
                 if (!string.IsNullOrWhiteSpace(Password))
                 {
-                    var NewDNE = new KeyValuePair<string, string>((string)userRow["Username"], Password);
+                    var UserPassword = new KeyValuePair<string, string>((string)userRow["Username"], Password);
                     lock (Passwords)
-                        Passwords.Add(NewDNE);
+                        Passwords.Add(UserPassword);
                 }
             }
         }
@@ -420,22 +420,22 @@ Update Students Set InitialPassword = Null From Students Where (StudieNr = @User
 
         public async Task PIDs_Insert(int PID, UMSPrograms UMSProgram, ExternalPrograms ExternalProgram, List<ProcessInstance> PIDsList)
         {
-            SqlDataReader RecordID = await new SqlCommand(@$"
+            SqlDataReader IDReader = await new SqlCommand(@$"
 Insert Into PIDs (PID, UMSProgram, ExternalProgram) Values ({PID}, {(int)UMSProgram}, {(int)ExternalProgram})
 SELECT Convert(int, SCOPE_IDENTITY()) As ID
 ", SQLDBConnection)
             { CommandTimeout = CommandTimeOut }.ExecuteReaderAsync();
-            if (RecordID.HasRows)
+            if (IDReader.HasRows)
             {
-                RecordID.Read();
-                int ID = (int)RecordID["ID"];
+                IDReader.Read();
+                int ID = (int)IDReader["ID"];
                 ProcessInstance NewPID = new()
                 {
                     ID = ID,
                     PID = PID,
                     UMSProgram = UMSProgram
                 };
-                RecordID.Close();
+                IDReader.Close();
                 PIDsList.Add(NewPID);
             }
         }
@@ -535,7 +535,7 @@ SELECT Convert(int, SCOPE_IDENTITY()) As ID
 
         public void RunProgramWithOutputToLog(string Path, string Filename, List<string> arguments)
         {
-            ProcessStartInfo info2 = new()
+            ProcessStartInfo StartInfo = new()
             {
                 FileName = Path + @"\" + Filename,
                 WindowStyle = ProcessWindowStyle.Hidden,
@@ -545,14 +545,14 @@ SELECT Convert(int, SCOPE_IDENTITY()) As ID
                 RedirectStandardError = true
             };
             if (!string.IsNullOrWhiteSpace(LogFilePostFix))
-                info2.ArgumentList.Add($"/{IniFileParameterName}:{LogFilePostFix}");
+                StartInfo.ArgumentList.Add($"/{IniFileParameterName}:{LogFilePostFix}");
 
                 foreach (var arg in arguments)
             {
-                info2.ArgumentList.Add(arg);
+                StartInfo.ArgumentList.Add(arg);
             }
 
-            Process RunProc = Process.Start(info2);
+            Process RunProc = Process.Start(StartInfo);
             RunProc.ErrorDataReceived += new DataReceivedEventHandler(ErrorDataHandler);
             RunProc.OutputDataReceived += new DataReceivedEventHandler(OutputDataHandler);
             RunProc.BeginOutputReadLine();
@@ -626,10 +626,10 @@ Select Top 1 CustomerID From LicenseKeys
             await Task.Run(() => da.Fill(TempDataset));
             if (TempDataset.Tables[0].Rows.Count == 0)
                 return;
-            MailAccount GlobalAddress = MailAccounts.First(x => x.ID == (int)TempDataset.Tables[0].Rows[0]["Mail_ID"]);
+            MailAccount TemplateMailAccount = MailAccounts.First(x => x.ID == (int)TempDataset.Tables[0].Rows[0]["Mail_ID"]);
             int CustomerID = (int)TempDataset.Tables[1].Rows[0]["CustomerID"];
             MailSubject += " - " + CustomerID.ToString();
-            await SendMailAsync(GlobalAddress.ID, GlobalAddress.MailAccountFrom, GlobalAddress.MailAccountTo, MailSubject, MailBody, false);
+            await SendMailAsync(TemplateMailAccount.ID, TemplateMailAccount.MailAccountFrom, TemplateMailAccount.MailAccountTo, MailSubject, MailBody, false);
         }
 
         #endregion
