@@ -111,20 +111,20 @@ public partial class UserManagement
         }
 
         // Loop through all attachments in the body, as these are actually the embedded images
-        foreach (var item in Email.AlternateViews)
+        foreach (var View in Email.AlternateViews)
         {
-            foreach (var item2 in item.LinkedResources)
+            foreach (var Resource in View.LinkedResources)
             {
                 var attachment = new FileAttachment()
                 {
                     OdataType = "#microsoft.graph.fileAttachment",
-                    Name = item2.ContentId,
-                    ContentId = item2.ContentId,
+                    Name = Resource.ContentId,
+                    ContentId = Resource.ContentId,
                     IsInline = true,
                 };
                 using (var memoryStream = new MemoryStream())
                 {
-                    item2.ContentStream.CopyTo(memoryStream);
+                    Resource.ContentStream.CopyTo(memoryStream);
                     attachment.ContentBytes = memoryStream.ToArray();
                 }
                 request.Message.Attachments = request.Message.Attachments ?? new List<Attachment>();
