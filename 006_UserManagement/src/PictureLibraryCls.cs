@@ -228,7 +228,7 @@ Order By UserName
         {
             ConcurrentQueue<FoundPictures> FoundPictures = new ConcurrentQueue<FoundPictures>();
 
-            List<PictureLibrary> PictureLibrary = LibraryType switch
+            List<PictureLibrary> PictureLibraryList = LibraryType switch
             {
                 UserTypes.Employee => EmployeePictures,
                 UserTypes.Student => StudentPictures,
@@ -237,7 +237,7 @@ Order By UserName
 
             Parallel.ForEach(Rows.AsEnumerable(), Row =>
             {
-                foreach (PictureLibrary PictureLib in PictureLibrary)
+                foreach (PictureLibrary PictureLib in PictureLibraryList)
                 {
                     string Record2FindJPG = "";
                     switch (PictureLib.Field2Use.ToLower())
@@ -309,17 +309,17 @@ Order By UserName
 
         public FoundPictures GetPicture(UserTypes UserType, string Username, string SSN)
         {
-            List<PictureLibrary> PictureLibrary = UserType switch
+            List<PictureLibrary> PictureLibraryList = UserType switch
             {
                 UserTypes.Employee => EmployeePictures,
                 UserTypes.Student => StudentPictures,
                 _ => null,
             };
 
-            if (PictureLibrary == null)
+            if (PictureLibraryList == null)
                 return null;
 
-            foreach (PictureLibrary PictureLib in PictureLibrary)
+            foreach (PictureLibrary PictureLib in PictureLibraryList)
             {
                 string Record2FindJPG = "";
                 switch (PictureLib.Field2Use.ToLower())
