@@ -282,10 +282,10 @@ Order By Students.StudieNr
 ";
                     using (SqlCommand M_Command = new SqlCommand(SQLStr, LocalSQLDBConnection))
                     {
-                        DataSet tempDataset = new DataSet();
+                        DataSet FieldValuesDataset = new DataSet();
                         using (SqlDataAdapter M_dataAdapter = new SqlDataAdapter(M_Command))
-                            M_dataAdapter.Fill(tempDataset);
-                        DBFieldDataset = tempDataset.Tables[0].AsEnumerable().ToList();
+                            M_dataAdapter.Fill(FieldValuesDataset);
+                        DBFieldDataset = FieldValuesDataset.Tables[0].AsEnumerable().ToList();
                     }
                 }
 
