@@ -15,7 +15,7 @@ namespace UserManagement
             string FileContents = string.Empty;
             // Retrieve the calling assembly so we don't assume this method belongs to the assembly
             //   containing the embedded file
-            Assembly ExecutingAssembly = Assembly.GetCallingAssembly();
+            Assembly CallingAssembly = Assembly.GetCallingAssembly();
 
             // Loop through the list of resources in the calling assembly to see if we can
             //   find this resource
@@ -25,13 +25,13 @@ namespace UserManagement
                 if (resource.EndsWith(resourceName, System.StringComparison.OrdinalIgnoreCase))
                 {
                     // If we found something we grab an input stream to the resource
-                    using (Stream EmailTemplate = ExecutingAssembly.GetManifestResourceStream(resource))
+                    using (Stream ResourceStream = CallingAssembly.GetManifestResourceStream(resource))
                     {
-                        if (EmailTemplate == null)
+                        if (ResourceStream == null)
                         {
                             throw new System.InvalidOperationException("Resource not found: " + resourceName);
                         }
-                        FileContents = new StreamReader(EmailTemplate).ReadToEnd();
+                        FileContents = new StreamReader(ResourceStream).ReadToEnd();
                     }
                     break;
                 }

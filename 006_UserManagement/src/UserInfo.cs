@@ -139,7 +139,7 @@ Left Join (
 
 Where
 Students.StudieNr = @username
-".ToString(), localSQLDBConnection);
+", localSQLDBConnection);
         // A null name is sent as empty text; the parameter is declared as NVarChar of size 200.
         SQLCommand.Parameters.Add("@username", SqlDbType.NVarChar, 200).Value = UserName ?? "";
         // The connection must already be open, since ExecuteReader is called without opening it.

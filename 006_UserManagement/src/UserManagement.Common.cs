@@ -320,9 +320,9 @@ Exec sp_executesql @SQLStr
             for (int i = 0; i < opts.RequireDigitCount; i++)
                 digitPositions.Add(PasswordGetRandomValue(positionsArray));
 
-            var requiredPositions = new List<int>();
+            var nonAlphanumericPositions = new List<int>();
             for (int i = 0; i < opts.RequireNonAlphanumericCount; i++)
-                requiredPositions.Add(PasswordGetRandomValue(positionsArray));
+                nonAlphanumericPositions.Add(PasswordGetRandomValue(positionsArray));
 
             for (int i = 0; i < RandomPasswordLength; i++)
             {
@@ -338,7 +338,7 @@ Exec sp_executesql @SQLStr
                 {
                     Password += PasswordGetRandomChar(opts.Digit);
                 }
-                else if (requiredPositions.Contains(i))
+                else if (nonAlphanumericPositions.Contains(i))
                 {
                     Password += PasswordGetRandomChar(opts.NonAlphanumeric);
                 }
