@@ -3044,8 +3044,8 @@ Order By TimeTableContentAndFormatSettings.ID
             string AllDaySubject = "";
             string LastSkemaBegivenhedID = "";
             string Stykker;
-            string StartTime1;
-            string EndTime1;
+            string TempStartTime;
+            string TempEndTime;
 
             EventLog Log = new EventLog();
             Log.Source = "Application";
@@ -3350,9 +3350,9 @@ And (SkemaBrikker_Students.Excluded = 'False')
             // Compute counter of rows
             LastSkemaBegivenhedID = "";
 
-            foreach (DataRow Fields2 in Fields.Tables[0].Rows)
+            foreach (DataRow Row in Fields.Tables[0].Rows)
             {
-                SkemaBegivenhedID = Fields2["SkemaBegivenhed_ID"].ToString();
+                SkemaBegivenhedID = Row["SkemaBegivenhed_ID"].ToString();
                 if (SkemaBegivenhedID != LastSkemaBegivenhedID)
                 {
                     Counter += 1L;
@@ -3365,8 +3365,8 @@ And (SkemaBrikker_Students.Excluded = 'False')
 
             LastSkemaBegivenhedID = Fields.Tables[0].Rows[0]["SkemaBegivenhed_ID"].ToString();
             SkemaBegivenhedID = Fields.Tables[0].Rows[0]["SkemaBegivenhed_ID"].ToString();
-            StartTime1 = Fields.Tables[0].Rows[0]["StartTime"].ToString();
-            EndTime1 = Fields.Tables[0].Rows[0]["EndTime"].ToString();
+            TempStartTime = Fields.Tables[0].Rows[0]["StartTime"].ToString();
+            TempEndTime = Fields.Tables[0].Rows[0]["EndTime"].ToString();
             TempTimeTableDate = Fields.Tables[0].Rows[0]["Dato"].ToString();
             TempTimeTableEndDate = Fields.Tables[0].Rows[0]["EndDate"].ToString();
             TempAdminServerID = (int)Fields.Tables[0].Rows[0]["SkemaBrikkerAdminServers_ID"];
@@ -3416,7 +3416,7 @@ And (SkemaBrikker_Students.Excluded = 'False')
             Counter = -1;
 
             // Rows
-            DataRow Fields1 = null;
+            DataRow CurrentRow = null;
 
             FormatAndContent CurrentFormatAndContent = FormatAndContents.FirstOrDefault(x => x.AdminServerIDs.Contains(TempAdminServerID));
 
@@ -3468,11 +3468,11 @@ And (SkemaBrikker_Students.Excluded = 'False')
 
             for (int Count = 0; Count < RowCount; Count++)
             {
-                Fields1 = Fields.Tables[0].Rows[Count];
+                CurrentRow = Fields.Tables[0].Rows[Count];
 
-                if (oldAdminServerID != (int)Fields1["SkemaBrikkerAdminServers_ID"])
+                if (oldAdminServerID != (int)CurrentRow["SkemaBrikkerAdminServers_ID"])
                 {
-                    CurrentFormatAndContent = FormatAndContents.FirstOrDefault(x => x.AdminServerIDs.Contains((int)Fields1["SkemaBrikkerAdminServers_ID"]));
+                    CurrentFormatAndContent = FormatAndContents.FirstOrDefault(x => x.AdminServerIDs.Contains((int)CurrentRow["SkemaBrikkerAdminServers_ID"]));
 
                     if (Language == LanguageTypes._UNDETERMINED)
                     {
@@ -3514,7 +3514,7 @@ And (SkemaBrikker_Students.Excluded = 'False')
                             break;
                     }
 
-                    oldAdminServerID = (int)Fields1["SkemaBrikkerAdminServers_ID"];
+                    oldAdminServerID = (int)CurrentRow["SkemaBrikkerAdminServers_ID"];
                 }
 
                 if (SkemaBegivenhedID != LastSkemaBegivenhedID)
@@ -3538,47 +3538,47 @@ And (SkemaBrikker_Students.Excluded = 'False')
                     TempUmsHomework = "";
                     TempLessonNumberStr = "";
 
-                    if (Fields1["Comments"] != DBNull.Value) { TempComment = Fields1["Comments"].ToString(); }
-                    if (Fields1["Homework"] != DBNull.Value) { TempHomework = Fields1["Homework"].ToString(); }
-                    if (Fields1["Label"] != DBNull.Value) { TempLabel = Fields1["Label"].ToString(); }
-                    if (Fields1["BlockType"] != DBNull.Value) { TempBlockType = Fields1["BlockType"].ToString(); }
-                    if (Fields1["UMS_Comments"] != DBNull.Value) { TempUmsComment = Fields1["UMS_Comments"].ToString(); }
-                    if (Fields1["UMS_Homework"] != DBNull.Value) { TempUmsHomework = Fields1["UMS_Homework"].ToString(); }
+                    if (CurrentRow["Comments"] != DBNull.Value) { TempComment = CurrentRow["Comments"].ToString(); }
+                    if (CurrentRow["Homework"] != DBNull.Value) { TempHomework = CurrentRow["Homework"].ToString(); }
+                    if (CurrentRow["Label"] != DBNull.Value) { TempLabel = CurrentRow["Label"].ToString(); }
+                    if (CurrentRow["BlockType"] != DBNull.Value) { TempBlockType = CurrentRow["BlockType"].ToString(); }
+                    if (CurrentRow["UMS_Comments"] != DBNull.Value) { TempUmsComment = CurrentRow["UMS_Comments"].ToString(); }
+                    if (CurrentRow["UMS_Homework"] != DBNull.Value) { TempUmsHomework = CurrentRow["UMS_Homework"].ToString(); }
 
-                    StartTime1 = Fields1["StartTime"].ToString();
-                    EndTime1 = Fields1["EndTime"].ToString();
-                    TempTimeTableDate = Fields1["Dato"].ToString();
-                    TempTimeTableEndDate = Fields1["EndDate"].ToString();
-                    TempAdminServerID = (int)Fields1["SkemaBrikkerAdminServers_ID"];
-                    TempTimeTableID = Fields1["SkemaBegivenhed_ID"].ToString();
+                    TempStartTime = CurrentRow["StartTime"].ToString();
+                    TempEndTime = CurrentRow["EndTime"].ToString();
+                    TempTimeTableDate = CurrentRow["Dato"].ToString();
+                    TempTimeTableEndDate = CurrentRow["EndDate"].ToString();
+                    TempAdminServerID = (int)CurrentRow["SkemaBrikkerAdminServers_ID"];
+                    TempTimeTableID = CurrentRow["SkemaBegivenhed_ID"].ToString();
 
-                    TempNumberOfParticipants = (int)Fields1["NumberOfParticipants"];
-                    TempNumberOfTeachers = (int)Fields1["NumberOfTeachers"];
-                    TempNumberOfRooms = (int)Fields1["NumberOfRooms"];
-                    TempNumberOfActivities = (int)Fields1["NumberOfActivities"];
-                    TempNumberOfCourses = (int)Fields1["NumberOfCourses"];
-                    TempTimeTableRealDate = (DateTime)Fields1["RealStartDate"];
-                    TempTimeTableRealEndDate = (DateTime)Fields1["RealEndDate"];
-                    TempTimeTableRealStartDateTime = (DateTime)Fields1["RealStartDateTime"];
-                    TempTimeTableRealEndDateTime = (DateTime)Fields1["RealEndDateTime"];
-                    TempAllowAbsence = (bool)Fields1["AllowAbsence"];
-                    TempAllDayEvent = (bool)Fields1["AllDayEvent"];
-                    TempOtherActivity = (bool)Fields1["OtherActivity"];
-                    TempExamEvent = (bool)Fields1["ExamEvent"];
-                    TempCensor = (bool)Fields1["Censor"];
-                    TempIsPrivate = (bool)Fields1["IsPrivate"];
+                    TempNumberOfParticipants = (int)CurrentRow["NumberOfParticipants"];
+                    TempNumberOfTeachers = (int)CurrentRow["NumberOfTeachers"];
+                    TempNumberOfRooms = (int)CurrentRow["NumberOfRooms"];
+                    TempNumberOfActivities = (int)CurrentRow["NumberOfActivities"];
+                    TempNumberOfCourses = (int)CurrentRow["NumberOfCourses"];
+                    TempTimeTableRealDate = (DateTime)CurrentRow["RealStartDate"];
+                    TempTimeTableRealEndDate = (DateTime)CurrentRow["RealEndDate"];
+                    TempTimeTableRealStartDateTime = (DateTime)CurrentRow["RealStartDateTime"];
+                    TempTimeTableRealEndDateTime = (DateTime)CurrentRow["RealEndDateTime"];
+                    TempAllowAbsence = (bool)CurrentRow["AllowAbsence"];
+                    TempAllDayEvent = (bool)CurrentRow["AllDayEvent"];
+                    TempOtherActivity = (bool)CurrentRow["OtherActivity"];
+                    TempExamEvent = (bool)CurrentRow["ExamEvent"];
+                    TempCensor = (bool)CurrentRow["Censor"];
+                    TempIsPrivate = (bool)CurrentRow["IsPrivate"];
 
-                    if (Fields1["LEKTIONSNR"] != DBNull.Value) { string Tmp = Fields1["LEKTIONSNR"].ToString(); }
-                    if (Fields1["WhenUpdated"] != DBNull.Value) { TempWhenUpdated = (DateTime)Fields1["WhenUpdated"]; } else { TempWhenUpdated = DateTime.MinValue; }
+                    if (CurrentRow["LEKTIONSNR"] != DBNull.Value) { string Tmp = CurrentRow["LEKTIONSNR"].ToString(); }
+                    if (CurrentRow["WhenUpdated"] != DBNull.Value) { TempWhenUpdated = (DateTime)CurrentRow["WhenUpdated"]; } else { TempWhenUpdated = DateTime.MinValue; }
 
-                    if (Options.Absence_TooLate && ObjectType == ObjectTypes.Student) { TempAbsenceTooLate = (int)Fields1["TooLate"]; }
-                    if (Options.Absence_Status && ObjectType == ObjectTypes.Student) { TempAbsenceStatus = (int)Fields1["AbsenceStatus"]; }
-                    if (Options.Absence_Verified) { TempVerified = (bool)Fields1["verified"]; }
-                    if (Options.ELearningForce_URL) { TempElearningForceURL = Fields1["URL"].ToString(); }
+                    if (Options.Absence_TooLate && ObjectType == ObjectTypes.Student) { TempAbsenceTooLate = (int)CurrentRow["TooLate"]; }
+                    if (Options.Absence_Status && ObjectType == ObjectTypes.Student) { TempAbsenceStatus = (int)CurrentRow["AbsenceStatus"]; }
+                    if (Options.Absence_Verified) { TempVerified = (bool)CurrentRow["verified"]; }
+                    if (Options.ELearningForce_URL) { TempElearningForceURL = CurrentRow["URL"].ToString(); }
 
                     if (Options.InternetBlock)
                     {
-                        if (Fields1["blocked"].ToString() != "0") { TempTimeTableBlocked = true; } else { TempTimeTableBlocked = false; }
+                        if (CurrentRow["blocked"].ToString() != "0") { TempTimeTableBlocked = true; } else { TempTimeTableBlocked = false; }
                     }
                 }
 
@@ -3588,20 +3588,20 @@ And (SkemaBrikker_Students.Excluded = 'False')
                 switch (ObjectType)
                 {
                     case ObjectTypes.Student:
-                        StudentAdd(Fields1, CurrentFormatAndContent); break;
+                        StudentAdd(CurrentRow, CurrentFormatAndContent); break;
                     case ObjectTypes.Teacher:
                     case ObjectTypes.Employee:
-                        EmployeeAdd(Fields1, CurrentFormatAndContent); break;
+                        EmployeeAdd(CurrentRow, CurrentFormatAndContent); break;
                     case ObjectTypes.Room:
-                        RoomAdd(Fields1, CurrentFormatAndContent); break;
+                        RoomAdd(CurrentRow, CurrentFormatAndContent); break;
                     case ObjectTypes.Activity:
                     case ObjectTypes.Lecture:
-                        ActivityAdd(Fields1, CurrentFormatAndContent); break;
+                        ActivityAdd(CurrentRow, CurrentFormatAndContent); break;
                 }
 
 
                 // Add to Body
-                BodyAdd(Fields1, CurrentFormatAndContent);
+                BodyAdd(CurrentRow, CurrentFormatAndContent);
 
                 // End last round
                 if (Count == RowCount - 1)
@@ -3722,15 +3722,15 @@ And (SkemaBrikker_Students.Excluded = 'False')
                         }
 
                         // Add a UMS comments
-                        bool Prefix2 = Prefix;
+                        bool UmsPrefix = Prefix;
 
                         if (BodyCommentsCounter > 0 & !string.IsNullOrEmpty(TempUmsComment))
                         {
                             HugeBody += " ";
-                            Prefix2 = false;
+                            UmsPrefix = false;
                         }
 
-                        BodyPart = ConcatBodyStr(new string[] { TempUmsComment }, 1, BodyType.UMS_Comments, TempLanguageTypes, Prefix2);
+                        BodyPart = ConcatBodyStr(new string[] { TempUmsComment }, 1, BodyType.UMS_Comments, TempLanguageTypes, UmsPrefix);
 
                         if (!string.IsNullOrEmpty(BodyPart))
                         {
@@ -3750,14 +3750,14 @@ And (SkemaBrikker_Students.Excluded = 'False')
                         }
 
                         // Add a UMS homework
-                        bool Prefix2 = Prefix;
+                        bool UmsPrefix = Prefix;
                         if (BodyHomeworkCounter > 0 & !string.IsNullOrEmpty(TempUmsHomework))
                         {
                             HugeBody += " ";
-                            Prefix2 = false;
+                            UmsPrefix = false;
                         }
 
-                        BodyPart = ConcatBodyStr(new string[] { TempUmsHomework }, 1, BodyType.UMS_Homework, TempLanguageTypes, Prefix2);
+                        BodyPart = ConcatBodyStr(new string[] { TempUmsHomework }, 1, BodyType.UMS_Homework, TempLanguageTypes, UmsPrefix);
 
                         if (!string.IsNullOrEmpty(BodyPart))
                         {
@@ -3791,8 +3791,8 @@ And (SkemaBrikker_Students.Excluded = 'False')
                             TimeTableRealEndDate = TempTimeTableRealEndDate,
                             TimeTableRealStartDateTime = TempTimeTableRealStartDateTime,
                             TimeTableRealEndDateTime = TempTimeTableRealEndDateTime,
-                            StartTime = StartTime1, 
-                            EndTime = EndTime1,
+                            StartTime = TempStartTime, 
+                            EndTime = TempEndTime,
                             Subject = SubjectStr, 
                             Location = LocationStr, 
                             Teacher = TeacherStr, 
