@@ -3047,9 +3047,6 @@ Order By TimeTableContentAndFormatSettings.ID
             string TempStartTime;
             string TempEndTime;
 
-            EventLog Log = new EventLog();
-            Log.Source = "Application";
-
             string Subject_Phrase = "";
             string Location_Phrase = "";
             string Teacher_Phrase = "";
@@ -3323,20 +3320,20 @@ And (SkemaBrikker_Students.Excluded = 'False')
             catch (Exception Exc)
             {
                 // Log to eventviewer
-                EventLog Log2 = new EventLog();
-                Log2.Source = "UMS Web";
+                EventLog Log = new EventLog();
+                Log.Source = "UMS Web";
 
-                string Tmp = "";
+                string OptionLines = "";
 
-                if (Options.Absence_TooLate) Tmp += "Absence_TooLate = " + Options.Absence_TooLate.ToString() + "\r\n";
-                if (Options.Absence_Status) Tmp += "Absence_Status = " + Options.Absence_Status.ToString() + "\r\n";
-                if (Options.Absence_Verified) Tmp += "Absence_Verified = " + Options.Absence_Verified.ToString() + "\r\n";
-                if (Options.ELearningForce_URL) Tmp += "ELearningForce_URL = " + Options.ELearningForce_URL.ToString() + "\r\n";
-                if (Options.InternetBlock) Tmp += "InternetBlock = " + Options.InternetBlock.ToString() + "\r\n";
+                if (Options.Absence_TooLate) OptionLines += "Absence_TooLate = " + Options.Absence_TooLate.ToString() + "\r\n";
+                if (Options.Absence_Status) OptionLines += "Absence_Status = " + Options.Absence_Status.ToString() + "\r\n";
+                if (Options.Absence_Verified) OptionLines += "Absence_Verified = " + Options.Absence_Verified.ToString() + "\r\n";
+                if (Options.ELearningForce_URL) OptionLines += "ELearningForce_URL = " + Options.ELearningForce_URL.ToString() + "\r\n";
+                if (Options.InternetBlock) OptionLines += "InternetBlock = " + Options.InternetBlock.ToString() + "\r\n";
 
-                Tmp = "\r\n" + Tmp;
+                OptionLines = "\r\n" + OptionLines;
 
-                Log2.WriteEntry("UserType = " + ObjectType.ToString() + "\r\nSQLCriteria = " + SQLCriteria + Tmp +
+                Log.WriteEntry("UserType = " + ObjectType.ToString() + "\r\nSQLCriteria = " + SQLCriteria + OptionLines +
                     "\r\nCallerSystemName = " + CallerSystemName + "\r\nCallerSystemNameInteger = " + TempAdminServerID.ToString() + "\r\nLanguage = " + Language.ToString() + "\r\nError = " + Exc.Message + "\r\nStack = " + Exc.StackTrace + "\r\nSQL = " + SQLDBCommandString, EventLogEntryType.Error);
 
                 throw;
