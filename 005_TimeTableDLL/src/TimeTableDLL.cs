@@ -3043,7 +3043,6 @@ Order By TimeTableContentAndFormatSettings.ID
             string SQLDBCommandString = "";
             string AllDaySubject = "";
             string LastSkemaBegivenhedID = "";
-            string Stykker;
             string TempStartTime;
             string TempEndTime;
 
@@ -3372,7 +3371,6 @@ And (SkemaBrikker_Students.Excluded = 'False')
             TempElearningForceURL = "";
             TempLessonNumberStr = "";
 
-            if (Fields.Tables[0].Rows[0]["LEKTIONSNR"] != DBNull.Value) { Stykker = Fields.Tables[0].Rows[0]["LEKTIONSNR"].ToString(); }
             if (Fields.Tables[0].Rows[0]["Comments"] != DBNull.Value) { TempComment = Fields.Tables[0].Rows[0]["Comments"].ToString(); }
             if (Fields.Tables[0].Rows[0]["Homework"] != DBNull.Value) { TempHomework = Fields.Tables[0].Rows[0]["Homework"].ToString(); }
             if (Fields.Tables[0].Rows[0]["Label"] != DBNull.Value) { TempLabel = Fields.Tables[0].Rows[0]["Label"].ToString(); }
@@ -3565,7 +3563,6 @@ And (SkemaBrikker_Students.Excluded = 'False')
                     TempCensor = (bool)CurrentRow["Censor"];
                     TempIsPrivate = (bool)CurrentRow["IsPrivate"];
 
-                    if (CurrentRow["LEKTIONSNR"] != DBNull.Value) { string Tmp = CurrentRow["LEKTIONSNR"].ToString(); }
                     if (CurrentRow["WhenUpdated"] != DBNull.Value) { TempWhenUpdated = (DateTime)CurrentRow["WhenUpdated"]; } else { TempWhenUpdated = DateTime.MinValue; }
 
                     if (Options.Absence_TooLate && ObjectType == ObjectTypes.Student) { TempAbsenceTooLate = (int)CurrentRow["TooLate"]; }
