@@ -659,7 +659,7 @@ namespace TimeTableDLL
                     }
             }
 
-            for (int Counts = 0, loopTo = Counter - 1; Counts <= loopTo; Counts++)
+            for (int Counts = 0; Counts < Counter; Counts++)
             {
                 if (!(Str[Counts] == null))
                 {
