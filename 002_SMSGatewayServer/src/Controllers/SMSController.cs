@@ -91,7 +91,7 @@ namespace SMSGatewayServer.Controllers
                     Init.ObjEventLog.WriteEntry("Send SMS" + Environment.NewLine + "Gateway = " + Init.Gateways[GatewayCounter].URL + Environment.NewLine + LogFile, System.Diagnostics.EventLogEntryType.Information);
                     try
                     {
-                        await Init.SMSGatewayServer.UpdateSMS2Log(Init.Gateways[GatewayCounter].ModemType, Init.Gateways[GatewayCounter].ID, DBID, Output.ToString(), DateTime.Now);
+                        await Init.SMSGatewayServer.UpdateSMS2Log(Init.Gateways[GatewayCounter].ModemType, Init.Gateways[GatewayCounter].ID, DBID, Output, DateTime.Now);
                     }
                     catch (Exception ex)
                     {
@@ -412,15 +412,15 @@ namespace SMSGatewayServer.Controllers
                 {
                     return;
                 }
-                if (NewSMS.status == 0)
+                if (NewSMS.status == (int)UMS.Common.SMS.SMSStatus.Sent)
                 {
                     //Sent
                     DateTime SentTime = NewSMS.sent ?? DateTime.Now;
-                    NewSMS.id = await Init.SMSGatewayServer.UpdateSMSLog_Success((long)NewSMS.id, SentTime, Gateway.ID);
+                    NewSMS.id = await Init.SMSGatewayServer.UpdateSMSLog_Success(NewSMS.id, SentTime, Gateway.ID);
                 }
                 else
                 {
-                    NewSMS.id = await Init.SMSGatewayServer.UpdateSMS2LogStatus((long)NewSMS.id, NewSMS.status, Gateway.ID);
+                    NewSMS.id = await Init.SMSGatewayServer.UpdateSMS2LogStatus(NewSMS.id, NewSMS.status, Gateway.ID);
                 }
 
                 OrgMessageXML = Init.SMSGatewayServer.UserManagement.ConvertObjectToXmlString(NewSMS);
