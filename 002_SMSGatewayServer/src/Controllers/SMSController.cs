@@ -314,18 +314,18 @@ namespace SMSGatewayServer.Controllers
             try
             {
 
-                HttpRequestMessage Request1 = new HttpRequestMessage() { Method = HttpMethod.Post };
-                Request1.RequestUri = new Uri(URL + "/SMSServer/SMSServices.asmx/CheckMobilePhoneNumberExists");
+                HttpRequestMessage Request = new HttpRequestMessage() { Method = HttpMethod.Post };
+                Request.RequestUri = new Uri(URL + "/SMSServer/SMSServices.asmx/CheckMobilePhoneNumberExists");
                 List<KeyValuePair<string, string>> postValues = new List<KeyValuePair<string, string>>()
                     {
                         new KeyValuePair <string, string>("MobilePhoneNumber", PhoneNumber)
                     };
 
                 FormUrlEncodedContent FormContent = new FormUrlEncodedContent(postValues);
-                Request1.Content = FormContent;
-                Request1.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/x-www-form-urlencoded");
+                Request.Content = FormContent;
+                Request.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/x-www-form-urlencoded");
 
-                string Result = await MakeHttpClientCall(Request1);
+                string Result = await MakeHttpClientCall(Request);
                 System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
                 try
                 {
@@ -344,14 +344,14 @@ namespace SMSGatewayServer.Controllers
                 if (PostResult.Result)
                 {
                     //It is exitsing on this UMS installation
-                    Request1 = new HttpRequestMessage { Method = HttpMethod.Post };
+                    Request = new HttpRequestMessage { Method = HttpMethod.Post };
                     switch (ModemType)
                     {
                         case UMS.Common.SMS.ModemTypes.FoxBox:
-                            Request1.RequestUri = new Uri(URL + "/SMSServer/FoxBox.asmx/IncomingSMS");
+                            Request.RequestUri = new Uri(URL + "/SMSServer/FoxBox.asmx/IncomingSMS");
                             break;
                         case UMS.Common.SMS.ModemTypes.InLogicModem:
-                            Request1.RequestUri = new Uri(URL + "/SMSServer/inLogicModem.asmx/IncomingSMS");
+                            Request.RequestUri = new Uri(URL + "/SMSServer/inLogicModem.asmx/IncomingSMS");
                             break;
                     }
 
@@ -361,10 +361,10 @@ namespace SMSGatewayServer.Controllers
                         new KeyValuePair <string, string>(ModemType == UMS.Common.SMS.ModemTypes.GSMFacilityTestTool ? "XMLDATA" : "SMS", PostMessage)
                     };
                     FormContent = new FormUrlEncodedContent(postValues);
-                    Request1.Content = FormContent;
-                    Request1.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/x-www-form-urlencoded");
+                    Request.Content = FormContent;
+                    Request.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/x-www-form-urlencoded");
 
-                    await MakeHttpClientCall(Request1);
+                    await MakeHttpClientCall(Request);
 
                     PostResult.OneFound = true;
                 }
