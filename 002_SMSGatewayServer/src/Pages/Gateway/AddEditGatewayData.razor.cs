@@ -24,7 +24,7 @@ namespace SMSGatewayServer.Pages.Gateway
             builder.AddMarkupContent(3, "\r\n<hr>\r\n\r\n");
             builder.OpenComponent<EditForm>(4);
             builder.AddAttribute(5, "Model", Gateway);
-            builder.AddAttribute(6, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, new Func<System.Threading.Tasks.Task>(SaveGateway)));
+            builder.AddAttribute(6, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, SaveGateway));
             builder.AddAttribute(7, "ChildContent", (RenderFragment<EditContext>)(context => BuildForm));
             builder.CloseComponent();
         }
@@ -89,7 +89,7 @@ namespace SMSGatewayServer.Pages.Gateway
             builder.OpenElement(53, "button");
             builder.AddAttribute(54, "type", "button");
             builder.AddAttribute(55, "class", "btn btn-light");
-            builder.AddAttribute(56, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Action(Cancel)));
+            builder.AddAttribute(56, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Cancel));
             builder.AddContent(57, "Cancel");
             builder.CloseElement();
             builder.CloseElement();
