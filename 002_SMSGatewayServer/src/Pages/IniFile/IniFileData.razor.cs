@@ -11,7 +11,6 @@ using System.Security.Claims;
 
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using System.Security.Cryptography;
-using System.Net.Sockets;
 using SMSGatewayServer.Controllers;
 using Microsoft.AspNetCore.Components.Forms;
 
@@ -19,8 +18,6 @@ using System.Xml.Serialization;
 using SMSGatewayServer.Pages.Account;
 
 using Microsoft.AspNetCore.Authentication;
-using System.Security.Cryptography;
-using System.Net.Sockets;
 using Microsoft.AspNetCore.Http;
 
 namespace SMSGatewayServer.Pages.IniFile
