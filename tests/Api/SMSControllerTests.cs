@@ -16,7 +16,7 @@ public class SMSControllerTests(ApiFixture Api) : IClassFixture<ApiFixture>
         (await Api.Client.GetFromJsonAsync<UmsFrontend.Frontend.Received[]>(Api.Frontends[Frontend].Urls.First() + "/Received")).Where(r => r.Path == Path).Select(r => r.Value).ToArray();
 
     [Fact]
-    public async Task A1_SendSMS_LogsAndSendsThroughTheGatewaysInTurn()
+    public async Task SendSMS_LogsAndSendsThroughTheGatewaysInTurn()
     {
         object[] First = await Api.Row("Select Gateway_ID, SMS_ID, WhenSent From SMSLog Where ID = @p0", await SendSMS("4512345678", "A1 first"));
         object[] Second = await Api.Row("Select Gateway_ID, SMS_ID, WhenSent From SMSLog Where ID = @p0", await SendSMS("4512345678", "A1 second"));
@@ -36,7 +36,7 @@ public class SMSControllerTests(ApiFixture Api) : IClassFixture<ApiFixture>
     }
 
     [Fact]
-    public async Task A2_GetSMSErrorCode_ReturnsTheStoredStatus()
+    public async Task GetSMSErrorCode_ReturnsTheStoredStatus()
     {
         int ID = await SendSMS("4512345678", "A2");
 
@@ -48,7 +48,7 @@ public class SMSControllerTests(ApiFixture Api) : IClassFixture<ApiFixture>
     }
 
     [Fact]
-    public async Task A3_IncomingSMS_IsLoggedAndForwardedToTheFrontendThatKnowsTheNumber()
+    public async Task IncomingSMS_IsLoggedAndForwardedToTheFrontendThatKnowsTheNumber()
     {
         string Xml = SmsGateway.Gateway.IncomingXml("4522222222", "A3 known & sound", DateTime.Now);
 
@@ -60,7 +60,7 @@ public class SMSControllerTests(ApiFixture Api) : IClassFixture<ApiFixture>
     }
 
     [Fact]
-    public async Task A3_IncomingSMS_FromAnUnknownNumber_GoesToTheFirstFrontend()
+    public async Task IncomingSMS_FromAnUnknownNumber_GoesToTheFirstFrontend()
     {
         string Xml = SmsGateway.Gateway.IncomingXml("4533333333", "A3 unknown", DateTime.Now);
 
@@ -71,7 +71,7 @@ public class SMSControllerTests(ApiFixture Api) : IClassFixture<ApiFixture>
     }
 
     [Fact]
-    public async Task A3_IncomingSMS_TooOldOrNotNumeric_IsOnlyLogged()
+    public async Task IncomingSMS_TooOldOrNotNumeric_IsOnlyLogged()
     {
         await Api.Post("SMSServer/FoxBox.asmx/IncomingSMS", "SMS", SmsGateway.Gateway.IncomingXml("4544444444", "A3 old", DateTime.Now.AddHours(-2)));
         await Api.Post("SMSServer/inLogicModem.asmx/IncomingSMS", "SMS", SmsGateway.Gateway.IncomingXml("Operator", "A3 name", DateTime.Now));
@@ -82,7 +82,7 @@ public class SMSControllerTests(ApiFixture Api) : IClassFixture<ApiFixture>
     }
 
     [Fact]
-    public async Task A4_UpdateStatus_UpdatesSMSLogAndTellsEveryFrontend()
+    public async Task UpdateStatus_UpdatesSMSLogAndTellsEveryFrontend()
     {
         int ID = await SendSMS("4512345678", "A4");
         object[] Sent = await Api.Row("Select Gateway_ID, SMS_ID From SMSLog Where ID = @p0", ID);

@@ -34,7 +34,7 @@ public class WebTests(WebFixture Web) : IClassFixture<WebFixture>
         int.Parse(List.FindAll("tbody tr").Single(Row => Row.TextContent.Contains(Text)).QuerySelector("td")!.TextContent);
 
     [Fact]
-    public async Task W1_Start_LoadsInit_OrShowsWhyTheServerCannotBeReached()
+    public async Task Start_LoadsInit_OrShowsWhyTheServerCannotBeReached()
     {
         Assert.Equal("True|http://w1-gateway Teltonika|http://w1-frontend|WebserviceUser|True|True", Web.Started);
 
@@ -63,7 +63,7 @@ public class WebTests(WebFixture Web) : IClassFixture<WebFixture>
         await (await Client.PostAsync("/Account/login", new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = "admin", ["password"] = Password }))).Content.ReadAsStringAsync();
 
     [Fact]
-    public async Task W2_LogIn_LogOut_AndAWrongPasswordShowsTheError()
+    public async Task LogIn_LogOut_AndAWrongPasswordShowsTheError()
     {
         HttpClient Client = Web.Factory.CreateClient();
         string Page = await Client.GetStringAsync("/fetchGateways");
@@ -78,7 +78,7 @@ public class WebTests(WebFixture Web) : IClassFixture<WebFixture>
     }
 
     [Fact]
-    public async Task W3_Gateways_AddEditFilterDelete_AndInitGatewaysFollows()
+    public async Task Gateways_AddEditFilterDelete_AndInitGatewaysFollows()
     {
         using BunitContext Context = Web.Bunit();
         await Save(Context.Render<AddEditGatewayData>(), "http://w3-alpha", "user", "pass", "Teltonika");
@@ -97,7 +97,7 @@ public class WebTests(WebFixture Web) : IClassFixture<WebFixture>
     }
 
     [Fact]
-    public async Task W4_FrontendUrls_AddEditFilterDelete_AndInitFrontEndsFollows()
+    public async Task FrontendUrls_AddEditFilterDelete_AndInitFrontEndsFollows()
     {
         using BunitContext Context = Web.Bunit();
         await Save(Context.Render<AddEditFrontend>(), "http://w4-alpha");
@@ -115,7 +115,7 @@ public class WebTests(WebFixture Web) : IClassFixture<WebFixture>
     }
 
     [Fact]
-    public async Task W5_MailAccounts_AddEditDelete()
+    public async Task MailAccounts_AddEditDelete()
     {
         using BunitContext Context = Web.Bunit();
         await Save(Context.Render<AddEditMailAccount>(), "W5 account", "from@test", "to@test", "smtp.test", "user", "pass", "587", true);
@@ -129,7 +129,7 @@ public class WebTests(WebFixture Web) : IClassFixture<WebFixture>
     }
 
     [Fact]
-    public async Task W6_WebServiceSettings_AddEditDelete_AndASaveSetsTheWebServiceLogin()
+    public async Task WebServiceSettings_AddEditDelete_AndASaveSetsTheWebServiceLogin()
     {
         using BunitContext Context = Web.Bunit();
         var Form = Context.Render<AddEditWebServicesSettings>();
@@ -145,7 +145,7 @@ public class WebTests(WebFixture Web) : IClassFixture<WebFixture>
     }
 
     [Fact]
-    public async Task W7_DatabaseInformation_SaveChangesDaysAndWrite2SMSLogOnly_WhichSendSMSThenOnlyLogs()
+    public async Task DatabaseInformation_SaveChangesDaysAndWrite2SMSLogOnly_WhichSendSMSThenOnlyLogs()
     {
         using BunitContext Context = Web.Bunit();
         var Page = Context.Render<EditDatabaseInformation>();
@@ -168,7 +168,7 @@ public class WebTests(WebFixture Web) : IClassFixture<WebFixture>
     }
 
     [Fact]
-    public async Task W8_IniFile_TestShowsSuccessOrTheError_SaveWritesReconnectsAndGoesHome()
+    public async Task IniFile_TestShowsSuccessOrTheError_SaveWritesReconnectsAndGoesHome()
     {
         using BunitContext Context = Web.Bunit();
         var Page = Context.Render<IniFileData>();
@@ -190,7 +190,7 @@ public class WebTests(WebFixture Web) : IClassFixture<WebFixture>
     }
 
     [Fact]
-    public async Task W9_ErrorPages_ShowTheRequestIdOrTheText()
+    public async Task ErrorPages_ShowTheRequestIdOrTheText()
     {
         HttpClient Client = Web.Factory.CreateClient();
         Assert.Contains("Request ID:", await Client.GetStringAsync("/Error"));
