@@ -52,7 +52,7 @@ namespace SMSGatewayServer.Controllers
         [HttpPost]
         public async Task<ActionResult<string>> SendSMS([FromForm] string Username, [FromForm] string Password, [FromForm] string MobilePhone, [FromForm] string Message)
         {
-            string LogFile = "SMS Gateway server" + Environment.NewLine + "Send to number : " + MobilePhone + Environment.NewLine + "Message : " + Message;
+            string LogText = "SMS Gateway server" + Environment.NewLine + "Send to number : " + MobilePhone + Environment.NewLine + "Message : " + Message;
             if (!Username.Equals(Init.WebServiceUserName, StringComparison.OrdinalIgnoreCase) || !Password.Equals(Init.WebServicePassword, StringComparison.Ordinal))
             {
                 Init.ObjEventLog.WriteEntry("Username or password is not correct.", System.Diagnostics.EventLogEntryType.Warning);
@@ -70,8 +70,8 @@ namespace SMSGatewayServer.Controllers
             }
             catch (Exception ex)
             {
-                Init.ObjEventLog.WriteEntry("Could not write to SQL. Error = " + ex.Message + Environment.NewLine + String.Join<Exception>(Environment.NewLine, new Exception[] { ex }), System.Diagnostics.EventLogEntryType.Error);
-                return BadRequest(String.Join<Exception>(Environment.NewLine, new Exception[] { ex }));
+                Init.ObjEventLog.WriteEntry("Could not write to SQL. Error = " + ex.Message + Environment.NewLine + string.Join(Environment.NewLine, ex), System.Diagnostics.EventLogEntryType.Error);
+                return BadRequest(string.Join(Environment.NewLine, ex));
             }
 
             if (!Init.Write2SMSLogOnly)
@@ -88,22 +88,22 @@ namespace SMSGatewayServer.Controllers
                 {
                     string Output = await SMSFunctions.SendSMS2User(UMS.Common.SMS.SMSGateWaySolution.WebClient, Init.Gateways[GatewayCounter].ModemType, MobilePhone, Message, Init.Gateways[GatewayCounter].URL, Init.Gateways[GatewayCounter].UserName, Init.Gateways[GatewayCounter].Password, true);
 
-                    Init.ObjEventLog.WriteEntry("Send SMS" + Environment.NewLine + "Gateway = " + Init.Gateways[GatewayCounter].URL + Environment.NewLine + LogFile, System.Diagnostics.EventLogEntryType.Information);
+                    Init.ObjEventLog.WriteEntry("Send SMS" + Environment.NewLine + "Gateway = " + Init.Gateways[GatewayCounter].URL + Environment.NewLine + LogText, System.Diagnostics.EventLogEntryType.Information);
                     try
                     {
                         await Init.SMSGatewayServer.UpdateSMS2Log(Init.Gateways[GatewayCounter].ModemType, Init.Gateways[GatewayCounter].ID, DBID, Output, DateTime.Now);
                     }
                     catch (Exception ex)
                     {
-                        Init.ObjEventLog.WriteEntry("Could not write to SQL (UpdateSMS2Log). Error = " + ex.Message + Environment.NewLine + String.Join<Exception>(Environment.NewLine, new Exception[] { ex }), System.Diagnostics.EventLogEntryType.Error);
+                        Init.ObjEventLog.WriteEntry("Could not write to SQL (UpdateSMS2Log). Error = " + ex.Message + Environment.NewLine + string.Join(Environment.NewLine, ex), System.Diagnostics.EventLogEntryType.Error);
                     }
 
                     return DBID.ToString();
                 }
                 catch (Exception ex)
                 {
-                    Init.ObjEventLog.WriteEntry("Could not send SMS" + Environment.NewLine + "Gateway = " + Init.Gateways[GatewayCounter].URL + Environment.NewLine + "Error = " + ex.Message + Environment.NewLine + LogFile + Environment.NewLine + String.Join<Exception>(Environment.NewLine, new Exception[] { ex }), System.Diagnostics.EventLogEntryType.Error);
-                    return BadRequest(String.Join<Exception>(Environment.NewLine, new Exception[] { ex }));
+                    Init.ObjEventLog.WriteEntry("Could not send SMS" + Environment.NewLine + "Gateway = " + Init.Gateways[GatewayCounter].URL + Environment.NewLine + "Error = " + ex.Message + Environment.NewLine + LogText + Environment.NewLine + string.Join(Environment.NewLine, ex), System.Diagnostics.EventLogEntryType.Error);
+                    return BadRequest(string.Join(Environment.NewLine, ex));
                 }
             }
             else
@@ -134,8 +134,8 @@ namespace SMSGatewayServer.Controllers
             }
             catch (Exception ex)
             {
-                Init.ObjEventLog.WriteEntry(String.Join<Exception>(Environment.NewLine, new Exception[] { ex }), System.Diagnostics.EventLogEntryType.Error);
-                return BadRequest(String.Join<Exception>(Environment.NewLine, new Exception[] { ex }));
+                Init.ObjEventLog.WriteEntry(string.Join(Environment.NewLine, ex), System.Diagnostics.EventLogEntryType.Error);
+                return BadRequest(string.Join(Environment.NewLine, ex));
             }
         }
 
@@ -178,7 +178,7 @@ namespace SMSGatewayServer.Controllers
             }
             catch (Exception ex)
             {
-                Init.ObjEventLog.WriteEntry("Error reading data stream." + Environment.NewLine + OrgMessageXML + Environment.NewLine + String.Join(Environment.NewLine, new Exception[] { ex }), System.Diagnostics.EventLogEntryType.Error);
+                Init.ObjEventLog.WriteEntry("Error reading data stream." + Environment.NewLine + OrgMessageXML + Environment.NewLine + string.Join(Environment.NewLine, ex), System.Diagnostics.EventLogEntryType.Error);
             }
 
             try
@@ -216,7 +216,7 @@ namespace SMSGatewayServer.Controllers
             }
             catch (Exception ex)
             {
-                Init.ObjEventLog.WriteEntry("Erro sending SMS." + Environment.NewLine + OrgMessageXML + Environment.NewLine + String.Join(Environment.NewLine, new Exception[] { ex }), System.Diagnostics.EventLogEntryType.Error);
+                Init.ObjEventLog.WriteEntry("Erro sending SMS." + Environment.NewLine + OrgMessageXML + Environment.NewLine + string.Join(Environment.NewLine, ex), System.Diagnostics.EventLogEntryType.Error);
             }
 
             return Ok();
@@ -372,7 +372,7 @@ namespace SMSGatewayServer.Controllers
             }
             catch (Exception ex)
             {
-                Init.ObjEventLog.WriteEntry($"Error with website - {URL}{Environment.NewLine}{String.Join(Environment.NewLine, new Exception[] { ex })}", System.Diagnostics.EventLogEntryType.Error);
+                Init.ObjEventLog.WriteEntry($"Error with website - {URL}{Environment.NewLine}{string.Join(Environment.NewLine, ex)}", System.Diagnostics.EventLogEntryType.Error);
                 throw;
             }
         }
@@ -451,13 +451,13 @@ namespace SMSGatewayServer.Controllers
                     }
                     catch (Exception ex)
                     {
-                        Init.ObjEventLog.WriteEntry($"Error sending sms update status to URL = {Frontend}\r\n{OrgMessageXML}\r\n{String.Join(Environment.NewLine, new Exception[] { ex })}", System.Diagnostics.EventLogEntryType.Error);
+                        Init.ObjEventLog.WriteEntry($"Error sending sms update status to URL = {Frontend}\r\n{OrgMessageXML}\r\n{string.Join(Environment.NewLine, ex)}", System.Diagnostics.EventLogEntryType.Error);
                     }
                 }
             }
             catch (Exception ex)
             {
-                Init.ObjEventLog.WriteEntry("Error reading data stream." + Environment.NewLine + OrgMessageXML + Environment.NewLine + String.Join(Environment.NewLine, new Exception[] { ex }), System.Diagnostics.EventLogEntryType.Error);
+                Init.ObjEventLog.WriteEntry("Error reading data stream." + Environment.NewLine + OrgMessageXML + Environment.NewLine + string.Join(Environment.NewLine, ex), System.Diagnostics.EventLogEntryType.Error);
             }
 
         }
