@@ -571,17 +571,17 @@ Order By Students.StudieNr
                                     }
 
                                     if (HomeDriveLetterInStr)
-                                        kig2("<HomeDriveLetter>", "homeDrive");
+                                        ReplaceTagWithADAttribute("<HomeDriveLetter>", "homeDrive");
                                     if (HomeFolderPathInStr)
-                                        kig2("<HomeDrivePath>", "homeDirectory");
+                                        ReplaceTagWithADAttribute("<HomeDrivePath>", "homeDirectory");
                                     if (ProfilePathInStr)
-                                        kig2("<ProfilePath>", "profilePath");
+                                        ReplaceTagWithADAttribute("<ProfilePath>", "profilePath");
                                     if (EmailInStr)
-                                        kig2("<Email>", "mail");
+                                        ReplaceTagWithADAttribute("<Email>", "mail");
                                     if (OfficeInStr)
-                                        kig2("<Office>", "physicalDeliveryOfficeName", true);
+                                        ReplaceTagWithADAttribute("<Office>", "physicalDeliveryOfficeName", true);
                                     if (DescriptionInStr)
-                                        kig2("<Description>", "Description", true);
+                                        ReplaceTagWithADAttribute("<Description>", "Description", true);
                                     if (UPNInStr)
                                     {
                                         if (User != null)
